@@ -8,8 +8,6 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using SlideBeam.App.Services;
 using SlideBeam.App.Views;
-using SlideBeam.Core.Extensions;
-using SlideBeam.Core.Io;
 using SlideBeam.Core.Model;
 using static Peldevio.Ui.UiKit;
 using Material.Icons;

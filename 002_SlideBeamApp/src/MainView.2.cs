@@ -12,9 +12,7 @@ using Material.Icons;
 using Peldevio.Ui;
 using SlideBeam.App.Services;
 using SlideBeam.App.Views;
-using SlideBeam.Core.Charts;
 using SlideBeam.Core.Model;
-using SlideBeam.Core.Rendering;
 
 namespace SlideBeam.App;
 

@@ -3,9 +3,6 @@ namespace SlideBeam.App;
 using Peldevio.Ui;
 
 using SlideBeam.Core.Model;
-using SlideBeam.Core.Fonts;
-using SlideBeam.Core.Charts;
-using SlideBeam.Core.Packaging;
 using SlideBeam.App.Render;
 using SlideBeam.App.Services;
 using SlideBeam.App.Views;

@@ -18,7 +18,6 @@ using SlideBeam.App.Services;
 using SlideBeam.App.Views;
 using SlideBeam.Core;
 using SlideBeam.Core.Model;
-using SlideBeam.Core.Themes;
 
 namespace SlideBeam.App;
 

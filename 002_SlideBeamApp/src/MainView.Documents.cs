@@ -3,7 +3,6 @@ using Material.Icons;
 using Peldevio.Ui;
 using SlideBeam.Core.Formats;
 using SlideBeam.Core.Model;
-using SlideBeam.Core.Slide;
 using SlideBeam.App.Services;
 using SlideBeam.App.Views;
 

@@ -13,14 +13,11 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using Peldevio.Ui;
 using SkiaSharp;
-using SlideBeam.App.Assets;
 using SlideBeam.App.Services;
 using SlideBeam.App.Dialogs;
 using SlideBeam.App.Views;
-using SlideBeam.Core.Export;
 using SlideBeam.Core.Model;
 using SlideBeam.Core;
-using SlideBeam.Core.Io;
 
 namespace SlideBeam.App;
 

@@ -165,7 +165,7 @@ public static class PptxReader
             // Presets not listed become Fade.
             el.Animation = preset switch
             {
-                2 => L(tn, "presetSubtype") == 8 ? AnimationKind.Left : AnimationKind.Right,
+                2 => L(tn, "presetSubtype") == 8 ? AnimationKind.FlyLeft : AnimationKind.FlyUp,
                 23 or 31 or 53 => AnimationKind.Zoom,
                 22 => AnimationKind.Wipe,
                 _ => AnimationKind.Fade

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Material.Icons;
 using Peldevio.Ui;
-using SlideBeam.Core.Domain;
 
 namespace SlideBeam.App.Views;
 
