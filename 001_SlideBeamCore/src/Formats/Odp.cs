@@ -81,7 +81,9 @@ public static class Odp
     {
         WriteContext ctx = new();
         ctx.theme = p.Theme;
-        ctx.autoStyles = new XElement(Office + "automatic-styles");
+        // "LNum" is the list style of numbered paragraphs (see TextXml).
+        ctx.autoStyles = new XElement(Office + "automatic-styles", new XElement(Text + "list-style", new XAttribute(Style + "name", "LNum"),
+            new XElement(Text + "list-level-style-number", new XAttribute(Text + "level", 1), new XAttribute(Style + "num-format", "1"), new XAttribute(Style + "num-suffix", "."))));
         List<(string Path, byte[] Data, string Mime)> pictures = [];
         ctx.styleNo = 0;
 
@@ -115,7 +117,7 @@ public static class Odp
             if (s.AdvanceAfter > 0)
             {
                 props.Add(new XAttribute(Pres + "transition-type", "automatic"),
-                    new XAttribute(Pres + "duration", $"PT{s.AdvanceAfter:0.###}S"));
+                    new XAttribute(Pres + "duration", string.Create(CultureInfo.InvariantCulture, $"PT{s.AdvanceAfter:0.###}S")));
             }
             string pageStyle = ctx.NewStyle("drawing-page", [props]);
             XElement page = new(Draw + "page",
@@ -177,7 +179,8 @@ public static class Odp
                         XElement lineProps = new(Style + "graphic-properties",
                             new XAttribute(Svg + "stroke-color", Hex(ctx.Resolve(line.LineColor ?? ColorRef.Theme("text")))),
                             new XAttribute(Svg + "stroke-width", Cm(line.LineWidth)),
-                            new XAttribute(Draw + "stroke", line.Dash == LineDash.Solid ? "solid" : "dash"));
+                            new XAttribute(Draw + "stroke", line.Dash == LineDash.Solid ? "solid" : "dash"),
+                            line.Dash == LineDash.Solid ? null : new XAttribute(Draw + "stroke-dash", line.Dash.ToString()));
                         if (line.Shape == ShapeKind.Arrow)
                         {
                             // The marker name refers to the "Arrow" marker defined in styles.xml.
@@ -198,6 +201,7 @@ public static class Odp
                         {
                             sp.Add(new XAttribute(Draw + "stroke",
                                     sh.Dash == LineDash.Solid ? "solid" : "dash"),
+                                sh.Dash == LineDash.Solid ? null : new XAttribute(Draw + "stroke-dash", sh.Dash.ToString()),
                                 new XAttribute(Svg + "stroke-color", Hex(ctx.Resolve(lc))),
                                 new XAttribute(Svg + "stroke-width", Cm(sh.LineWidth)));
                         }
@@ -263,7 +267,7 @@ public static class Odp
                             // Crop fractions become percentages in CSS rect order top, right,
                             // bottom, left. A CropLeft of 0.1 gives "10%".
                             pp.Add(new XAttribute(Fo + "clip",
-                                $"rect({img.CropTop * 100:0.##}%, {img.CropRight * 100:0.##}%, {img.CropBottom * 100:0.##}%, {img.CropLeft * 100:0.##}%)"));
+                                string.Create(CultureInfo.InvariantCulture, $"rect({img.CropTop * 100:0.##}%, {img.CropRight * 100:0.##}%, {img.CropBottom * 100:0.##}%, {img.CropLeft * 100:0.##}%)")));
                         }
                         page.Add(new XElement(Draw + "frame",
                             new XAttribute(Draw + "style-name", ctx.NewStyle("graphic", [pp])),
@@ -315,11 +319,12 @@ public static class Odp
                                         ? new object[] { new XAttribute(Draw + "fill", "solid"), new XAttribute(Draw + "fill-color", Hex(cf)) }
                                         : new object[] { new XAttribute(Draw + "fill", "none") });
                                 // The cell text is cloned so the default size and header bold and
-                                // colour do not change the model.
+                                // colour do not change the model. As in the renderer, runs with no
+                                // size or exactly 18 pt take the table's size.
                                 TextBody body = t.Cells[r][c].Clone();
                                 foreach (TextRun run in body.Paragraphs.SelectMany(pp => pp.Runs))
                                 {
-                                    if (run.Size <= 0)
+                                    if (run.Size <= 0 || Math.Abs(run.Size - 18) < .01)
                                     {
                                         run.Size = t.FontSize;
                                     }
@@ -376,7 +381,12 @@ public static class Odp
                         new XAttribute(Fo + "font-size", "18pt"),
                         new XAttribute(Fo + "color", Hex(ctx.theme.Color("text"))))),
                 new XElement(Draw + "marker", new XAttribute(Draw + "name", "Arrow"),
-                    new XAttribute(Svg + "viewBox", "0 0 20 30"), new XAttribute(Svg + "d", "M10 0l-10 30h20z"))),
+                    new XAttribute(Svg + "viewBox", "0 0 20 30"), new XAttribute(Svg + "d", "M10 0l-10 30h20z")),
+                // The dash styles named by draw:stroke-dash ("Dash", "Dot").
+                new XElement(Draw + "stroke-dash", new XAttribute(Draw + "name", "Dash"), new XAttribute(Draw + "style", "rect"),
+                    new XAttribute(Draw + "dots1", "1"), new XAttribute(Draw + "dots1-length", "0.3cm"), new XAttribute(Draw + "distance", "0.2cm")),
+                new XElement(Draw + "stroke-dash", new XAttribute(Draw + "name", "Dot"), new XAttribute(Draw + "style", "round"),
+                    new XAttribute(Draw + "dots1", "1"), new XAttribute(Draw + "dots1-length", "0.05cm"), new XAttribute(Draw + "distance", "0.1cm"))),
             new XElement(Office + "automatic-styles", pageLayout,
                 new XElement(Style + "style", new XAttribute(Style + "name", "Mdp1"),
                     new XAttribute(Style + "family", "drawing-page"),
@@ -553,9 +563,10 @@ public static class Odp
                     ? new XElement(Text + "a", new XAttribute(Xlink + "type", "simple"), new XAttribute(Xlink + "href", link), node)
                     : node);
             }
-            // Numbered paragraphs are wrapped in a one-item list so a numbering is shown instead
-            // of a literal prefix.
-            yield return p.Bullet == BulletKind.Number ? new XElement(Text + "list", new XElement(Text + "list-item", o)) : o;
+            // Numbered paragraphs are wrapped in a one-item list of the number style "LNum" so a
+            // numbering is shown instead of a literal prefix.
+            yield return p.Bullet == BulletKind.Number
+                ? new XElement(Text + "list", new XAttribute(Text + "style-name", "LNum"), new XElement(Text + "list-item", o)) : o;
         }
     }
 
@@ -633,8 +644,10 @@ public static class Odp
 
             Dictionary<string, XElement> all = [];
             // content.xml styles are added before styles.xml, and TryAdd keeps the first, so an
-            // automatic style in content wins over a common style of the same name.
-            foreach (XElement st in content.Descendants(Style + "style").Concat(styles?.Descendants(Style + "style") ?? []))
+            // automatic style in content wins over a common style of the same name. List styles
+            // are looked up here too (ReadBlocks).
+            foreach (XElement st in content.Descendants(Style + "style").Concat(content.Descendants(Text + "list-style"))
+                .Concat(styles?.Descendants(Style + "style") ?? []))
             {
                 if ((string?)st.Attribute(Style + "name") is { } nm)
                 {
@@ -656,6 +669,11 @@ public static class Odp
             _ctx = new(all, pageBg);
 
             Presentation p = new() { Theme = DesignTheme.Klar() };
+            // The title is read from meta.xml, where Write puts it as dc:title.
+            if (pkg.zip.GetEntry("meta.xml") is not null)
+            {
+                p.Title = pkg.LoadXml("meta.xml").Descendants("{http://purl.org/dc/elements/1.1/}title").FirstOrDefault()?.Value ?? "";
+            }
             XElement? pageLayout = styles?.Descendants(Style + "page-layout-properties").FirstOrDefault();
             if (pageLayout is not null)
             {
@@ -852,7 +870,7 @@ public static class Odp
         if (el.Name == Draw + "line")
         {
             // Lines keep signed W and H (x2−x1, y2−y1), so their direction survives. The presence
-            // of any marker-end makes the line an arrow.
+            // of any marker-end makes the line an arrow. The dash is read as for shapes.
             double x1 = Len((string?)el.Attribute(Svg + "x1")), y1 = Len((string?)el.Attribute(Svg + "y1")),
                 x2 = Len((string?)el.Attribute(Svg + "x2")), y2 = Len((string?)el.Attribute(Svg + "y2"));
             return new ShapeElement
@@ -862,6 +880,7 @@ public static class Odp
                 LineColor = (string?)props?.Attribute(Svg + "stroke-color") is { } lc && TryColor(lc, out uint cl)
                         ? ColorRef.Argb(cl) : ColorRef.Theme("text"),
                 LineWidth = Math.Max(1, Len((string?)props?.Attribute(Svg + "stroke-width"), 2)),
+                Dash = DashOf(props),
             };
         }
         if (el.Name != Draw + "frame" && el.Name != Draw + "custom-shape"
@@ -975,10 +994,7 @@ public static class Odp
             {
                 shape.LineColor = ColorRef.Argb(cl);
                 shape.LineWidth = Math.Max(1, Len((string?)props.Attribute(Svg + "stroke-width"), 2));
-                if ((string?)props.Attribute(Draw + "stroke") == "dash")
-                {
-                    shape.Dash = LineDash.Dash;
-                }
+                shape.Dash = DashOf(props);
             }
             shape.Text.Anchor = (string?)props.Attribute(Draw + "textarea-vertical-align") switch
             {
@@ -999,11 +1015,11 @@ public static class Odp
         shape.Text = ReadText(textHost, styles, shape.Text.Anchor, seed);
         // Der Platzhaltername (draw:name="peldevio-…") wird beim Schreiben gesetzt und hier zurückgelesen.
         string ph = (string?)el.Attribute(Draw + "name") ?? "";
-        // The four-character "peldevio-" prefix written by Name is stripped. A presentation:class of
+        // The "peldevio-" prefix written by Name is stripped. A presentation:class of
         // title, subtitle or outline overrides the name.
         if (ph.StartsWith("peldevio-"))
         {
-            shape.Placeholder = ph[4..];
+            shape.Placeholder = ph["peldevio-".Length..];
         }
         string? cls = (string?)el.Attribute(Pres + "class");
         if (cls == "title")
@@ -1044,6 +1060,13 @@ public static class Odp
         }
         return body;
     }
+
+    /// <summary>
+    /// draw:stroke "dash" gives Dash, or Dot when its draw:stroke-dash is the "Dot" style Write
+    /// defines. Any other stroke is Solid.
+    /// </summary>
+    static LineDash DashOf(XElement? props) => (string?)props?.Attribute(Draw + "stroke") != "dash" ? LineDash.Solid
+        : (string?)props!.Attribute(Draw + "stroke-dash") == "Dot" ? LineDash.Dot : LineDash.Dash;
 
     static TextRun RunFrom(XElement style, TextRun run)
     {
@@ -1163,13 +1186,17 @@ public static class Odp
             }
             else if (c.Name == Text + "list")
             {
+                // Items of a list whose style numbers this level are Number, all others Bullet.
+                BulletKind kind = state.styles.TryGetValue((string?)c.Attribute(Text + "style-name") ?? "", out XElement? ls)
+                    && ls.Elements(Text + "list-level-style-number").Any(x => (int?)x.Attribute(Text + "level") == level + 1)
+                    ? BulletKind.Number : BulletKind.Bullet;
                 foreach (XElement it in c.Elements(Text + "list-item"))
                 {
                     foreach (XElement o in it.Elements())
                     {
                         if (o.Name == Text + "p")
                         {
-                            ReadParagraph(o, level, BulletKind.Bullet, ref state);
+                            ReadParagraph(o, level, kind, ref state);
                         }
                         else if (o.Name == Text + "list")
                         {

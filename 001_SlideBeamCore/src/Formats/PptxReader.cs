@@ -439,8 +439,9 @@ public static class PptxReader
         // Typ nicht – der Name ist dann der Hinweis, was bei Klick die Maske öffnet
         var nmAttr = (string?)e.Descendants(Pptx.P + "cNvPr").FirstOrDefault()?.Attribute("name") ?? "";
         // The name checks run after the empty-text reset, so a named frame keeps its role even
-        // without text. "Bild " applies only to sp, not pic.
+        // without text. "Bild " applies only to sp, not pic. "Foliennummer " marks slide numbers.
         if (nmAttr.StartsWith("Titel ")) shape.Placeholder = "title";
+        else if (nmAttr.StartsWith("Foliennummer ")) shape.Placeholder = "number";
         else if (nmAttr.StartsWith("Untertitel ")) shape.Placeholder = "subtitle";
         else if (nmAttr.StartsWith("Text ") && !nmAttr.StartsWith("Textfeld")) shape.Placeholder = "body";
         else if (nmAttr.StartsWith("Bild ") && e.Name.LocalName == "sp") shape.Placeholder = "picture";
@@ -477,7 +478,7 @@ public static class PptxReader
         // unsere eigene Diagramm-Kodierung
         if (descr.StartsWith("slidebeam-chart:", StringComparison.Ordinal))
         {
-            var ch = new ChartElement();
+            var ch = new ChartElement { Link = cNv?.Element(Pptx.A + "hlinkClick") is { } cl ? Rel(part, (string?)cl.Attribute(Pptx.R + "id")) : null };
             SetBounds(ch, XfrmOf(e, inh), xf);
             try { PptxWriter.ReadChartJson(ch, descr["slidebeam-chart:".Length..]); return ch; }
             catch (System.Text.Json.JsonException) { /* Grafik bleibt stehen */ }
@@ -549,7 +550,9 @@ public static class PptxReader
             var table = new TableElement
             {
                 HeaderRow = (string?)tbl.Element(Pptx.A + "tblPr")?.Attribute("firstRow") == "1",
-                Banded = (string?)tbl.Element(Pptx.A + "tblPr")?.Attribute("bandRow") == "1"
+                Banded = (string?)tbl.Element(Pptx.A + "tblPr")?.Attribute("bandRow") == "1",
+                Link = e.Descendants(Pptx.P + "cNvPr").FirstOrDefault()?.Element(Pptx.A + "hlinkClick") is { } tl
+                    ? Rel(part, (string?)tl.Attribute(Pptx.R + "id")) : null,
             };
             SetBounds(table, xfrm, xf);
             // Grid widths become fractions of their sum, and each column counts at least 1.
@@ -576,8 +579,12 @@ public static class PptxReader
                         var tb = tc.Element(Pptx.A + "txBody") is { } t
                             ? ReadText(t, ctx, inh, "", null)
                             : TextBody.Plain("", 18, HAlign.Left);
+                        // The writer's automatic header colour (readable on the cell fill) goes back
+                        // to null; an explicit header colour is kept.
+                        var auto = ReadColor(tc.Element(Pptx.A + "tcPr")?.Element(Pptx.A + "solidFill"), ctx) is { } hf
+                            ? ColorRef.Argb(PptxWriter.ReadableOn(hf.Resolve(ctx.Pres.Theme))) : (ColorRef?)null;
                         foreach (var r in tb.Paragraphs.SelectMany(pp => pp.Runs))
-                            if (table.Rows == 0 && table.HeaderRow) r.Color = null;
+                            if (table.Rows == 0 && table.HeaderRow && r.Color == auto) r.Color = null;
                         row.Add(tb);
                     }
                 }
@@ -822,8 +829,9 @@ public static class PptxReader
         // so the run follows the design font.
         r.Font = font is null or "+mn-lt" or "+mj-lt" || font == ctx.Master?.Theme.BodyFont || font == ctx.Master?.Theme.HeadingFont
             ? null : font;
-        // Highlight is read only from the run's own rPr, never from inherited defaults.
+        // Highlight and link are read only from the run's own rPr, never from inherited defaults.
         if (rPr?.Element(Pptx.A + "highlight") is { } hl) r.Highlight = ReadColor(hl, ctx);
+        if (rPr?.Element(Pptx.A + "hlinkClick") is { } rl) r.Link = Rel(ctx.Part, (string?)rl.Attribute(Pptx.R + "id"));
         return r;
     }
 
@@ -860,6 +868,8 @@ public static class PptxReader
             using var ms = new MemoryStream();
             using (var s = img.GetStream()) s.CopyTo(ms);
             var b = new Background { Kind = FillKind.Image, Image = ms.ToArray() };
+            // Dimming was written as negative brightness: bright −30000 gives 0.3.
+            if (blip.Element(Pptx.A + "blip")?.Element(Pptx.A + "lum") is { } lum) b.ImageDim = Math.Clamp(-L(lum, "bright") / 100000.0, 0, 1);
             // Kachelmuster – Bildbreite × Skalierung (100000 = 100 %)
             if (blip.Element(Pptx.A + "tile") is { } til && ImageInfo.Size(b.Image) is { } sz)
                 b.Tile = Math.Max(4, sz.W * Math.Max(1, L(til, "sx", 100000)) / 100000.0);

@@ -202,20 +202,22 @@ public static class PptxWriter
 
     /// <summary>
     /// Rotation is written in 60000ths of a degree, e.g. 15° → 900000, and is left out below 0.01°.
-    /// Width is at least 1. Height is at least 1 as well, except for lines, which may be 0.
+    /// Width and height are at least 1, except for flipable lines, which may be 0: their offset is
+    /// the minimum corner, the extent |W|×|H|, and a negative W or H sets flipH or flipV.
     /// </summary>
     static XElement Xfrm(Element e, bool flipable = false)
     {
         return new XElement(A + "xfrm",
             Math.Abs(e.Rotation) > 0.01 ? new XAttribute("rot", Pptx.I(e.Rotation * 60000)) : null,
-            new XElement(A + "off", new XAttribute("x", Pptx.Emu(e.X)), new XAttribute("y", Pptx.Emu(e.Y))),
-            new XElement(A + "ext", new XAttribute("cx", Pptx.Emu(Math.Max(1, e.W))),
-                new XAttribute("cy", Pptx.Emu(Math.Max(e is ShapeElement { IsLine: true } ? 0 : 1, e.H)))));
+            flipable && e.W < 0 ? new XAttribute("flipH", "1") : null, flipable && e.H < 0 ? new XAttribute("flipV", "1") : null,
+            new XElement(A + "off", new XAttribute("x", Pptx.Emu(Math.Min(e.X, e.X + e.W))), new XAttribute("y", Pptx.Emu(Math.Min(e.Y, e.Y + e.H)))),
+            new XElement(A + "ext", new XAttribute("cx", Pptx.Emu(Math.Max(flipable ? 0 : 1, Math.Abs(e.W)))),
+                new XAttribute("cy", Pptx.Emu(Math.Max(flipable ? 0 : 1, Math.Abs(e.H))))));
     }
 
     static string? PlaceholderName(string? ph) => ph switch
     {
-        "title" => "Titel", "subtitle" => "Untertitel", "body" => "Text", "picture" => "Bild", _ => null,
+        "title" => "Titel", "subtitle" => "Untertitel", "body" => "Text", "picture" => "Bild", "number" => "Foliennummer", _ => null,
     };
 
     static XElement ShapeXml(ShapeElement s, SlideContext ctx)
@@ -233,7 +235,7 @@ public static class PptxWriter
                 ? new XElement(A + "gd", new XAttribute("name", "adj"),
                     new XAttribute("fmla", "val " + Pptx.I(Math.Clamp(s.Corner, 0, 0.5) * 100000))) : null));
 
-        var spPr = new XElement(P + "spPr", Xfrm(s), geom,
+        var spPr = new XElement(P + "spPr", Xfrm(s, s.IsLine), geom,
             s.IsLine ? new XElement(A + "noFill") : FillXml(s.Fill, ctx));
         if (s.LineColor is { } lc)
         {
@@ -331,10 +333,11 @@ public static class PptxWriter
             for (var c = 0; c < t.Columns; c++)
             {
                 // The cell is cloned, so header bolding and default sizes never change the model.
+                // As in the renderer, runs with no size or exactly 18 pt take the table's size.
                 var body = t.Cells[r][c].Clone();
                 foreach (var run in body.Paragraphs.SelectMany(pp => pp.Runs))
                 {
-                    if (run.Size <= 0) run.Size = t.FontSize;
+                    if (run.Size <= 0 || Math.Abs(run.Size - 18) < .01) run.Size = t.FontSize;
                     if (r == 0 && t.HeaderRow)
                     {
                         run.Bold = true;

@@ -10,7 +10,7 @@ public abstract class Element {
     public double Rotation { get; set; }             // degrees clockwise
     public double Opacity { get; set; } = 1;
     public bool Locked { get; set; }
-    /// <summary>Placeholder semantics: "title" | "subtitle" | "body" | "picture" | "".</summary>
+    /// <summary>Placeholder semantics: "title" | "subtitle" | "body" | "picture" | "number" | "".</summary>
     public string Placeholder { get; set; } = "";
     public AnimationKind Animation { get; set; }
     public string? Link { get; set; }
@@ -89,6 +89,26 @@ public sealed class TableElement : Element {
         // empty.
         t.ColumnWidths = Enumerable.Repeat(1.0 / cols, cols).ToList();
         return t;
+    }
+
+    /// <summary>Appends (delta &gt; 0) or removes (delta &lt; 0) last rows, never below one row.</summary>
+    public void GrowRows(int delta) {
+        for (; delta > 0; delta--) Cells.Add(Enumerable.Range(0, Columns).Select(_ => TextBody.Plain("", FontSize)).ToList());
+        for (; delta < 0 && Rows > 1; delta++) Cells.RemoveAt(Rows - 1);
+    }
+
+    /// <summary>
+    /// Appends or removes last columns, never below one. Kept widths stay in proportion, a new
+    /// column gets 1/count before all widths are scaled to sum to 1.
+    /// </summary>
+    public void GrowCols(int delta) {
+        var old = Columns;
+        for (; delta > 0; delta--) foreach (var row in Cells) row.Add(TextBody.Plain("", FontSize));
+        for (; delta < 0 && Columns > 1; delta++) foreach (var row in Cells) row.RemoveAt(row.Count - 1);
+        var w = ColumnWidths.Count == old ? ColumnWidths.Take(Columns).ToList() : new();
+        while (w.Count < Columns) w.Add(1.0 / Columns);
+        var sum = w.Sum();
+        ColumnWidths = w.Select(x => x / sum).ToList();
     }
 
     protected override void CloneInto(Element copy) {

@@ -72,7 +72,7 @@ public static class Layouts {
                     X = Math.Round(W * 0.48), Y = Math.Round(H * 0.10), W = Math.Round(W * 0.52 - m), H = Math.Round(H * 0.80),
                     Placeholder = "picture", Shape = ShapeKind.RoundRect, Corner = 0.04,
                     Fill = Background.Solid(ColorRef.Theme("surface")),
-                    Text = new TextBody { Anchor = VAnchor.Middle, Paragraphs = { new Paragraph { Align = HAlign.Center, Runs = { new TextRun { Size = 18, Color = ColorRef.Theme("text2") } } } } },
+                    Text = new TextBody { Anchor = VAnchor.Middle, Paragraphs = new() { new Paragraph { Align = HAlign.Center, Runs = new() { new TextRun { Size = 18, Color = ColorRef.Theme("text2") } } } } },
                 });
                 break;
             case "zitat":
@@ -97,10 +97,10 @@ public static class Layouts {
                 X = Math.Round(x), Y = Math.Round(y), W = Math.Round(bw), H = Math.Round(bh), Placeholder = placeholder,
                 Text = new TextBody {
                     Heading = heading, Anchor = anchor,
-                    Paragraphs = {
+                    Paragraphs = new() {
                         new Paragraph {
                             Align = align, Bullet = bullet,
-                            Runs = { new TextRun { Size = size, Bold = bold, Color = color == "text" ? null : ColorRef.Theme(color) } },
+                            Runs = new() { new TextRun { Size = size, Bold = bold, Color = color == "text" ? null : ColorRef.Theme(color) } },
                         },
                     },
                 },

@@ -33,7 +33,7 @@ public sealed class TextBody {
         // empty run.
         var t = new TextBody { Paragraphs = new() };
         foreach (var line in text.Replace("\r\n", "\n").Split('\n'))
-            t.Paragraphs.Add(new Paragraph { Align = align, Runs = { new TextRun { Text = line, Size = size } } });
+            t.Paragraphs.Add(new Paragraph { Align = align, Runs = new() { new TextRun { Text = line, Size = size } } });
         return t;
     }
 }
