@@ -56,11 +56,11 @@ public sealed partial class MainView : UserControl
         (ShapeKind.Rect, "Rechteck"), (ShapeKind.RoundRect, "Abgerundet"), (ShapeKind.Ellipse, "Ellipse"),
         (ShapeKind.Triangle, "Dreieck"), (ShapeKind.RightTriangle, "Rechtwinklig"), (ShapeKind.Diamond, "Raute"),
         (ShapeKind.Pentagon, "Fünfeck"), (ShapeKind.Hexagon, "Sechseck"), (ShapeKind.Octagon, "Achteck"),
-        (ShapeKind.Star, "Stern"), (ShapeKind.Star8, "Stern 8"), (ShapeKind.ArrowRight, "Pfeil rechts"),
+        (ShapeKind.Star5, "Stern"), (ShapeKind.Star8, "Stern 8"), (ShapeKind.ArrowRight, "Pfeil rechts"),
         (ShapeKind.ArrowLeft, "Pfeil links"), (ShapeKind.ArrowUp, "Pfeil hoch"), (ShapeKind.ArrowDown, "Pfeil runter"),
         (ShapeKind.Chevron, "Chevron"), (ShapeKind.Parallelogram, "Parallelogramm"), (ShapeKind.Trapezoid, "Trapez"),
-        (ShapeKind.Cross, "Plus"), (ShapeKind.Heart, "Herz"), (ShapeKind.Cloud, "Wolke"),
-        (ShapeKind.SpeechBubble, "Sprechblase"), (ShapeKind.Line, "Linie"), (ShapeKind.ArrowLine, "Pfeillinie"),
+        (ShapeKind.Plus, "Plus"), (ShapeKind.Heart, "Herz"), (ShapeKind.Cloud, "Wolke"),
+        (ShapeKind.Callout, "Sprechblase"), (ShapeKind.Line, "Linie"), (ShapeKind.Arrow, "Pfeillinie"),
     };
 
     /// <summary>
@@ -71,13 +71,13 @@ public sealed partial class MainView : UserControl
     {
         (TransitionKind.None, "Keiner"), (TransitionKind.Fade, "Überblenden"), (TransitionKind.Push, "Schieben"),
         (TransitionKind.Wipe, "Wischen"), (TransitionKind.Zoom, "Zoom"), (TransitionKind.Cover, "Überdecken"),
-        (TransitionKind.Morph, "Drehen")
+        (TransitionKind.Flip, "Drehen")
     };
 
     internal static readonly (AnimationKind Kind, string Name)[] AnimationChoices =
     {
-        (AnimationKind.None, "Keine"), (AnimationKind.Appear, "Einblenden"), (AnimationKind.FlyUp, "Von unten"),
-        (AnimationKind.FlyRight, "Von links"), (AnimationKind.Zoom, "Zoom"), (AnimationKind.Bounce, "Wischen")
+        (AnimationKind.None, "Keine"), (AnimationKind.Fade, "Einblenden"), (AnimationKind.FlyUp, "Von unten"),
+        (AnimationKind.FlyLeft, "Von links"), (AnimationKind.Zoom, "Zoom"), (AnimationKind.Wipe, "Wischen")
     };
 
     // Tabs analog PowerPoint.
@@ -149,7 +149,7 @@ public sealed partial class MainView : UserControl
         btns.Children.Add(ColorTool(MaterialIconKind.FormatColorText, "Textfarbe", "Automatisch", c => Canvas.ApplyTextFormat(r => r.Color = c)));
         btns.Children.Add(Tool(MaterialIconKind.FormatAlignLeft, "Links", () => Canvas.ApplyParagraphs(p => p.Align = HAlign.Left)));
         btns.Children.Add(Tool(MaterialIconKind.FormatAlignCenter, "Zentriert", () => Canvas.ApplyParagraphs(p => p.Align = HAlign.Center)));
-        btns.Children.Add(Tool(MaterialIconKind.FormatListBulleted, "Aufzählung", () => ToggleBullets(BulletKind.Round)));
+        btns.Children.Add(Tool(MaterialIconKind.FormatListBulleted, "Aufzählung", () => ToggleBullets(BulletKind.Bullet)));
 
         StackPanel content = new() { Spacing = 6 };
         content.Children.Add(btns);
@@ -229,7 +229,7 @@ public sealed partial class MainView : UserControl
             {
                 Content = audience,
                 Title = "SlideBeam – Präsentation",
-                SystemDecorations = SystemDecorations.None,
+                WindowDecorations = WindowDecorations.None,
                 Background = Media.Brushes.Black,
                 WindowStartupLocation = WindowStartupLocation.Manual,
                 Position = target.Bounds.Position,
@@ -307,7 +307,7 @@ public sealed partial class MainView : UserControl
         _applyInsets?.Invoke();
         Platform.Current.KeepScreenOn(false);
 
-        GoTo(last, focus: false);
+        GoTo(last);
         Focus();
     }
 

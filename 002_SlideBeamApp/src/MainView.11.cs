@@ -33,9 +33,9 @@ public sealed partial class MainView : UserControl
         {
             var ac = Palette.Current.Accent;
             var pen = new Pen(new SolidColorBrush(ac), 1.4, lineJoin: PenLineJoin.Miter);
-            if (Kind is ShapeKind.StraightConnector or ShapeKind.BentConnector)
+            if (Kind is ShapeKind.Line or ShapeKind.Arrow)
             {
-                // Both connector kinds preview as one diagonal from bottom-left to top-right; the
+                // Both line kinds preview as one diagonal from bottom-left to top-right; the
                 // 2-pixel inset keeps the 1.4-wide stroke inside the control's bounds.
                 dc.DrawLine(pen, new Point(2, Bounds.Height - 2), new Point(Bounds.Width - 2, 2));
                 return;

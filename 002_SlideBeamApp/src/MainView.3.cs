@@ -28,7 +28,7 @@ public sealed partial class MainView : UserControl
     /// <summary>
     /// Alle Tastenkürzel an einer Stelle.
     /// </summary>
-    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    internal void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
         // While a dialog or the slide show is up, no shortcut is taken here, so those layers
         // receive the keys themselves.
@@ -149,7 +149,7 @@ public sealed partial class MainView : UserControl
         }
     }
 
-    private async void OnBackRequested(object sender, RoutedEventArgs e)
+    internal async void OnBackRequested(object sender, RoutedEventArgs e)
     {
         // Handled is set before the first await, because an async void handler hands control back
         // to the caller there and a later assignment would come too late.
@@ -188,8 +188,8 @@ public sealed partial class MainView : UserControl
     /// </summary>
     private async void OnDrop(object sender, DragEventArgs e)
     {
-        // GetFiles can return null, and OfType drops folders, so only real files remain.
-        var files = e.Data.GetFiles()?.OfType<IStorageFile>().ToList();
+        // TryGetFiles can return null, and OfType drops folders, so only real files remain.
+        var files = e.DataTransfer.TryGetFiles()?.OfType<IStorageFile>().ToList();
         if (files is not { Count: > 0 })
         {
             return;
@@ -273,24 +273,24 @@ public sealed partial class MainView : UserControl
         BackItem(MaterialIconKind.ContentSaveEditOutline, "Speichern unter …", "Als .pptx oder .odp", () => _ = SaveAsync(true));
         commands.Children.Add(Spacer());
         BackItem(MaterialIconKind.FilePdfBox, "Als PDF exportieren", "Eine Folie je Seite (Strg+P)", () => _ = ExportPdfAsync(1));
-        BackItem(MaterialIconKind.NotebookOutline, "Handzettel (PDF)", "3 Folien mit Notizlinien oder 6 Folien je A4-Seite", () => _ = ExportPdfAsync(3));
-        BackItem(MaterialIconKind.NotePlusOutline, "Notizenseiten (PDF)", "Folie mit Sprechernotizen", () => _ = ExportPdfAsync(5));
+        BackItem(MaterialIconKind.NotebookOutline, "Handzettel (PDF)", "3 Folien mit Notizlinien oder 6 Folien je A4-Seite", () => _ = HandoutAsync());
+        BackItem(MaterialIconKind.NotePlusOutline, "Notizenseiten (PDF)", "Folie mit Sprechernotizen", () => _ = ExportPdfAsync(0));
         BackItem(MaterialIconKind.FileImageOutline, "Folie als Bild (PNG)", "Aktuelle Folie in hoher Auflösung", () => _ = ExportPngAsync());
         if (_mobile)
         {
             BackItem(MaterialIconKind.ShareVariantOutline, "Teilen …", "Als PDF oder PowerPoint", () => _ = ShareAsync());
         }
         commands.Children.Add(Spacer());
-        BackItem(MaterialIconKind.CogOutline, "Einstellungen", null, () => _ = SettingsAsync());
-        BackItem(MaterialIconKind.Update, "Nach Updates suchen", "Version " + UpdateService.DisplayVersion, () => _ = Updates());
+        BackItem(MaterialIconKind.CogOutline, "Einstellungen", null, () => _ = ShowSettingsAsync());
+        BackItem(MaterialIconKind.Update, "Nach Updates suchen", "Version " + UpdateService.DisplayVersion, () => _ = CheckUpdatesAsync(true));
         if (!_mobile)
         {
-            BackItem(MaterialIconKind.KeyboardOutline, "Tastenkürzel", null, () => _ = Shortcuts());
+            BackItem(MaterialIconKind.KeyboardOutline, "Tastenkürzel", null, () => _ = ShowShortcutsAsync());
         }
-        BackItem(MaterialIconKind.Information, "Über SlideBeam", null, () => _ = AboutAsync());
+        BackItem(MaterialIconKind.Information, "Über SlideBeam", null, () => _ = ShowAboutAsync());
         if (!_mobile)
         {
-            BackItem(MaterialIconKind.ExitToApp, "Beenden", null, () => _ = TryQuit());
+            BackItem(MaterialIconKind.ExitToApp, "Beenden", null, () => _ = QuitAsync());
         }
 
         // rechts die zuletzt verwendeten Dateien
@@ -314,7 +314,7 @@ public sealed partial class MainView : UserControl
             recent.Children.Add(Peldevio.Ui.UiKit.Row(
                 item.Name.EndsWith(".odp", StringComparison.OrdinalIgnoreCase) ? MaterialIconKind.Presentation : MaterialIconKind.FileOutline,
                 item.Name, item.Path ?? item.OpenedAt.ToString("dd.MM.yyyy HH:mm"),
-                () => _ = OpenFromRecentAsync(item)));
+                () => _ = OpenRecentAsync(item)));
         }
 
         var top = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };

@@ -190,7 +190,7 @@ public sealed partial class MainView : UserControl
         // r is 28% of the shorter slide side. For example, 1280×720 gives 201.6.
         var r = Math.Min(P.Width, P.Height) * 0.28;
         Element s;
-        if (kind is ShapeKind.StraightLine or ShapeKind.Arrow)
+        if (kind is ShapeKind.Line or ShapeKind.Arrow)
         {
             // Linie/Pfeil brauchen keine Höhe; gezeichnet von links nach rechts, nicht abgewinkelt.
             s = new ShapeElement { Shape = kind, X = P.Width / 2 - r, Y = P.Height / 2, W = r * 2, H = 0, LineColor = ColorRef.Theme("accent1"), LineWidth = 4 };
@@ -200,12 +200,12 @@ public sealed partial class MainView : UserControl
             s = new ShapeElement
             {
                 Shape = kind,
-                X = P.Width / 2 - r * (kind is ShapeKind.CurvedLine or ShapeKind.CurvedArrow or ShapeKind.Bevel or ShapeKind.VerticalScroll ? 0.8 : 0.5),
+                X = P.Width / 2 - r * (kind is ShapeKind.ArrowRight or ShapeKind.ArrowLeft or ShapeKind.Chevron or ShapeKind.Parallelogram ? 0.8 : 0.5),
                 Y = P.Height / 2 - r / 2,
-                W = r * (kind is ShapeKind.CurvedLine or ShapeKind.CurvedArrow or ShapeKind.Bevel or ShapeKind.VerticalScroll ? 1.6 : 1),
+                W = r * (kind is ShapeKind.ArrowRight or ShapeKind.ArrowLeft or ShapeKind.Chevron or ShapeKind.Parallelogram ? 1.6 : 1),
                 H = r,
                 Fill = SlideBeam.Core.Model.Background.Solid(ColorRef.Theme("accent1")),
-                Text = new TextBody { Anchor = VAnchor.Center, Paragraphs = [new Paragraph { Align = HAlign.Center, Runs = [new TextRun { Size = 20 }] }] }
+                Text = new TextBody { Anchor = VAnchor.Middle, Paragraphs = [new Paragraph { Align = HAlign.Center, Runs = [new TextRun { Size = 20 }] }] }
             };
         }
         InsertElement(s);
@@ -237,6 +237,16 @@ public sealed partial class MainView : UserControl
         if (f != null) await InsertImageFileAsync(f);
     }
 
+    /// <summary>Fügt eine Bilddatei mittig ein, eingepasst in 80 % der Folie und nie vergrößert.</summary>
+    async Task InsertImageFileAsync(IStorageFile f)
+    {
+        var img = await ReadImageAsync(f);
+        if (img is not { } d || SlideRenderer.Image(d.Data) is not { } bmp) { await ShowError($"„{f.Name}“ ist kein lesbares Bild."); return; }
+        double scale = Math.Min(1, Math.Min(P.Width * 0.8 / bmp.Size.Width, P.Height * 0.8 / bmp.Size.Height));
+        double w = bmp.Size.Width * scale, h = bmp.Size.Height * scale;
+        InsertElement(new ImageElement { Data = d.Data, Format = d.Format, X = (P.Width - w) / 2, Y = (P.Height - h) / 2, W = w, H = h });
+    }
+
     /// <summary>Füllt einen Bilder-Platzhalter mit einem gewählten Bild, füllend zugeschnitten („Center Crop“) und
     /// bei abgerundeter Form entsprechend abgerundet.</summary>
     async Task FillPicturePlaceholderAsync(ShapeElement ph)
@@ -257,7 +267,7 @@ public sealed partial class MainView : UserControl
         {
             Data = data, Format = format,
             X = ph.X, Y = ph.Y, W = ph.W, H = ph.H,
-            CornerRadius = ph.Shape == ShapeKind.RoundedRectangle ? Math.Min(ph.W, ph.H) * ph.Corner : 0
+            CornerRadius = ph.Shape == ShapeKind.RoundRect ? Math.Min(ph.W, ph.H) * ph.Corner : 0
         };
         // The crop rectangle is converted into edge fractions of the bitmap. If Cover returns
         // (250, 0, 500, 500) for a 1000×500 bitmap, left and right become 0.25 and top and bottom

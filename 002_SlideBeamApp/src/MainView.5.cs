@@ -21,31 +21,34 @@ namespace SlideBeam.App;
 
 public sealed partial class MainView : UserControl
 {
+    private static readonly DataFormat<string> SlideFormat = DataFormat.CreateStringApplicationFormat("slidebeam.slide");
+
     private void AttachSlideDrag(Control c, int index)
     {
         Point? start = null;
-        c.PointerPressed += (_, e) => { if (e.GetCurrentPoint(c).Properties.IsLeftButtonPressed) start = e.GetPosition(c); };
+        PointerPressedEventArgs? press = null;
+        c.PointerPressed += (_, e) => { if (e.GetCurrentPoint(c).Properties.IsLeftButtonPressed) { start = e.GetPosition(c); press = e; } };
         c.PointerReleased += (_, _) => start = null;
         c.PointerMoved += async (_, e) =>
         {
-            if (start is not { } s || !e.GetCurrentPoint(c).Properties.IsLeftButtonPressed) return;
+            if (start is not { } s || press is null || !e.GetCurrentPoint(c).Properties.IsLeftButtonPressed) return;
             // A vertical travel of under 10 px does not start a drag, so a plain click still
             // reaches the item.
             if (Math.Abs(e.GetPosition(c).Y - s.Y) < 10) return;
             // Cleared before the drag starts so further moves during the drag cannot start a
             // second one.
             start = null;
-            var data = new DataObject();
+            var data = new DataTransfer();
             // The index is written with the invariant culture so that int.TryParse in the drop
             // handler reads it back the same way.
-            data.Set("slidebeam/slide", index.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            await DragDrop.DoDragDrop(e, data, DragDropEffects.Move);
+            data.Add(DataTransferItem.Create(SlideFormat, index.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            await DragDrop.DoDragDropAsync(press, data, DragDropEffects.Move);
         };
         DragDrop.SetAllowDrop(c, true);
         c.AddHandler(DragDrop.DropEvent, (_, e) =>
         {
             // Dropping a slide on itself does nothing.
-            if (e.Data.Get("slidebeam/slide") is string s && int.TryParse(s, out var from) && from != index)
+            if (e.DataTransfer.TryGetValue(SlideFormat) is string s && int.TryParse(s, out var from) && from != index)
             {
                 e.Handled = true;
                 MoveSlide(from, index);
@@ -71,14 +74,14 @@ public sealed partial class MainView : UserControl
         var m = new ContextMenu();
         // Points the current slide at the clicked one first so that AddSlide inserts right after
         // it.
-        m.Items.Add(Item("Neue Folie danach", MaterialIconKind.Plus, () => { _slideIndex = index; AddSlide("inhalt"); }));
-        m.Items.Add(Item("Duplizieren", MaterialIconKind.ContentDuplicate, DuplicateSlide));
-        m.Items.Add(Item(P.Slides[index].Hidden ? "Einblenden" : "Ausblenden", MaterialIconKind.EyeOffOutline, ToggleHidden));
+        m.Items.Add(MenuEntry("Neue Folie danach", MaterialIconKind.Plus, () => { _slideIndex = index; AddSlide("inhalt"); }));
+        m.Items.Add(MenuEntry("Duplizieren", MaterialIconKind.ContentDuplicate, DuplicateSlide));
+        m.Items.Add(MenuEntry(P.Slides[index].Hidden ? "Einblenden" : "Ausblenden", MaterialIconKind.EyeOffOutline, ToggleHidden));
         m.Items.Add(new Separator());
-        m.Items.Add(Item("Nach oben", MaterialIconKind.ArrowUpThin, () => MoveSlide(index, index - 1)));
-        m.Items.Add(Item("Nach unten", MaterialIconKind.ArrowDownThin, () => MoveSlide(index, index + 1)));
+        m.Items.Add(MenuEntry("Nach oben", MaterialIconKind.ArrowUpThin, () => MoveSlide(index, index - 1)));
+        m.Items.Add(MenuEntry("Nach unten", MaterialIconKind.ArrowDownThin, () => MoveSlide(index, index + 1)));
         m.Items.Add(new Separator());
-        m.Items.Add(Item("Löschen", MaterialIconKind.DeleteOutline, DeleteSlide));
+        m.Items.Add(MenuEntry("Löschen", MaterialIconKind.DeleteOutline, DeleteSlide));
         return m;
     }
 
@@ -133,39 +136,39 @@ public sealed partial class MainView : UserControl
         if (Canvas.IsEditingText)
         {
             // Im Textbearbeitungsmodus nur Zwischenablage- und Markierungsbefehle
-            menu.Items.Add(Item("Ausschneiden", MaterialIconKind.ContentCut, () => Canvas.CopyAsync(true), "Ctrl+X"));
-            menu.Items.Add(Item("Kopieren", MaterialIconKind.ContentCopy, () => Canvas.CopyAsync(false), "Ctrl+C"));
-            menu.Items.Add(Item("Einfügen", MaterialIconKind.ContentPaste, () => Canvas.PasteAsync(), "Ctrl+V"));
+            menu.Items.Add(MenuEntry("Ausschneiden", MaterialIconKind.ContentCut, () => Canvas.CopyAsync(true), "Ctrl+X"));
+            menu.Items.Add(MenuEntry("Kopieren", MaterialIconKind.ContentCopy, () => Canvas.CopyAsync(false), "Ctrl+C"));
+            menu.Items.Add(MenuEntry("Einfügen", MaterialIconKind.ContentPaste, () => Canvas.PasteAsync(), "Ctrl+V"));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Item("Alles markieren", MaterialIconKind.SelectAll, Canvas.SelectAll, "Ctrl+A"));
+            menu.Items.Add(MenuEntry("Alles markieren", MaterialIconKind.SelectAll, Canvas.SelectAll, "Ctrl+A"));
         }
         else if (Canvas.Selected.Count > 0)
         {
-            menu.Items.Add(Item("Ausschneiden", MaterialIconKind.ContentCut, () => Canvas.CopyAsync(true), "Ctrl+X"));
-            menu.Items.Add(Item("Kopieren", MaterialIconKind.ContentCopy, () => Canvas.CopyAsync(false), "Ctrl+C"));
-            menu.Items.Add(Item("Einfügen", MaterialIconKind.ContentPaste, () => Canvas.PasteAsync(), "Ctrl+V"));
-            menu.Items.Add(Item("Duplizieren", MaterialIconKind.ContentDuplicate, Canvas.Duplicate, "Ctrl+D"));
+            menu.Items.Add(MenuEntry("Ausschneiden", MaterialIconKind.ContentCut, () => Canvas.CopyAsync(true), "Ctrl+X"));
+            menu.Items.Add(MenuEntry("Kopieren", MaterialIconKind.ContentCopy, () => Canvas.CopyAsync(false), "Ctrl+C"));
+            menu.Items.Add(MenuEntry("Einfügen", MaterialIconKind.ContentPaste, () => Canvas.PasteAsync(), "Ctrl+V"));
+            menu.Items.Add(MenuEntry("Duplizieren", MaterialIconKind.ContentDuplicate, Canvas.Duplicate, "Ctrl+D"));
             menu.Items.Add(new Separator());
             if (Canvas.Selected.Count == 1 && Canvas.Selected[0] is ShapeElement { IsLine: false } or TableElement)
-                menu.Items.Add(Item("Text bearbeiten", MaterialIconKind.FormatText, () => Canvas.BeginEdit(Canvas.Selected[0]), "F2"));
-            if (Canvas.Selected.Count == 1 && Canvas.Selected[0] is ChartElement c) menu.Items.Add(Item("Diagrammdaten bearbeiten …", MaterialIconKind.ChartLine, () => EditChartAsync(c)));
-            menu.Items.Add(Item("In den Vordergrund", MaterialIconKind.ArrangeBringToFront, () => Arrange(int.MaxValue)));
-            menu.Items.Add(Item("Eine Ebene nach vorne", MaterialIconKind.ArrangeBringForward, () => Arrange(1)));
-            menu.Items.Add(Item("Eine Ebene nach hinten", MaterialIconKind.ArrangeSendBackward, () => Arrange(-1)));
-            menu.Items.Add(Item("In den Hintergrund", MaterialIconKind.ArrangeSendToBack, () => Arrange(int.MinValue)));
+                menu.Items.Add(MenuEntry("Text bearbeiten", MaterialIconKind.FormatText, () => Canvas.BeginEdit(Canvas.Selected[0]), "F2"));
+            if (Canvas.Selected.Count == 1 && Canvas.Selected[0] is ChartElement c) menu.Items.Add(MenuEntry("Diagrammdaten bearbeiten …", MaterialIconKind.ChartLine, () => EditChartAsync(c)));
+            menu.Items.Add(MenuEntry("In den Vordergrund", MaterialIconKind.ArrangeBringToFront, () => Arrange(int.MaxValue)));
+            menu.Items.Add(MenuEntry("Eine Ebene nach vorne", MaterialIconKind.ArrangeBringForward, () => Arrange(1)));
+            menu.Items.Add(MenuEntry("Eine Ebene nach hinten", MaterialIconKind.ArrangeSendBackward, () => Arrange(-1)));
+            menu.Items.Add(MenuEntry("In den Hintergrund", MaterialIconKind.ArrangeSendToBack, () => Arrange(int.MinValue)));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Item(Canvas.Selected.All(x => x.Locked) ? "Entsperren" : "Sperren", MaterialIconKind.LockOutline, ToggleLock));
-            menu.Items.Add(Item("Löschen", MaterialIconKind.DeleteOutline, Canvas.DeleteSelected, "Delete"));
+            menu.Items.Add(MenuEntry(Canvas.Selected.All(x => x.Locked) ? "Entsperren" : "Sperren", MaterialIconKind.LockOutline, ToggleLock));
+            menu.Items.Add(MenuEntry("Löschen", MaterialIconKind.DeleteOutline, Canvas.DeleteSelected, "Delete"));
         }
         else
         {
-            menu.Items.Add(Item("Einfügen", MaterialIconKind.ContentPaste, () => Canvas.PasteAsync(), "Ctrl+V"));
-            menu.Items.Add(Item("Textfeld", MaterialIconKind.FormatText, InsertTextBox));
-            menu.Items.Add(Item("Bild …", MaterialIconKind.ImageOutline, () => InsertImageAsync()));
+            menu.Items.Add(MenuEntry("Einfügen", MaterialIconKind.ContentPaste, () => Canvas.PasteAsync(), "Ctrl+V"));
+            menu.Items.Add(MenuEntry("Textfeld", MaterialIconKind.FormatText, InsertTextBox));
+            menu.Items.Add(MenuEntry("Bild …", MaterialIconKind.ImageOutline, () => InsertImageAsync()));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Item("Neue Folie", MaterialIconKind.Plus, () => AddSlide("inhalt"), "Ctrl+M"));
-            menu.Items.Add(Item("Hintergrund …", MaterialIconKind.FormatColorFill, () => BackgroundDialogAsync()));
-            menu.Items.Add(Item("Ab hier präsentieren", MaterialIconKind.Play, () => StartShow(_slideIndex, false), "Shift+F5"));
+            menu.Items.Add(MenuEntry("Neue Folie", MaterialIconKind.Plus, () => AddSlide("inhalt"), "Ctrl+M"));
+            menu.Items.Add(MenuEntry("Hintergrund …", MaterialIconKind.FormatColorFill, () => BackgroundDialogAsync()));
+            menu.Items.Add(MenuEntry("Ab hier präsentieren", MaterialIconKind.Play, () => StartShow(_slideIndex, false), "Shift+F5"));
         }
         menu.PlacementTarget = Canvas;
         menu.Placement = PlacementMode.Pointer;
@@ -181,8 +184,9 @@ public sealed partial class MainView : UserControl
         // and drops selected items that are not on this slide.
         var sel = s.Elements.Where(Canvas.Selected.Contains).ToList();
         // Raising goes from the top of the stack down, so with a +1 step a lower selected element
-        // never hops over a selected one above it that has not moved yet.
-        foreach (var e in delta > 0 ? sel.AsEnumerable().Reverse() : sel)
+        // never hops over a selected one above it that has not moved yet. To front and to back go
+        // the other way round, so the moved elements keep their order among themselves.
+        foreach (var e in delta is (> 0 and < int.MaxValue) or int.MinValue ? sel.AsEnumerable().Reverse() : sel)
         {
             var i = s.Elements.IndexOf(e);
             s.Elements.RemoveAt(i);
@@ -251,8 +255,8 @@ public sealed partial class MainView : UserControl
             MinHeight = 30, Padding = new Thickness(8, 4), HorizontalContentAlignment = HorizontalAlignment.Right,
         };
         TextInputOptions.SetContentType(tb, TextInputContentType.Number);
-        // Return only clears focus; the value is committed by the LostFocus handler.
-        tb.KeyDown += (_, e) => { if (e.Key == Key.Return) TopLevel.GetTopLevel(tb)?.FocusManager?.ClearFocus(); };
+        // Return hands the focus to the editor; the value is committed by the LostFocus handler.
+        tb.KeyDown += (_, e) => { if (e.Key == Key.Return) Focus(); };
         tb.LostFocus += (_, _) =>
         {
             var parsed = FileDialog.ParseNumber(tb.Text);

@@ -67,7 +67,7 @@ public sealed partial class MainView : UserControl
             {
                 // The undo state is pushed before any element moves, so one undo restores the
                 // whole alignment.
-                PushUndo();
+                _doc.Snapshot(_slideIndex);
                 // The bounds are taken once, before any element moves, so every element aligns to
                 // the same original selection box.
                 var bounds = SelectionRect();
@@ -191,22 +191,8 @@ public sealed partial class MainView : UserControl
                 CropField("Unten", i.CropBottom, v => i.CropBottom = v, 2, 2);
                 _props.Children.Add(crop);
                 var picBar = new WrapPanel();
-                picBar.Children.Add(Ghost("Ersetzen …", () => ReplaceImage(i)));
-                picBar.Children.Add(Ghost("Originalgröße", () =>
-                {
-                    var (w, h) = _doc.ImageSize(i.RId);
-                    // A non-positive width means no size is known, and returning before the
-                    // snapshot leaves no empty undo step.
-                    if (w <= 0) return;
-                    _doc.Snapshot(_slideIndex);
-                    double maxW = P.SlideWidth * 0.9, maxH = P.SlideHeight * 0.9;
-                    // The scale is capped at 1, so an image is never enlarged and is shrunk only
-                    // to fit 90% of the slide; on a 960×540 slide a 2000×1000 image gets scale
-                    // 0.432 and becomes 864×432.
-                    double scale = Math.Min(1, Math.Min(maxW / w, maxH / h));
-                    i.W = w * scale; i.H = h * scale;
-                    _doc.MarkChanged(); Canvas.InvalidateVisual(); ScheduleThumbs();
-                }));
+                picBar.Children.Add(Ghost("Ersetzen …", () => ReplaceImageAsync(i)));
+                picBar.Children.Add(Ghost("Originalgröße", () => ResetImageSize(i)));
                 // Margins are set after both buttons are added so that each gets the same spacing.
                 foreach (var c in picBar.Children.OfType<Control>()) c.Margin = new Thickness(0, 4, 6, 0);
                 _props.Children.Add(picBar);
@@ -229,11 +215,11 @@ public sealed partial class MainView : UserControl
             case ChartElement c:
                 _props.Children.Add(Head("DIAGRAMM"));
                 _props.Children.Add(Row("Art", Choice(
-                    new[] { (ChartKind.Column, "Säulen"), (ChartKind.Bar, "Balken"), (ChartKind.Line, "Linie"), (ChartKind.Pie, "Kreis"), (ChartKind.Doughnut, "Ring") },
+                    new[] { (ChartKind.Column, "Säulen"), (ChartKind.Bar, "Balken"), (ChartKind.Line, "Linie"), (ChartKind.Pie, "Kreis"), (ChartKind.Donut, "Ring") },
                     c.Chart, v => c.Chart = v)));
                 _props.Children.Add(Check("Werte anzeigen", c.ShowValues, v => c.ShowValues = v));
                 _props.Children.Add(Check("Legende", c.ShowLegend, v => c.ShowLegend = v));
-                var data = Primary("Daten bearbeiten …", () => ChartData(c)); data.HorizontalAlignment = HorizontalAlignment.Stretch; data.HorizontalContentAlignment = HorizontalAlignment.Center;
+                var data = Primary("Daten bearbeiten …", () => EditChartAsync(c)); data.HorizontalAlignment = HorizontalAlignment.Stretch; data.HorizontalContentAlignment = HorizontalAlignment.Center;
                 _props.Children.Add(data);
                 break;
         }
@@ -243,7 +229,7 @@ public sealed partial class MainView : UserControl
         var link = new TextBox { Text = e.Link ?? "", Watermark = "https://… (Klick in der Präsentation)" };
         // Blank or whitespace-only input clears the link to null, while other input is stored
         // trimmed.
-        link.LostFocus += (_, _) => { e.Link = string.IsNullOrWhiteSpace(link.Text) ? null : link.Text!.Trim(); MarkChanged(); };
+        link.LostFocus += (_, _) => { e.Link = string.IsNullOrWhiteSpace(link.Text) ? null : link.Text!.Trim(); _doc.MarkChanged(); };
         _props.Children.Add(Row("Link", link));
         ArrangeSection();
     }

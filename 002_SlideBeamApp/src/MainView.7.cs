@@ -38,29 +38,29 @@ public sealed partial class MainView : UserControl {
             _props.Children.Add(Row("Farbe", ColorButton("Linienfarbe", s.LineColor, null, v => s.LineColor = v ?? ColorRef.Theme("text"))));
             _props.Children.Add(Row("Stärke", Num(s.LineWidth, v => s.LineWidth = Math.Clamp(v, .5, 40), "0.#")));
             _props.Children.Add(Row("Art", Choice<LineDash>(
-                [(LineDash.Solid, "Durchgezogen"), (LineDash.Dashed, "Gestrichelt"), (LineDash.Dotted, "Gepunktet")],
+                [(LineDash.Solid, "Durchgezogen"), (LineDash.Dash, "Gestrichelt"), (LineDash.Dot, "Gepunktet")],
                 s.Dash, v => s.Dash = v)));
-            _props.Children.Add(Check("Pfeilspitze", s.Shape == ShapeKind.LineArrow, v => s.Shape = v ? ShapeKind.LineArrow : ShapeKind.Line));
+            _props.Children.Add(Check("Pfeilspitze", s.Shape == ShapeKind.Arrow, v => s.Shape = v ? ShapeKind.Arrow : ShapeKind.Line));
             return;
         }
         _props.Children.Add(Head("FÜLLUNG"));
         _props.Children.Add(Row("Art", Choice<FillKind>(
-            [(FillKind.None, "Keine"), (FillKind.Solid, "Farbe"), (FillKind.Linear, "Verlauf")],
+            [(FillKind.None, "Keine"), (FillKind.Solid, "Farbe"), (FillKind.Gradient, "Verlauf")],
             s.Fill.Kind == FillKind.Image ? FillKind.Solid : s.Fill.Kind,
             v => {
                 s.Fill.Kind = v;
                 // Switching to a gradient whose two colours match would look like a plain fill, so
                 // the second colour is reset to the theme's accent2.
-                if (v == FillKind.Linear && s.Fill.Color2 == s.Fill.Color)
+                if (v == FillKind.Gradient && s.Fill.Color2 == s.Fill.Color)
                     s.Fill.Color2 = ColorRef.Theme("accent2");
                 // Rebuilds the panel so the colour rows that fit the new fill kind appear or
                 // disappear.
                 RefreshProperties();
             })));
-        if (s.Fill.Kind is FillKind.Solid or FillKind.Linear)
-            _props.Children.Add(Row(s.Fill.Kind == FillKind.Linear ? "Von" : "Farbe",
+        if (s.Fill.Kind is FillKind.Solid or FillKind.Gradient)
+            _props.Children.Add(Row(s.Fill.Kind == FillKind.Gradient ? "Von" : "Farbe",
                 ColorButton("Füllfarbe", s.Fill.Color, null, v => s.Fill.Color = v ?? ColorRef.Theme("accent1"))));
-        if (s.Fill.Kind == FillKind.Linear) {
+        if (s.Fill.Kind == FillKind.Gradient) {
             _props.Children.Add(Row("Nach", ColorButton("Zweite Farbe", s.Fill.Color2, null, v => s.Fill.Color2 = v ?? ColorRef.Theme("accent2"))));
             _props.Children.Add(Row("Winkel °", Num(s.Fill.Angle, v => s.Fill.Angle = v, "0.#")));
         }
@@ -70,9 +70,9 @@ public sealed partial class MainView : UserControl {
         _props.Children.Add(Row("Farbe", ColorButton("Rahmenfarbe", s.LineColor, "Kein Rahmen", v => s.LineColor = v)));
         if (s.LineColor is { }) {
             _props.Children.Add(Row("Stärke", Num(s.LineWidth, v => s.LineWidth = Math.Clamp(v, .5, 40), "0.#")));
-            _props.Children.Add(Row("Art", Choice<LineDash>([(LineDash.Solid, "Durchgezogen"), (LineDash.Dashed, "Gestrichelt"), (LineDash.Dotted, "Gepunktet")], s.Dash, v => s.Dash = v)));
+            _props.Children.Add(Row("Art", Choice<LineDash>([(LineDash.Solid, "Durchgezogen"), (LineDash.Dash, "Gestrichelt"), (LineDash.Dot, "Gepunktet")], s.Dash, v => s.Dash = v)));
         }
-        if (s.Shape == ShapeKind.Rect)
+        if (s.Shape == ShapeKind.RoundRect)
             _props.Children.Add(Row("Rundung %", Num(s.Corner * 100, v => s.Corner = Math.Clamp(v / 100, 0, .5), "0")));
         _props.Children.Add(Check("Schatten", s.Shadow, v => s.Shadow = v));
         _props.Children.Add(Head("TEXT"));

@@ -31,7 +31,7 @@ public sealed partial class MainView : UserControl
         // Each entry in Layouts.All gets its own menu item that adds a slide with that layout.
         var slides = Strip(
             MenuButton(MaterialIconKind.ViewAgenda, "Neue Folie (Strg+M)", "Neue Folie",
-                Layouts.All.Select(l => (l.Name, (Action)(() => AddSlide(l.Id)))).ToArray()),
+                Layouts.All.Select(l => (l.Name, (Action)(() => AddSlide(l.Key)))).ToArray()),
             UiKit.Tool(MaterialIconKind.ContentDuplicate, "Folie duplizieren", DuplicateSlide),
             UiKit.Tool(MaterialIconKind.DeleteOutline, "Folie löschen", DeleteSlide));
         var clipboard = Strip(
@@ -80,7 +80,7 @@ public sealed partial class MainView : UserControl
             UiKit.Tool(MaterialIconKind.FormatAlignLeft, "Linksbündig", () => Canvas.ApplyParagraphs(p => p.Align = HAlign.Left)),
             UiKit.Tool(MaterialIconKind.FormatAlignCenter, "Zentriert", () => Canvas.ApplyParagraphs(p => p.Align = HAlign.Center)),
             UiKit.Tool(MaterialIconKind.FormatAlignRight, "Rechtsbündig", () => Canvas.ApplyParagraphs(p => p.Align = HAlign.Right)),
-            UiKit.Tool(MaterialIconKind.FormatAlignJustify, "Blocksatz", () => Canvas.ApplyParagraphs(p => p.Align = HAlign.Justified)),
+            UiKit.Tool(MaterialIconKind.FormatAlignJustify, "Blocksatz", () => Canvas.ApplyParagraphs(p => p.Align = HAlign.Justify)),
             UiKit.Tool(MaterialIconKind.FormatListBulleted, "Aufzählung", () => ToggleBullets(BulletKind.Bullet)),
             UiKit.Tool(MaterialIconKind.FormatListNumbered, "Nummerierung", () => ToggleBullets(BulletKind.Number)),
             UiKit.Tool(MaterialIconKind.FormatListChecks, "Häkchen-Liste", () => ToggleBullets(BulletKind.Check)),
@@ -102,8 +102,8 @@ public sealed partial class MainView : UserControl
         // Zeichnen
         var draw = Strip(
             ColorTool(MaterialIconKind.FormatColorFill, "Füllfarbe der Form", "Keine Füllung",
-                c => ApplyToShapes(s => s.Fill = c is { } cc ? Background.Solid(cc) : new Background { Kind = FillKind.None })),
-            ColorTool(MaterialIconKind.Border, "Rahmenfarbe", "Kein Rahmen", c =>
+                c => ApplyToShapes(s => s.Fill = c is { } cc ? SlideBeam.Core.Model.Background.Solid(cc) : new Background { Kind = FillKind.None })),
+            ColorTool(MaterialIconKind.BorderColor, "Rahmenfarbe", "Kein Rahmen", c =>
                 ApplyToShapes(s => s.LineColor = c)));
         return Ribbon(slides, clipboard, fontStrip, style, para, draw);
     }
@@ -220,24 +220,24 @@ public sealed partial class MainView : UserControl
     Control InsertTab()
     {
         var objects = Strip(
-            UiKit.Tool(MaterialIconKind.FormatText, "Textfeld", InsertTextBox, ne("Textfeld")),
-            ShapeMenuButton(ne("Form")),
-            UiKit.Tool(MaterialIconKind.ImageOutline, "Bild aus Datei", () => InsertImageAsync(), ne("Bild")),
-            MenuButton(MaterialIconKind.TableLarge, "Tabelle", ne("Tabelle"),
+            UiKit.Tool(MaterialIconKind.FormatText, "Textfeld", InsertTextBox, FullLabel("Textfeld")),
+            ShapeMenuButton(FullLabel("Form")),
+            UiKit.Tool(MaterialIconKind.ImageOutline, "Bild aus Datei", () => InsertImageAsync(), FullLabel("Bild")),
+            MenuButton(MaterialIconKind.TableLarge, "Tabelle", FullLabel("Tabelle"),
                 ("2 × 2", (Action)(() => InsertTable(2, 2))), ("3 × 3", (Action)(() => InsertTable(3, 3))),
                 ("4 × 3", (Action)(() => InsertTable(4, 3))), ("5 × 4", (Action)(() => InsertTable(5, 4))),
                 ("Andere Größe …", (Action)(() => InsertTableDialogAsync()))),
-            MenuButton(MaterialIconKind.ChartBar, "Diagramm", ne("Diagramm"),
+            MenuButton(MaterialIconKind.ChartBar, "Diagramm", FullLabel("Diagramm"),
                 ("Säulen", (Action)(() => InsertChart(ChartKind.Column))), ("Balken", (Action)(() => InsertChart(ChartKind.Bar))),
                 ("Linie", (Action)(() => InsertChart(ChartKind.Line))), ("Kreis", (Action)(() => InsertChart(ChartKind.Pie))),
-                ("Ring", (Action)(() => InsertChart(ChartKind.Doughnut)))));
+                ("Ring", (Action)(() => InsertChart(ChartKind.Donut)))));
         var lines = Strip(
-            UiKit.Tool(MaterialIconKind.VectorLine, "Linie", () => InsertShape(ShapeKind.StraightLine)),
+            UiKit.Tool(MaterialIconKind.VectorLine, "Linie", () => InsertShape(ShapeKind.Line)),
             UiKit.Tool(MaterialIconKind.ArrowRight, "Pfeil", () => InsertShape(ShapeKind.Arrow)));
         var text = Strip(
-            UiKit.Tool(MaterialIconKind.CalendarOutline, "Datum einfügen", () => InsertTextSnippet(DateTime.Now.ToString("d. MMMM yyyy", System.Globalization.CultureInfo.GetCultureInfo("de-DE"))), ne("Datum")),
-            UiKit.Tool(MaterialIconKind.NumericAlphaBox, "Foliennummer einfügen", InsertSlideNumbers, ne("Foliennummern")),
-            UiKit.Tool(MaterialIconKind.QrcodeScan, "QR-Code (Link als Code auf der Folie)", () => InsertQrAsync(), ne("QR-Code")));
+            UiKit.Tool(MaterialIconKind.CalendarOutline, "Datum einfügen", () => InsertTextSnippet(DateTime.Now.ToString("d. MMMM yyyy", System.Globalization.CultureInfo.GetCultureInfo("de-DE"))), FullLabel("Datum")),
+            UiKit.Tool(MaterialIconKind.Numeric, "Foliennummer einfügen", InsertSlideNumbers, FullLabel("Foliennummern")),
+            UiKit.Tool(MaterialIconKind.QrcodeScan, "QR-Code (Link als Code auf der Folie)", () => InsertQrAsync(), FullLabel("QR-Code")));
         return Ribbon(objects, lines, text);
     }
 }

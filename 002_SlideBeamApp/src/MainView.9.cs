@@ -7,6 +7,7 @@ using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using Peldevio.Ui;
+using static Peldevio.Ui.UiKit;
 using SlideBeam.App.Render;
 using SlideBeam.App.Services;
 using SlideBeam.App.Views;
@@ -18,7 +19,7 @@ public sealed partial class MainView : UserControl
 {
     // ---------------------------------------------------------------- Einfügen
 
-    private Button ShapeMenuButton(string label)
+    private Button ShapeMenuButton(string? label)
     {
         var b = new Button
         {
@@ -27,7 +28,7 @@ public sealed partial class MainView : UserControl
                 Orientation = Orientation.Horizontal, Spacing = 3,
                 Children =
                 {
-                    UiKit.IconLabel(MaterialIconKind.Shapes, label, 18),
+                    UiKit.IconLabel(MaterialIconKind.Shape, label, 18),
                     UiKit.Icon(MaterialIconKind.ChevronDown, 13),
                 },
             },
@@ -98,15 +99,15 @@ public sealed partial class MainView : UserControl
         }
 
         var strip = Strip(
-            MenuButton(MaterialIconKind.ArrowExpandAll, "Foliengröße", T("Foliengröße"),
+            MenuButton(MaterialIconKind.ArrowExpandAll, "Foliengröße", FullLabel("Foliengröße"),
                 ("Breitbild 16:9", () => SetSlideSize(true)), ("Standard 4:3", () => SetSlideSize(false))),
-            UiKit.Tool(MaterialIconKind.FormatColorFill, "Hintergrund formatieren", () => BackgroundDialogAsync(), T("Hintergrund")),
-            MenuButton(MaterialIconKind.FormatFont, "Schriften des Designs", T("Schriften"),
+            UiKit.Tool(MaterialIconKind.FormatColorFill, "Hintergrund formatieren", () => BackgroundDialogAsync(), FullLabel("Hintergrund")),
+            MenuButton(MaterialIconKind.FormatFont, "Schriften des Designs", FullLabel("Schriften"),
                 ("Inter / Inter", () => SetDesignFonts("Inter", "Inter")),
                 ("Carlito / Carlito (wie Calibri)", () => SetDesignFonts("Carlito", "Carlito")),
                 ("Liberation Serif / Inter", () => SetDesignFonts("Liberation Serif", "Inter")),
                 ("Liberation Sans / Liberation Sans", () => SetDesignFonts("Liberation Sans", "Liberation Sans"))),
-            UiKit.Tool(MaterialIconKind.Palette, "Farben des Designs anpassen", () => DesignColorsDialogAsync(), T("Farben")));
+            UiKit.Tool(MaterialIconKind.Palette, "Farben des Designs anpassen", () => DesignColorsDialogAsync(), FullLabel("Farben")));
         return Ribbon(UiKit.HScroll(designs), strip);
     }
 
@@ -123,9 +124,10 @@ public sealed partial class MainView : UserControl
         });
         _settings.DefaultDesign = design.Name;
         _settings.Save();
-        // Removing the cached tab makes SelectTab build it again with the new design highlighted.
+        // Removing the cached tab makes SelectTab build it again with the new design highlighted;
+        // the compact layout has no ribbon to show it in.
         _tabs.Remove("Entwurf");
-        SelectTab("Entwurf");
+        if (!_compact) SelectTab("Entwurf");
         Dialogs.Toast("Design „" + design.Name + "“ angewendet.");
     }
 
@@ -174,7 +176,7 @@ public sealed partial class MainView : UserControl
     {
         _transBox = new ComboBox
         {
-            ItemsSource = TransitionChoices.Select(t => t.L).ToList(),
+            ItemsSource = TransitionChoices.Select(t => t.Name).ToList(),
             Width = 160, MinHeight = 32, VerticalAlignment = VerticalAlignment.Center,
         };
         _transBox.SelectionChanged += (_, _) =>
@@ -182,7 +184,7 @@ public sealed partial class MainView : UserControl
             // Programmatic syncing of the box sets _updatingUi, and that must not record an edit.
             // A cleared selection gives index -1.
             if (_updatingUi || CurrentSlide is not { } s || _transBox.SelectedIndex < 0) return;
-            var kind = TransitionChoices[_transBox.SelectedIndex].K;
+            var kind = TransitionChoices[_transBox.SelectedIndex].Kind;
             // Picking the value the slide already has records no change.
             if (s.Transition == kind) return;
             Change(() => s.Transition = kind);
@@ -234,7 +236,7 @@ public sealed partial class MainView : UserControl
     {
         _animBox = new ComboBox
         {
-            ItemsSource = AnimationChoices.Select(a => a.L).ToList(),
+            ItemsSource = AnimationChoices.Select(a => a.Name).ToList(),
             Width = 160, MinHeight = 32, VerticalAlignment = VerticalAlignment.Center,
         };
         _animBox.SelectionChanged += (_, _) =>
@@ -242,7 +244,7 @@ public sealed partial class MainView : UserControl
             // This handler does not use Change. It takes its own snapshot before assigning the
             // animation to every selected element and then marks the document changed.
             if (_updatingUi || Canvas.Selected.Count == 0 || _animBox.SelectedIndex < 0) return;
-            var kind = AnimationChoices[_animBox.SelectedIndex].K;
+            var kind = AnimationChoices[_animBox.SelectedIndex].Kind;
             _doc.Snapshot(_slideIndex);
             foreach (var e in Canvas.Selected) e.Animation = kind;
             _doc.MarkChanged();
@@ -266,17 +268,17 @@ public sealed partial class MainView : UserControl
     private Control ShowTab()
     {
         var fromStart = Strip(
-            UiKit.Tool(MaterialIconKind.PlayCircle, "Von Beginn an (F5)", () => StartShow(0, false), T("Von Beginn")),
-            UiKit.Tool(MaterialIconKind.Play, "Ab aktueller Folie (Umschalt+F5)", () => StartShow(_slideIndex, false), T("Ab aktueller Folie")));
+            UiKit.Tool(MaterialIconKind.PlayCircle, "Von Beginn an (F5)", () => StartShow(0, false), FullLabel("Von Beginn")),
+            UiKit.Tool(MaterialIconKind.Play, "Ab aktueller Folie (Umschalt+F5)", () => StartShow(_slideIndex, false), FullLabel("Ab aktueller Folie")));
         var presenter = UiKit.Toggle(MaterialIconKind.MonitorMultiple, "Referentenansicht (Notizen, nächste Folie, Zeit)",
-            () => { _settings.PresenterView = !_settings.PresenterView; _settings.Save(); }, T("Referentenansicht"));
+            () => { _settings.PresenterView = !_settings.PresenterView; _settings.Save(); }, FullLabel("Referentenansicht"));
         // The toggle handlers flip the stored setting rather than reading IsChecked. The initial
         // IsChecked must match the setting, or the two drift apart.
         presenter.IsChecked = _settings.PresenterView;
         var loop = UiKit.Toggle(MaterialIconKind.Repeat, "Endlos wiederholen (Kiosk)",
-            () => { _settings.LoopShow = !_settings.LoopShow; _settings.Save(); }, T("Endlos"));
+            () => { _settings.LoopShow = !_settings.LoopShow; _settings.Save(); }, FullLabel("Endlos"));
         loop.IsChecked = _settings.LoopShow;
-        var hide = UiKit.Tool(MaterialIconKind.EyeOff, "Folie aus-/einblenden", ToggleHidden, T("Folie ausblenden"));
+        var hide = UiKit.Tool(MaterialIconKind.EyeOff, "Folie aus-/einblenden", ToggleHidden, FullLabel("Folie ausblenden"));
         return Ribbon(fromStart, Strip(presenter, loop, hide));
     }
 
@@ -286,32 +288,32 @@ public sealed partial class MainView : UserControl
     {
         var zoom = Strip(
             UiKit.Tool(MaterialIconKind.MagnifyMinusOutline, "Verkleinern", () => Canvas.Zoom /= 1.2),
-            UiKit.Tool(MaterialIconKind.FitToScreen, "Einpassen", () => Canvas.Zoom = 1, T("Einpassen")),
+            UiKit.Tool(MaterialIconKind.FitToScreen, "Einpassen", () => Canvas.Zoom = 1, FullLabel("Einpassen")),
             UiKit.Tool(MaterialIconKind.MagnifyPlusOutline, "Vergrößern", () => Canvas.Zoom *= 1.2));
         var grid = UiKit.Toggle(MaterialIconKind.Grid, "Raster", () =>
         {
             // The canvas keeps its own copy of the flag, so it is updated and redrawn after the
             // setting flips.
             _settings.ShowGrid = !_settings.ShowGrid; Canvas.ShowGrid = _settings.ShowGrid; _settings.Save(); Canvas.InvalidateVisual();
-        }, T("Raster"));
+        }, FullLabel("Raster"));
         grid.IsChecked = _settings.ShowGrid;
         var snap = UiKit.Toggle(MaterialIconKind.Magnet, "An Hilfslinien einrasten", () =>
         {
             _settings.SnapToGuides = !_settings.SnapToGuides; Canvas.SnapEnabled = _settings.SnapToGuides; _settings.Save();
-        }, T("Einrasten"));
+        }, FullLabel("Einrasten"));
         snap.IsChecked = _settings.SnapToGuides;
         var notes = UiKit.Toggle(MaterialIconKind.NoteText, "Notizen", () =>
         {
             // Showing or hiding a panel changes the layout, so the whole layout is rebuilt.
             _settings.ShowNotes = !_settings.ShowNotes; _settings.Save(); BuildLayout();
-        }, T("Notizen"));
+        }, FullLabel("Notizen"));
         notes.IsChecked = _settings.ShowNotes;
         var props = UiKit.Toggle(MaterialIconKind.DockRight, "Eigenschaften", () =>
         {
             _settings.ShowProperties = !_settings.ShowProperties; _settings.Save(); BuildLayout();
-        }, T("Eigenschaften"));
+        }, FullLabel("Eigenschaften"));
         props.IsChecked = _settings.ShowProperties;
-        var uiTheme = MenuButton(MaterialIconKind.ThemeLightDark, "Oberfläche", T("Oberfläche"),
+        var uiTheme = MenuButton(MaterialIconKind.ThemeLightDark, "Oberfläche", FullLabel("Oberfläche"),
             [.. UiThemes().Select(t => (t.L, (Action)(() => SetUiTheme(t.Key))))]);
         return Ribbon(zoom, Strip(grid, snap), Strip(notes, props), uiTheme);
     }
@@ -346,14 +348,14 @@ public sealed partial class MainView : UserControl
         {
             Tool(MaterialIconKind.AddCircleOutline, "Folie", () => _ = ChooseLayoutAsync()),
             Tool(MaterialIconKind.FormatText, "Text", InsertTextBox),
-            Tool(MaterialIconKind.Shapes, "Form", Shapes),
-            Tool(MaterialIconKind.ImageAddOutline, "Bild", () => _ = PickPictureAsync()),
-            Tool(MaterialIconKind.Table, "Tabelle", () => InsertTable()),
-            Tool(MaterialIconKind.ChartBar, "Diagramm", () => InsertChart()),
-            Tool(MaterialIconKind.FormatPaint, "Format", Format),
-            Tool(MaterialIconKind.PaletteOutline, "Design", Design),
-            Tool(MaterialIconKind.StarShooting, "Übergang", Animation),
-            Tool(MaterialIconKind.NoteText, "Notizen", Notes),
+            ShapeMenuButton(null),
+            Tool(MaterialIconKind.ImageAddOutline, "Bild", () => _ = InsertImageAsync()),
+            Tool(MaterialIconKind.Table, "Tabelle", () => _ = InsertTableDialogAsync()),
+            Tool(MaterialIconKind.ChartBar, "Diagramm", () => InsertChart(ChartKind.Column)),
+            Tool(MaterialIconKind.FormatPaint, "Format", () => _ = ShowFormatSheetAsync()),
+            Tool(MaterialIconKind.PaletteOutline, "Design", () => _ = ChooseDesignAsync()),
+            Tool(MaterialIconKind.StarShooting, "Übergang", () => _ = ChooseTransitionAsync()),
+            Tool(MaterialIconKind.NoteText, "Notizen", () => _ = EditNotesAsync()),
         },
     });
 

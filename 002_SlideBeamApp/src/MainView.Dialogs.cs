@@ -216,6 +216,37 @@ public sealed partial class MainView
         var details = new StackPanel { Spacing = 8 };
         panel.Children.Add(details);
 
+        // Rebuilds the fields of the chosen kind (the kind ids equal FillKind names) and redraws
+        // the preview; "Design" shows the design's own background and has no fields.
+        void RefreshDetails()
+        {
+            useDesign = kindBox.SelectedIndex <= 0;
+            if (!useDesign) bg.Kind = Enum.Parse<FillKind>(kinds[kindBox.SelectedIndex].Id);
+            preview.Slide!.Background = useDesign ? null : bg;
+            preview.InvalidateVisual();
+            details.Children.Clear();
+            if (useDesign) return;
+            if (bg.Kind == FillKind.Image)
+            {
+                details.Children.Add(UiKit.Ghost(bg.Image is null ? "Bild wählen …" : "Anderes Bild …", async () =>
+                {
+                    if (await PickImageAsync() is { } f && await ReadImageAsync(f) is { } img) { bg.Image = img.Data; RefreshDetails(); }
+                }));
+                return;
+            }
+            details.Children.Add(Row(bg.Kind == FillKind.Gradient ? "Von" : "Farbe", ColorField(bg.Color, c => bg.Color = c)));
+            if (bg.Kind != FillKind.Gradient) return;
+            details.Children.Add(Row("Nach", ColorField(bg.Color2, c => bg.Color2 = c)));
+            var angle = new NumericUpDown { Value = (decimal)bg.Angle, Minimum = 0, Maximum = 360, Increment = 15, FormatString = "0" };
+            angle.ValueChanged += (_, _) => { bg.Angle = (double)(angle.Value ?? 0); preview.InvalidateVisual(); };
+            details.Children.Add(Row("Winkel °", angle));
+        }
+        Button ColorField(ColorRef current, Action<ColorRef> set)
+        {
+            var b = new Button { Content = new Border { Width = 48, Height = 18, CornerRadius = new(4), Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromUInt32(current.Resolve(P.Theme))) } };
+            b.Click += (_, _) => ColorPicker.Show(b, P.Theme, null, c => { if (c is { } v) { set(v); RefreshDetails(); } }, _mobile);
+            return b;
+        }
         kindBox.SelectionChanged += (_, _) => RefreshDetails();
         RefreshDetails();
 
@@ -297,7 +328,7 @@ public sealed partial class MainView
         // The "Entwurf" entry is removed from _tabs and, when that tab is showing, it is selected
         // again so it shows the new theme.
         _tabs.Remove("Entwurf");
-        if (_currentTab == "Entwurf") SelectTab("Entwurf");
+        if (_currentTab == "Entwurf" && !_compact) SelectTab("Entwurf");
     }
 
     // ------------------------------------------------------------ Folien

@@ -38,7 +38,7 @@ public sealed partial class MainView
         {
             // Bookmark errors are swallowed so that they, like an unresolvable bookmark, end in
             // removing the stale entry below.
-            try { if (await st.OpenFileBookmarkAsync(r.Bookmark) is { } bf) { await OpenStorageFileAsync(bf, writeBack: true); return; } }
+            try { if (await st.OpenFileBookmarkAsync(r.Bookmark) is { } bf) { await OpenStorageFileAsync(bf, confirmed: true); return; } }
             catch { }
             _settings.Recent.Remove(r); _settings.Save();
             await ShowError("Die Datei ist nicht mehr verfügbar.");
@@ -256,7 +256,7 @@ public sealed partial class MainView
         if (CurrentSlide is not { } s) return;
         // The slide number is 1-based.
         await ExportFileAsync("Bild", "png", "image/png", $"{Safe(Path.GetFileNameWithoutExtension(_doc.Name))} – Folie {_slideIndex + 1}",
-            () => Task.FromResult(Services.Export.Png(P, s)));
+            () => Task.FromResult(Services.Export.Png(P, s, (int)P.Width * 2)));
     }
 
     async Task ExportFileAsync(string label, string ext, string mime, string name, Func<Task<byte[]>> make)
@@ -315,8 +315,8 @@ public sealed partial class MainView
         var themes = UiThemes();
         var theme = new Avalonia.Controls.ComboBox
         {
-            ItemsSource = themes.Select(t => t.Name).ToList(),
-            SelectedIndex = Math.Max(0, themes.FindIndex(t => t.Id == SlideBeamApp.EffectiveTheme)),
+            ItemsSource = themes.Select(t => t.L).ToList(),
+            SelectedIndex = Math.Max(0, themes.FindIndex(t => t.Key == SlideBeamApp.EffectiveTheme)),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
         };
         pnl.Children.Add(theme);
@@ -336,7 +336,7 @@ public sealed partial class MainView
         _settings.LoopShow = loop.IsChecked == true;
         _settings.CheckUpdatesOnStartup = auto.IsChecked == true;
         // With nothing selected, the first theme is used.
-        var newTheme = themes[Math.Max(0, theme.SelectedIndex)].Id;
+        var newTheme = themes[Math.Max(0, theme.SelectedIndex)].Key;
         _settings.Save();
         // The theme is reapplied only when it changed.
         if (newTheme != SlideBeamApp.EffectiveTheme) SetUiTheme(newTheme);

@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using Peldevio.Ui;
@@ -119,7 +120,7 @@ public sealed partial class MainView : UserControl
 
         // Stopping inside the tick makes the timer one-shot.
         _thumbTimer.Tick += (_, _) => { _thumbTimer.Stop(); _ = UpdateCurrentThumbAsync(); };
-        _autosave.Tick += (_, _) => Autosave();
+        _autosave.Tick += (_, _) => AutoSave();
         _notes.TextChanged += (_, _) =>
         {
             // Every keystroke in the notes takes its own snapshot of the current slide.
@@ -232,7 +233,7 @@ public sealed partial class MainView : UserControl
         // The cached design tab is dropped when the document changes. If it is the visible tab, it
         // is rebuilt now.
         _tabs.Remove("Entwurf");
-        if (_currentTab == "Entwurf") SelectTab("Entwurf");
+        if (_currentTab == "Entwurf" && !_compact) SelectTab("Entwurf");
     }
 
     private void UpdateTitle()
@@ -327,7 +328,7 @@ public sealed partial class MainView : UserControl
         Canvas.Show(P, P.Slides[Math.Clamp(slide, 0, P.Slides.Count - 1)]);
         RefreshRibbonState();
         _tabs.Remove("Entwurf");
-        if (_currentTab == "Entwurf") SelectTab("Entwurf");
+        if (_currentTab == "Entwurf" && !_compact) SelectTab("Entwurf");
     }
 
     /// <summary>
@@ -335,6 +336,13 @@ public sealed partial class MainView : UserControl
     /// last edit.
     /// </summary>
     private void ScheduleThumbs() { _thumbTimer.Stop(); _thumbTimer.Start(); }
+
+    /// <summary>Redraws the current slide's thumbnail, which renders the live slide.</summary>
+    private Task UpdateCurrentThumbAsync()
+    {
+        foreach (var t in _thumbs.ContainerFromIndex(_slideIndex)?.GetVisualDescendants().OfType<SlideThumb>() ?? []) t.InvalidateVisual();
+        return Task.CompletedTask;
+    }
 
     // ---------- layout ----------
     protected override void OnSizeChanged(SizeChangedEventArgs e)

@@ -54,7 +54,7 @@ public static class ChartRenderer
         if (c.ShowLegend && c.Series.Count > 0)
         {
             // Pie/donut have one value series; its legend entries are the category names (the slices).
-            var names = c.Chart is ChartKind.Pie or ChartKind.Doughnut
+            var names = c.Chart is ChartKind.Pie or ChartKind.Donut
                 ? c.Categories : c.Series.Select(s => s.Name).ToList();
             double x = 0, rowH = fs * 1.6;
             var items = names.Select((n, i) => (n, i, lay: Label(n, fs, dim))).ToList();
@@ -72,7 +72,7 @@ public static class ChartRenderer
         }
 
         var area = new Rect(0, top, W, Math.Max(10, H - top - bottom));
-        if (c.Chart is ChartKind.Pie or ChartKind.Doughnut) { Pie(dc, t, c, area, fs); return; }
+        if (c.Chart is ChartKind.Pie or ChartKind.Donut) { Pie(dc, t, c, area, fs); return; }
         Axes(dc, t, c, area, fs);
     }
 
@@ -95,7 +95,7 @@ public static class ChartRenderer
         uint dim = t.Color("text2");
         // Keeps the RGB of text2 and replaces the alpha with 0x40, so the gridlines are faint.
         var gridPen = new Pen(TextLayouter.Brush((dim & 0xFFFFFFu) | 0x40000000), 1);
-        bool horizontal = c.Chart == ChartKind.BarHorizontal;
+        bool horizontal = c.Chart == ChartKind.Bar;
 
         // Value-axis labels.
         double labelWidth = Enumerable.Range(0, (int)Math.Round((max - min) / step) + 1).Select(i => Label(Format(min + i * step), fs * 0.85, dim).Width).DefaultIfEmpty(20).Max() + 8;
@@ -216,7 +216,7 @@ public static class ChartRenderer
 
         // Starts at 12 o'clock. With y pointing down, increasing angles run clockwise.
         double angle = -90;
-        double inner = c.Chart == ChartKind.Doughnut ? r * 0.55 : 0;
+        double inner = c.Chart == ChartKind.Donut ? r * 0.55 : 0;
         for (int i = 0; i < series.Count; i++)
         {
             if (series[i] <= 0) continue;

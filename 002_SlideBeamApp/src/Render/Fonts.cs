@@ -76,7 +76,7 @@ public static class Fonts
     /// Resolved typeface, verified to exist: when no glyph typeface can be loaded for it,
     /// the embedded Inter family is used instead.
     /// </summary>
-    public static Typeface Typeface(string? name, bool bold, bool italic)
+    public static Typeface Typeface(string? name = null, bool bold = false, bool italic = false)
     {
         // The key keeps the raw name, so case and spacing variants get separate entries that still
         // share one cached family.

@@ -55,7 +55,7 @@ namespace SlideBeam.App.Render
                     return Star(5, w, h, 0.382);
                 case ShapeKind.Star8:
                     return Star(8, w, h, 0.62);
-                case ShapeKind.Arrow:
+                case ShapeKind.ArrowRight:
                 {
                     // The head is capped at 40% of the width and half the height, and the shaft is
                     // the middle half of the height. A 200x100 arrow gives hw = min(80, 50) = 50.
@@ -105,7 +105,7 @@ namespace SlideBeam.App.Render
                     double s = Math.Min(w * 0.25, h * 0.5);
                     return Poly((s, 0), (w - s, 0), (w, h), (0, h));
                 }
-                case ShapeKind.Cross:
+                case ShapeKind.Plus:
                 {
                     // Each arm is one third of the width or height.
                     double t = w / 3, u = h / 3;

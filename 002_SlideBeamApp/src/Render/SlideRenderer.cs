@@ -224,7 +224,7 @@ public static class SlideRenderer
             var pen = new Pen(TextLayouter.Brush(col), s.LineWidth, Dash(s.Dash), PenLineCap.Round);
             var a = new Point(0, 0); var b = new Point(s.W, s.H);
             dc.DrawLine(pen, a, b);
-            if (s.Shape == ShapeKind.ArrowRight) DrawArrowHead(dc, a, b, col, s.LineWidth);
+            if (s.Shape == ShapeKind.Arrow) DrawArrowHead(dc, a, b, col, s.LineWidth);
             return;
         }
         var geom = ShapeGeometry.Build(s.Shape, s.W, s.H, s.Corner);

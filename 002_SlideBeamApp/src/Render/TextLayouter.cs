@@ -181,7 +181,7 @@ public static class TextLayouter
         }
 
         double slack = inner.Height - laid.ContentHeight;
-        double off = body.Anchor switch { VAnchor.Center => slack / 2, VAnchor.Bottom => slack, _ => 0 };
+        double off = body.Anchor switch { VAnchor.Middle => slack / 2, VAnchor.Bottom => slack, _ => 0 };
         // When slack is negative, Center and Bottom push text above the inner top edge.
         if (body.Anchor != VAnchor.Top || slack < 0)
             foreach (var p in laid.Paragraphs)
@@ -261,21 +261,21 @@ public static class TextLayouter
                 }
             }
             // Numbered list counters reset at non-numbered paragraphs.
-            if (p.Level != olPrevLevel || p.Bullet != BulletKind.Numbered) { if (p.Bullet != BulletKind.Numbered) olCounter = 0; }
+            if (p.Level != olPrevLevel || p.Bullet != BulletKind.Number) { if (p.Bullet != BulletKind.Number) olCounter = 0; }
             olPrevLevel = p.Level;
 
             // Empty paragraphs draw no bullet. The pre-increment numbers the first item 1.
             string? bulletStr = text.Length == 0 ? null : p.Bullet switch
             {
                 BulletKind.Bullet => p.Level % 2 == 0 ? "•" : "–",
-                BulletKind.Numbered => (++olCounter).ToString(CultureInfo.InvariantCulture) + ".",
+                BulletKind.Number => (++olCounter).ToString(CultureInfo.InvariantCulture) + ".",
                 BulletKind.Check => "✓",
                 _ => null,
             };
 
             double levInd = 28 * scale;
             // Bullet column: at least one level indent, proportional to the text size.
-            double bulletMargin = p.Bullet == BulletKind.None ? 0 : Math.Max(levInd, maxSize * (p.Bullet == BulletKind.Numbered ? 1.4 : 0.9));
+            double bulletMargin = p.Bullet == BulletKind.None ? 0 : Math.Max(levInd, maxSize * (p.Bullet == BulletKind.Number ? 1.4 : 0.9));
             double indent = p.Level * levInd + bulletMargin;
             double wrap = Math.Max(10, inner.Width - indent);
             var paraTf = Fonts.Typeface(runs[0].Font ?? defFont, runs[0].Bold, runs[0].Italic);
@@ -307,7 +307,7 @@ public static class TextLayouter
                 // Bullets take the theme's accent color.
                 BulletBrush = Brush(theme.Color("accent1")),
                 BulletSize = maxSize * (p.Bullet == BulletKind.Bullet ? 1.0 : 0.95),
-                BulletFace = Fonts.Typeface(defFont, p.Bullet == BulletKind.Numbered, false),
+                BulletFace = Fonts.Typeface(defFont, p.Bullet == BulletKind.Number, false),
             });
             y += layout.Height + p.SpaceAfter * PtToDip * scale;
         }

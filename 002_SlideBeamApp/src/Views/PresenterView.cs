@@ -41,9 +41,9 @@ public sealed class PresenterView : Grid
         // Choosing the tool that is already active turns the pointer off.
         Btn(MaterialIconKind.LaserPointer, "Laserpointer (L)", () => Current.Tool = Current.Tool == ShowView.PointerTool.Laser ? ShowView.PointerTool.None : ShowView.PointerTool.Laser);
         Btn(MaterialIconKind.Draw, "Stift (P) – E löscht", () => Current.Tool = Current.Tool == ShowView.PointerTool.Pen ? ShowView.PointerTool.None : ShowView.PointerTool.Pen);
-        // Blank toggles between null and a value. Blanking shows on the current slide view, so
-        // that view must redraw.
-        Btn(MaterialIconKind.MonitorBlack, "Schwarzbild (B)", () => { c.Blank = c.Blank == null ? "schwarz" : null; Current.InvalidateVisual(); });
+        // Blank toggles between null and a value. Every view of the show, the audience window
+        // included, must redraw.
+        Btn(MaterialIconKind.MonitorOff, "Schwarzbild (B)", () => { c.Blank = c.Blank == null ? "schwarz" : null; c.Refresh(); });
         // The notes size moves in steps of 2 and stays between 12 and 48.
         Btn(MaterialIconKind.FormatFontSizeDecrease, "Notizen kleiner", () => { _notesSize = Math.Max(12, _notesSize - 2); Update(); });
         Btn(MaterialIconKind.FormatFontSizeIncrease, "Notizen größer", () => { _notesSize = Math.Min(48, _notesSize + 2); Update(); });

@@ -19,7 +19,7 @@ public sealed class ShowController
     public int Step { get; private set; }                 // wie viele Animationen dieser Folie gezeigt sind
     public bool Loop { get; init; }
     public bool Ended { get; private set; }               // hinter letzter Folie: schwarz
-    public string? Blank { get; set; }                    // "black" | "white"
+    public string? Blank { get; set; }                    // "schwarz" | "weiß"
 
     public double TransitionT { get; private set; } = 1;  // 0..1, 1 = Übergang fertig
     public int? FromPosition { get; private set; }
@@ -101,7 +101,7 @@ public sealed class ShowController
         if (Position > 0) GoTo(Position - 1, backwards: true, showAll: true);
     }
 
-    public void GoTo(int position, bool backwards, bool showAll = false)
+    public void GoTo(int position, bool backwards, bool showAll = false, bool animate = true)
     {
         position = Math.Clamp(position, 0, Order.Count - 1);
         FromPosition = Position;
@@ -110,8 +110,8 @@ public sealed class ShowController
         Ended = false;
         Step = showAll ? Animated(Current).Count : 0;
         _animating = null;
-        // Jumping to the current position gets no transition.
-        if (Current.Transition == TransitionKind.None || FromPosition == Position)
+        // Jumping to the current position, or without animate, gets no transition.
+        if (!animate || Current.Transition == TransitionKind.None || FromPosition == Position)
         {
             TransitionT = 1;
             FromPosition = null;
@@ -184,10 +184,10 @@ public sealed class ShowController
         double t = Ease(Math.Min(1, _anim.Elapsed.TotalSeconds / 0.50));
         return e.Animation switch
         {
-            AnimationKind.FadeUp => new ElementState(t, 0, (1 - t) * 80, 1, 1),
+            AnimationKind.FlyUp => new ElementState(t, 0, (1 - t) * 80, 1, 1),
             AnimationKind.FlyLeft => new ElementState(t, -(1 - t) * 120, 0, 1, 1),
             AnimationKind.Zoom => new ElementState(t, 0, 0, 0.3 + 0.7 * t, 1),
-            AnimationKind.Grow => new ElementState(1, 0, 0, 1, t),
+            AnimationKind.Wipe => new ElementState(1, 0, 0, 1, t),
             _ => new ElementState(t, 0, 0, 1, 1)
         };
     }
@@ -198,4 +198,7 @@ public sealed class ShowController
     public static double Ease(double t) => 1 - Math.Pow(1 - t, 3);
 
     public void Stop() => _advance.Stop();
+
+    /// <summary>Blank or Ink changed: every view of the show redraws (the audience window too).</summary>
+    public void Refresh() => Changed?.Invoke();
 }

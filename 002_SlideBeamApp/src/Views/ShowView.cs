@@ -144,7 +144,7 @@ public sealed class ShowView : Control
                 DrawSlide(dc, from, scale, origin, 1, Matrix.CreateTranslation(-sign * w * t, 0));
                 DrawSlide(dc, to, scale, origin, 1, Matrix.CreateTranslation(sign * w * (1 - t), 0));
                 break;
-            case TransitionKind.Cut:
+            case TransitionKind.Cover:
                 DrawSlide(dc, from, scale, origin, 1, Matrix.Identity);
                 DrawSlide(dc, to, scale, origin, 1, Matrix.CreateTranslation(sign * w * (1 - t), 0));
                 break;
@@ -165,7 +165,7 @@ public sealed class ShowView : Control
                     DrawSlide(dc, to, scale, origin, t, zm);
                     break;
                 }
-            case TransitionKind.Flash:
+            case TransitionKind.Flip:
                 {
                     var center = new Point(origin.X + w / 2, origin.Y + h / 2);
                     // Squeezes the old slide from 1 to 0 in the first half, then widens the new
@@ -214,7 +214,7 @@ public sealed class ShowView : Control
         base.OnPointerMoved(e);
         var pos = e.GetPosition(this);
         if (Tool == PointerTool.Laser) { _laser = pos; InvalidateVisual(); }
-        if (_stroke != null) { _stroke.Add(ToSlide(pos)); InvalidateVisual(); }
+        if (_stroke != null) { _stroke.Add(ToSlide(pos)); _c.Refresh(); }
     }
 
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
@@ -289,16 +289,16 @@ public sealed class ShowView : Control
                 if (_typed.Length > 0) { _typed = _typed[..^1]; InvalidateVisual(); } else _c.Previous();
                 break;
             case Key.P: Tool = Tool == PointerTool.Pen ? PointerTool.None : PointerTool.Pen; Cursor = Tool == PointerTool.Pen ? new Cursor(StandardCursorType.Cross) : Cursor.Default; break;
-            case Key.Home: _c.GoTo(0, forward: true, animate: false); break;
-            case Key.End: _c.GoTo(_c.Order.Count - 1, forward: false, animate: false); break;
+            case Key.Home: _c.GoTo(0, backwards: true, animate: false); break;
+            case Key.End: _c.GoTo(_c.Order.Count - 1, backwards: false, animate: false); break;
             case >= Key.D0 and <= Key.D9: _typed += (char)('0' + (e.Key - Key.D0)); InvalidateVisual(); break;
             case >= Key.NumPad0 and <= Key.NumPad9: _typed += (char)('0' + (e.Key - Key.NumPad0)); InvalidateVisual(); break;
             // Pressing B on a white screen switches it to black instead of clearing it; Render
             // draws every non-"weiß" value as black.
-            case Key.B or Key.OemPeriod: _c.Blank = _c.Blank == "schwarz" ? null : "schwarz"; InvalidateVisual(); break;
-            case Key.W or Key.OemComma: _c.Blank = _c.Blank == "weiß" ? null : "weiß"; InvalidateVisual(); break;
+            case Key.B or Key.OemPeriod: _c.Blank = _c.Blank == "schwarz" ? null : "schwarz"; _c.Refresh(); break;
+            case Key.W or Key.OemComma: _c.Blank = _c.Blank == "weiß" ? null : "weiß"; _c.Refresh(); break;
             case Key.L: Tool = Tool == PointerTool.Laser ? PointerTool.None : PointerTool.Laser; Cursor = Tool == PointerTool.Laser ? new Cursor(StandardCursorType.None) : Cursor.Default; InvalidateVisual(); break;
-            case Key.E: _c.Ink.Remove(_c.Position); InvalidateVisual(); break;
+            case Key.E: _c.Ink.Remove(_c.Position); _c.Refresh(); break;
             // Returns true only when no tool is active, so the caller can end the show.
             case Key.Escape: if (Tool != PointerTool.None) { Tool = PointerTool.None; Cursor = Cursor.Default; InvalidateVisual(); } else return true; break;
             // Unhandled keys stay unmarked for the caller.

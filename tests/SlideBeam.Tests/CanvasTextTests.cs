@@ -1,0 +1,179 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using SlideBeam.App;
+using SlideBeam.Core.Model;
+using Xunit;
+
+namespace SlideBeam.Tests;
+
+/// <summary>
+/// Text editing in place on the canvas (issue 7), driven through the editor window with mouse,
+/// keys and ribbon as a user would.
+/// </summary>
+public sealed class CanvasTextTests
+{
+    /// <summary>The editor window on its new presentation (16:9, 1280 × 720 slide units).</summary>
+    sealed class Editor
+    {
+        public readonly MainWindow W = new() { Width = 1400, Height = 880, WindowState = WindowState.Normal };
+        public readonly SlideCanvas C;
+
+        public Editor()
+        {
+            W.Show();
+            Dispatcher.UIThread.RunJobs();
+            C = W.GetVisualDescendants().OfType<SlideCanvas>().Single();
+        }
+
+        public ShapeElement Placeholder(string name) => C.Slide!.Elements.OfType<ShapeElement>().First(e => e.Placeholder == name);
+
+        /// <summary>A slide point in window coordinates (the slide sits centred at zoom 1).</summary>
+        public Point At(double x, double y)
+        {
+            double s = C.EffectiveScale;
+            var p = new Point((C.Bounds.Width - 1280 * s) / 2 + x * s, (C.Bounds.Height - 720 * s) / 2 + y * s);
+            return C.TranslatePoint(p, W)!.Value;
+        }
+
+        public Point Centre(Element e) => At(e.X + e.W / 2, e.Y + e.H / 2);
+
+        public void DoubleClick(Point p)
+        {
+            for (int i = 0; i < 2; i++) { W.MouseDown(p, MouseButton.Left); W.MouseUp(p, MouseButton.Left); }
+        }
+
+        public void Key(Key k, RawInputModifiers m = RawInputModifiers.None) => W.KeyPress(k, m, PhysicalKey.None, null);
+
+        public void Keys(Key k, int times, RawInputModifiers m = RawInputModifiers.None) { for (int i = 0; i < times; i++) Key(k, m); }
+
+        /// <summary>Clicks the ribbon control with this tooltip.</summary>
+        public T Press<T>(string tip) where T : Control
+        {
+            var b = W.GetVisualDescendants().OfType<T>().First(c => ToolTip.GetTip(c) as string == tip);
+            var p = b.TranslatePoint(new Point(b.Bounds.Width / 2, b.Bounds.Height / 2), W)!.Value;
+            W.MouseDown(p, MouseButton.Left); W.MouseUp(p, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+            return b;
+        }
+
+        public void Tab(string name)
+        {
+            var rb = W.GetVisualDescendants().OfType<RadioButton>().First(r => r.Tag as string == name);
+            var p = rb.TranslatePoint(new Point(rb.Bounds.Width / 2, rb.Bounds.Height / 2), W)!.Value;
+            W.MouseDown(p, MouseButton.Left); W.MouseUp(p, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        /// <summary>Opens a ribbon menu button and clicks one of its items.</summary>
+        public void Menu(string tip, string item)
+        {
+            var b = Press<Button>(tip);
+            var mi = ((MenuFlyout)b.Flyout!).Items.OfType<MenuItem>().First(m => m.Header as string == item);
+            var p = mi.TranslatePoint(new Point(mi.Bounds.Width / 2, mi.Bounds.Height / 2), W)!.Value;
+            W.MouseDown(p, MouseButton.Left); W.MouseUp(p, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    [AvaloniaFact]
+    public void TypingIntoTitleKeepsLayoutStyleAndUndoesInOneStep()
+    {
+        var ed = new Editor();
+        var title = ed.Placeholder("title");
+        ed.DoubleClick(ed.Centre(title));
+        Assert.Same(title, ed.C.Editing);
+        ed.W.KeyTextInput("Quar");
+        ed.W.KeyTextInput("tal");
+        ed.Key(Key.Escape);
+
+        Assert.False(ed.C.IsEditingText);
+        var run = Assert.Single(title.Text.Paragraphs.Single().Runs);
+        Assert.Equal(("Quartal", 54.0, true), (run.Text, run.Size, run.Bold));
+        ed.Key(Key.Z, RawInputModifiers.Control);
+        Assert.True(ed.Placeholder("title").Text.IsEmpty);
+    }
+
+    [AvaloniaFact]
+    public void BoldFromRibbonFormatsOnlyTheSelectionAndFollowsTheCaret()
+    {
+        var ed = new Editor();
+        ed.DoubleClick(ed.Centre(ed.Placeholder("subtitle")));
+        ed.W.KeyTextInput("eins zwei drei vier");
+        ed.Key(Key.Home);
+        ed.Keys(Key.Right, 5);
+        ed.Keys(Key.Right, 9, RawInputModifiers.Shift);
+        var bold = ed.Press<ToggleButton>("Fett (Strg+B)");
+
+        var runs = ed.Placeholder("subtitle").Text.Paragraphs[0].Runs;
+        Assert.Equal(["eins ", "zwei drei", " vier"], runs.Select(r => r.Text));
+        Assert.Equal([false, true, false], runs.Select(r => r.Bold));
+        ed.Key(Key.End);
+        Assert.False(ed.C.CurrentRun().Bold);
+        Assert.False(bold.IsChecked);
+        ed.Keys(Key.Left, 8);
+        Assert.True(ed.C.CurrentRun().Bold);
+        Assert.True(bold.IsChecked);
+    }
+
+    [AvaloniaFact]
+    public void EnterSplitsBackspaceJoinsShiftArrowSelectsAcrossParagraphs()
+    {
+        var ed = new Editor();
+        var sub = ed.Placeholder("subtitle");
+        ed.DoubleClick(ed.Centre(sub));
+        ed.W.KeyTextInput("abcd");
+        ed.Keys(Key.Left, 2);
+        ed.Key(Key.Enter);
+        Assert.Equal(["ab", "cd"], sub.Text.Paragraphs.Select(p => p.Text));
+        ed.Key(Key.Back);
+        Assert.Equal("abcd", sub.Text.PlainText);
+
+        ed.Key(Key.Enter);
+        ed.Keys(Key.Left, 2, RawInputModifiers.Shift);
+        ed.Key(Key.Delete);
+        Assert.Equal("acd", sub.Text.PlainText);
+        // Entf at the very end deletes nothing, and never the shape.
+        ed.Key(Key.End);
+        ed.Key(Key.Delete);
+        Assert.Equal("acd", sub.Text.PlainText);
+        Assert.Contains(sub, ed.C.Slide!.Elements);
+    }
+
+    [AvaloniaFact]
+    public void NewTableTypesIntoFirstCellAndTabMovesOn()
+    {
+        var ed = new Editor();
+        ed.Tab("Einfügen");
+        ed.Menu("Tabelle", "2 × 2");
+        var t = Assert.IsType<TableElement>(ed.C.Editing);
+        ed.W.KeyTextInput("A");
+        ed.Key(Key.Tab);
+        ed.W.KeyTextInput("B");
+        ed.Key(Key.Down);
+        ed.W.KeyTextInput("D");
+        ed.Key(Key.Tab, RawInputModifiers.Shift);
+        ed.W.KeyTextInput("C");
+        Assert.Equal(["A", "B", "C", "D"], t.Cells.SelectMany(r => r).Select(c => c.PlainText));
+    }
+
+    [AvaloniaFact]
+    public void BulletButtonTogglesTheListAndTabChangesItsLevel()
+    {
+        var ed = new Editor();
+        var sub = ed.Placeholder("subtitle");
+        ed.DoubleClick(ed.Centre(sub));
+        ed.W.KeyTextInput("Punkt");
+        ed.Press<Button>("Aufzählung");
+        Assert.Equal(BulletKind.Bullet, sub.Text.Paragraphs[0].Bullet);
+        ed.Key(Key.Tab);
+        Assert.Equal(1, sub.Text.Paragraphs[0].Level);
+        ed.Press<Button>("Aufzählung");
+        Assert.Equal(BulletKind.None, sub.Text.Paragraphs[0].Bullet);
+    }
+}
