@@ -205,11 +205,11 @@ public sealed partial class MainView : UserControl
                 _props.Children.Add(Row("Farbe", ColorButton("Kopfzeilenfarbe", t.Accent, null, v => { if (v is not null) t.Accent = v.Value; })));
                 _props.Children.Add(Row("Schriftgröße", Num(t.FontSize, v => t.FontSize = Math.Clamp(v, 6, 40))));
                 var rc = new WrapPanel();
-                // Each table change is snapshotted first so it can be undone as one step.
-                rc.Children.Add(Tool(MaterialIconKind.TableRowPlusAfter, "Zeile anfügen", () => { _doc.Snapshot(_slideIndex); t.GrowRows(1); _doc.MarkChanged(); Canvas.InvalidateVisual(); ScheduleThumbs(); }));
-                rc.Children.Add(Tool(MaterialIconKind.TableRowRemove, "Letzte Zeile entfernen", () => { _doc.Snapshot(_slideIndex); t.GrowRows(-1); _doc.MarkChanged(); Canvas.InvalidateVisual(); ScheduleThumbs(); }));
-                rc.Children.Add(Tool(MaterialIconKind.TableColumnPlusAfter, "Spalte anfügen", () => { _doc.Snapshot(_slideIndex); t.GrowCols(1); _doc.MarkChanged(); Canvas.InvalidateVisual(); ScheduleThumbs(); }));
-                rc.Children.Add(Tool(MaterialIconKind.TableColumnRemove, "Letzte Spalte entfernen", () => { _doc.Snapshot(_slideIndex); t.GrowCols(-1); _doc.MarkChanged(); Canvas.InvalidateVisual(); ScheduleThumbs(); }));
+                // Each table change goes through TableEdit, so it can be undone as one step.
+                rc.Children.Add(Tool(MaterialIconKind.TableRowPlusAfter, "Zeile anfügen", () => TableEdit(t, () => t.GrowRows(1))));
+                rc.Children.Add(Tool(MaterialIconKind.TableRowRemove, "Letzte Zeile entfernen", () => TableEdit(t, () => t.GrowRows(-1))));
+                rc.Children.Add(Tool(MaterialIconKind.TableColumnPlusAfter, "Spalte anfügen", () => TableEdit(t, () => t.GrowCols(1))));
+                rc.Children.Add(Tool(MaterialIconKind.TableColumnRemove, "Letzte Spalte entfernen", () => TableEdit(t, () => t.GrowCols(-1))));
                 _props.Children.Add(rc);
                 break;
             case ChartElement c:
