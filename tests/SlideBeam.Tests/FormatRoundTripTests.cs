@@ -21,13 +21,14 @@ public class FormatRoundTripTests
         p.Slides[0].Elements[0].As<ShapeElement>().Text.Paragraphs[0].Runs[0].Text = "Hallo";
 
         var text = new ShapeElement { X = 40, Y = 40, W = 500, H = 300, Rotation = 30, Animation = AnimationKind.FlyLeft };
+        text.Text.InsetLeft = 20;
         text.Text.Paragraphs = [
             new() { Runs = [
                 new() { Text = "Fett", Bold = true, Size = 20 },
                 new() { Text = " kursiv", Italic = true, Color = ColorRef.Hex("#00AA00") },
                 new() { Text = " Link", Underline = true, Link = Url },
                 new() { Text = " durch", Strike = true, Highlight = ColorRef.Hex("#FFFF00") }] },
-            new() { Runs = [new() { Text = "Punkt" }], Bullet = BulletKind.Bullet, Align = HAlign.Center },
+            new() { Runs = [new() { Text = "Punkt" }], Bullet = BulletKind.Bullet, Align = HAlign.Center, Level = 1, LineSpacing = 1.5, SpaceAfter = 12 },
             new() { Runs = [new() { Text = "Eins" }], Bullet = BulletKind.Number },
             new() { Runs = [new() { Text = "Erledigt" }], Bullet = BulletKind.Check, Align = HAlign.Right }];
         var table = TableElement.Create(3, 2, 600, 40, 400, 150);
@@ -39,7 +40,7 @@ public class FormatRoundTripTests
         chart.Chart = ChartKind.Pie; chart.ChartTitle = "Umsatz"; chart.Link = Url; chart.Animation = AnimationKind.Zoom;
         var s = new Slide
         {
-            Notes = "Sprechernotiz\nZeile 2", Hidden = true, Transition = TransitionKind.Push, AdvanceAfter = 2.5,
+            Notes = "Sprechernotiz\nZeile 2", Hidden = true, Transition = TransitionKind.Push, TransitionSeconds = 1, AdvanceAfter = 2.5,
             Background = new Background { Kind = FillKind.Image, Image = Png, ImageDim = 0.3 },
             Elements = [
                 text, table, chart,
@@ -55,8 +56,8 @@ public class FormatRoundTripTests
             Background = Background.Gradient(ColorRef.Hex("#102030"), ColorRef.Hex("#405060"), 45), Transition = TransitionKind.Fade,
             Elements = Kinds.Select((k, i) => (Element)new ShapeElement
             {
-                Shape = k, X = 20 + i * 50, Y = 20, W = 40, H = 40, Fill = Background.Solid(ColorRef.Hex("#336699")),
-                LineColor = ColorRef.Hex("#000000"), Link = Url,
+                Shape = k, X = 20 + i * 50, Y = 20, W = 40, H = 40, Fill = Background.Solid(ColorRef.Hex("#80336699")),
+                LineColor = ColorRef.Hex("#000000"), Link = Url, Shadow = i == 0,
             }).ToList(),
         });
         return p;
@@ -89,7 +90,7 @@ public class FormatRoundTripTests
         var s = p.Slides[^2];
         Assert.True(s.Hidden);
         Assert.Equal("Sprechernotiz\nZeile 2", s.Notes);
-        Assert.Equal(TransitionKind.Push, s.Transition);
+        Assert.Equal((TransitionKind.Push, 1.0, 2.5), (s.Transition, s.TransitionSeconds, s.AdvanceAfter));
         Assert.Equal(FillKind.Image, s.Background!.Kind);
         var text = s.Elements[0].As<ShapeElement>();
         Assert.Equal(30, text.Rotation, 0.01);
@@ -99,6 +100,10 @@ public class FormatRoundTripTests
         Assert.True(runs[0].Bold && runs[0].Size == 20 && runs[1].Italic && runs[2].Underline && runs[3].Strike);
         Assert.Equal(0x00AA00u, Rgb(runs[1].Color, p));
         Assert.Equal(Url, runs[2].Link);
+        Assert.Equal(0xFFFF00u, Rgb(runs[3].Highlight, p));
+        Assert.Equal(20, text.Text.InsetLeft, 0.1);
+        var punkt = text.Text.Paragraphs[1];
+        Assert.Equal((1, 1.5, 12.0), (punkt.Level, punkt.LineSpacing, punkt.SpaceAfter));
         Assert.Equal([BulletKind.None, BulletKind.Bullet, BulletKind.Number, BulletKind.Check], text.Text.Paragraphs.Select(x => x.Bullet));
         Assert.Equal([HAlign.Left, HAlign.Center, HAlign.Left, HAlign.Right], text.Text.Paragraphs.Select(x => x.Align));
         Assert.Equal(["Punkt", "Eins", "Erledigt"], text.Text.Paragraphs.Skip(1).Select(x => x.Text));
@@ -108,10 +113,12 @@ public class FormatRoundTripTests
         Assert.Equal("Z2S1", table.Cells[2][1].PlainText);
         Assert.All(table.Cells.SelectMany(r => r).SelectMany(c => c.Paragraphs[0].Runs), r => Assert.Equal(16, r.Size));
         Assert.Equal(0xFF0000u, Rgb(table.Cells[0][1].Paragraphs[0].Runs[0].Color, p));
+        Assert.Equal(0.7, table.ColumnWidths[0], 0.001);
         var chart = s.Elements[2].As<ChartElement>();
         Assert.Equal((ChartKind.Pie, "Umsatz", 2), (chart.Chart, chart.ChartTitle, chart.Series.Count));
         Assert.Equal([48.0, 63, 72, 86], chart.Series[1].Values);
         Assert.Equal(Png, s.Elements[3].As<ImageElement>().Data);
+        Assert.Equal(0.125, s.Elements[3].As<ImageElement>().CropLeft, 0.001);
         var line = s.Elements[4].As<ShapeElement>();
         Assert.Equal((ShapeKind.Line, 400.0, 500.0, -200.0, 50.0, LineDash.Dash), (line.Shape, Math.Round(line.X), Math.Round(line.Y), Math.Round(line.W), Math.Round(line.H), line.Dash));
         Assert.Equal(0x112233u, Rgb(line.LineColor, p));
@@ -121,7 +128,9 @@ public class FormatRoundTripTests
 
         var shapes = p.Slides[^1];
         Assert.Equal(Kinds, shapes.Elements.Select(e => e.As<ShapeElement>().Shape));
-        Assert.Equal(0x336699u, Rgb(shapes.Elements[0].As<ShapeElement>().Fill.Color, p));
+        var first = shapes.Elements[0].As<ShapeElement>();
+        Assert.Equal(0x80336699u, first.Fill.Color.Resolve(p.Theme));
+        Assert.True(first.Shadow);
         Assert.Equal(TransitionKind.Fade, shapes.Transition);
     }
 
@@ -131,17 +140,13 @@ public class FormatRoundTripTests
         var (p, _) = RoundTrip(FileFormat.Pptx);
         AssertCommon(p);
         var s = p.Slides[^2];
-        Assert.Equal(2.5, s.AdvanceAfter);
         Assert.Equal(0.3, s.Background!.ImageDim, 0.001);
         Assert.Equal([AnimationKind.FlyLeft, AnimationKind.Wipe, AnimationKind.Zoom, AnimationKind.FlyUp, AnimationKind.None],
             s.Elements.Take(5).Select(e => e.Animation));
-        Assert.Equal(0xFFFF00u, Rgb(s.Elements[0].As<ShapeElement>().Text.Paragraphs[0].Runs[3].Highlight, p));
         Assert.Equal([Url, Url, Url, null], s.Elements.Skip(1).Take(4).Select(e => e.Link));
         var table = s.Elements[1].As<TableElement>();
         Assert.Equal(16, table.FontSize);
-        Assert.Equal(0.7, table.ColumnWidths[0], 0.001);
         Assert.Null(table.Cells[0][0].Paragraphs[0].Runs[0].Color);
-        Assert.Equal(0.125, s.Elements[3].As<ImageElement>().CropLeft, 0.001);
         Assert.Equal(Url, p.Slides[^1].Elements[0].Link);
         var bg = p.Slides[^1].Background!;
         Assert.Equal((FillKind.Gradient, 45.0, 0x405060u), (bg.Kind, bg.Angle, Rgb(bg.Color2, p)));

@@ -738,7 +738,8 @@ public static class Odp
                         s.Hidden = true;
                     }
                     // A missing smil:type means no transition, and any unrecognised type falls
-                    // back to Fade. Only the kind is read back, not speed or automatic advance.
+                    // back to Fade. The speed maps back as in PptxReader, and an automatic
+                    // transition-type brings back its ISO duration as AdvanceAfter.
                     s.Transition = (string?)pr?.Attribute(Smil + "type") switch
                     {
                         null => TransitionKind.None,
@@ -750,6 +751,18 @@ public static class Odp
                         "barnDoorWipe" => TransitionKind.Flip,
                         _ => TransitionKind.Fade,
                     };
+                    s.TransitionSeconds = (string?)pr?.Attribute(Pres + "transition-speed") switch { "fast" => .35, "medium" => .6, "slow" => 1, _ => s.TransitionSeconds };
+                    if ((string?)pr?.Attribute(Pres + "transition-type") == "automatic" && (string?)pr.Attribute(Pres + "duration") is { } dur)
+                    {
+                        // A malformed duration leaves automatic advance off.
+                        try
+                        {
+                            s.AdvanceAfter = XmlConvert.ToTimeSpan(dur).TotalSeconds;
+                        }
+                        catch (Exception ex) when (ex is FormatException or OverflowException)
+                        {
+                        }
+                    }
                 }
 
                 foreach (XElement el in pg.Elements())
@@ -935,9 +948,15 @@ public static class Odp
             }
             // An image whose href does not resolve to a package entry yields no element at all.
             byte[]? data = bytes((string?)im.Attribute(Xlink + "href"));
+            // fo:clip is read in the writer's form, four percentages top, right, bottom, left.
+            // A clip in lengths is ignored.
+            double[] crop = [.. Regex.Matches((string?)props.Attribute(Fo + "clip") ?? "", @"([\d.]+)%")
+                .Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) / 100)];
             return data is null ? null : new ImageElement
             {
                 X = fx, Y = fy, W = fw, H = fh, Rotation = rot, Data = data,
+                CropTop = crop.Length == 4 ? crop[0] : 0, CropRight = crop.Length == 4 ? crop[1] : 0,
+                CropBottom = crop.Length == 4 ? crop[2] : 0, CropLeft = crop.Length == 4 ? crop[3] : 0,
                 Format = data.Length > 2 && data[0] == 0xFF ? "jpeg" : data.Length > 4 && data[0] == '<' ? "svg" : "png",
             };
         }
@@ -955,8 +974,9 @@ public static class Odp
             {
                 return null;
             }
-            // Ragged rows are padded to the widest row with empty 18pt cells, and all columns get
-            // equal width. A table without rows yields no element.
+            // Ragged rows are padded to the widest row with empty 18pt cells. Column widths come
+            // from the table-column styles as fractions; without one positive width per column all
+            // columns get equal width. A table without rows yields no element.
             int cols = t.Cells.Max(r => r.Count);
             foreach (List<TextBody> r in t.Cells)
             {
@@ -965,7 +985,9 @@ public static class Odp
                     r.Add(TextBody.Plain("", 18));
                 }
             }
-            t.ColumnWidths = [.. Enumerable.Repeat(1d / cols, cols)];
+            List<double> widths = [.. tb.Elements(Table + "table-column").Select(c => Len(Chain(styles, (string?)c.Attribute(Table + "style-name"))
+                .Select(st => Prop(st, Style + "table-column-properties", Style + "column-width")).FirstOrDefault(v => v is not null)))];
+            t.ColumnWidths = widths.Count == cols && widths.All(w => w > 0) ? [.. widths.Select(w => w / widths.Sum())] : [.. Enumerable.Repeat(1d / cols, cols)];
             return t;
         }
 
@@ -981,12 +1003,15 @@ public static class Odp
         if (props is not null)
         {
             // A missing draw:fill counts as solid, so a bare fill-color still gives the shape a
-            // fill. Non-solid fills leave the default.
+            // fill. Non-solid fills leave the default. A draw:opacity below 100% sets the alpha:
+            // "50%" gives 128.
             if (((string?)props.Attribute(Draw + "fill")) is "solid" or null
                 && (string?)props.Attribute(Draw + "fill-color") is { } c && TryColor(c, out uint argb))
             {
-                shape.Fill = Background.Solid(ColorRef.Argb(argb));
+                double opacity = Math.Clamp(Len((string?)props.Attribute(Draw + "opacity"), 100), 0, 100);
+                shape.Fill = Background.Solid(ColorRef.Argb(argb & 0xFFFFFF | (uint)Math.Round(opacity / 100 * 255) << 24));
             }
+            shape.Shadow = (string?)props.Attribute(Draw + "shadow") == "visible";
             // A stroke is only taken when it is solid or dash with a parseable colour. The width
             // is at least 1 dip and defaults to 2.
             if (((string?)props.Attribute(Draw + "stroke")) is "solid" or "dash"
@@ -1013,6 +1038,11 @@ public static class Odp
             seed = RunFrom(st, seed);
         }
         shape.Text = ReadText(textHost, styles, shape.Text.Anchor, seed);
+        // The fo:padding-* insets; a missing one keeps the model default.
+        shape.Text.InsetLeft = Len((string?)props.Attribute(Fo + "padding-left"), shape.Text.InsetLeft);
+        shape.Text.InsetRight = Len((string?)props.Attribute(Fo + "padding-right"), shape.Text.InsetRight);
+        shape.Text.InsetTop = Len((string?)props.Attribute(Fo + "padding-top"), shape.Text.InsetTop);
+        shape.Text.InsetBottom = Len((string?)props.Attribute(Fo + "padding-bottom"), shape.Text.InsetBottom);
         // Der Platzhaltername (draw:name="peldevio-…") wird beim Schreiben gesetzt und hier zurückgelesen.
         string ph = (string?)el.Attribute(Draw + "name") ?? "";
         // The "peldevio-" prefix written by Name is stripped. A presentation:class of
@@ -1104,6 +1134,10 @@ public static class Odp
         if ((string?)tp.Attribute(Fo + "color") is { } c && TryColor(c, out uint argb))
         {
             run.Color = ColorRef.Argb(argb);
+        }
+        if ((string?)tp.Attribute(Fo + "background-color") is { } hc && TryColor(hc, out uint hl))
+        {
+            run.Highlight = ColorRef.Argb(hl);
         }
         // fo:font-family wins over style:font-name, with surrounding quotes stripped.
         if ((string?)tp.Attribute(Fo + "font-family") is { } ff)
@@ -1214,10 +1248,11 @@ public static class Odp
     static void ReadParagraph(XElement pe, int level, BulletKind bullet, ref TextState state)
     {
         ParagraphState current = new() { para = new Paragraph { Runs = [], Level = level, Bullet = bullet } };
+        double indent = 0;
         if ((string?)pe.Attribute(Text + "style-name") is { } pneNo && state.styles.TryGetValue(pneNo, out XElement? pst))
         {
-            // Alignment comes from the paragraph's own style only, not from its parents. "right"
-            // is accepted alongside "end".
+            // Alignment, spacing and indent come from the paragraph's own style only, not from its
+            // parents. "right" is accepted alongside "end".
             current.para.Align = Prop(pst, Style + "paragraph-properties", Fo + "text-align") switch
             {
                 "center" => HAlign.Center,
@@ -1225,6 +1260,15 @@ public static class Odp
                 "justify" => HAlign.Justify,
                 _ => HAlign.Left,
             };
+            // fo:margin-bottom is the space after (in points), a percentage fo:line-height the
+            // line spacing: "150%" gives 1.5.
+            current.para.SpaceAfter = Math.Round(Len(Prop(pst, Style + "paragraph-properties", Fo + "margin-bottom"),
+                current.para.SpaceAfter * 96 / 72) * 72 / 96, 1);
+            if (Prop(pst, Style + "paragraph-properties", Fo + "line-height") is { } lh && lh.EndsWith('%'))
+            {
+                current.para.LineSpacing = Len(lh) / 100;
+            }
+            indent = Len(Prop(pst, Style + "paragraph-properties", Fo + "margin-left"));
         }
         // The run style starts from the inherited element formatting. The paragraph style chain is
         // then applied root first, so the paragraph's own style wins.
@@ -1242,6 +1286,9 @@ public static class Odp
             current.para.Bullet = pText[0] == '✓' ? BulletKind.Check : BulletKind.Bullet;
             current.para.Runs[0].Text = current.para.Runs[0].Text.Length >= 2 ? current.para.Runs[0].Text[2..] : "";
         }
+        // The writer indents 28 dip a level plus one step for a bullet (TextXml). List nesting
+        // gives the least level.
+        current.para.Level = Math.Max(level, (int)Math.Round(indent / 28) - (current.para.Bullet != BulletKind.None ? 1 : 0));
         // An empty paragraph still gets one run carrying the resolved style, so its font size and
         // colour survive.
         if (current.para.Runs.Count == 0)
