@@ -142,6 +142,9 @@ public sealed partial class MainView : UserControl
                     // the canvas is not caught here.
                     case Key.Delete when _thumbs.IsKeyboardFocusWithin:
                         DeleteSlide();
+                        // Rebuilding the list drops the focused item, so the new current item takes
+                        // the focus for the next Delete.
+                        _thumbs.ContainerFromIndex(_slideIndex)?.Focus();
                         e.Handled = true;
                         break;
                 }

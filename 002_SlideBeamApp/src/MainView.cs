@@ -121,7 +121,7 @@ public sealed partial class MainView : UserControl
         // Stopping inside the tick makes the timer one-shot.
         _thumbTimer.Tick += (_, _) => { _thumbTimer.Stop(); _ = UpdateCurrentThumbAsync(); };
         _autosave.Tick += (_, _) => AutoSave();
-        _notes.TextChanged += (_, _) =>
+        _notes.TextChanging += (_, _) =>
         {
             // Every keystroke in the notes takes its own snapshot of the current slide.
             if (_updatingUi || CurrentSlide is not { } s) return;
@@ -358,7 +358,7 @@ public sealed partial class MainView : UserControl
     {
         // These controls are reused across layouts and can have only one parent, so they are
         // detached before the new layout adopts them.
-        foreach (var c in new Control[] { Canvas, _thumbs, _notes, _ribbonHost, _tabStrip, _titleText, _dirtyDot, _status, _zoomText, _props }) Detach(c);
+        foreach (var c in new Control[] { Canvas, _thumbs, _notes, _ribbonHost, _tabStrip, _titleText, _dirtyDot, _status, _zoomText, _props, _thumbPane, _propsPane, _notesPane }) Detach(c);
         _root.Children.Clear();
         // Cached tab contents belong to the old layout and are built again on selection.
         _tabs.Clear();

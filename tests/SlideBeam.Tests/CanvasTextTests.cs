@@ -53,32 +53,12 @@ public sealed class CanvasTextTests
         public void Keys(Key k, int times, RawInputModifiers m = RawInputModifiers.None) { for (int i = 0; i < times; i++) Key(k, m); }
 
         /// <summary>Clicks the ribbon control with this tooltip.</summary>
-        public T Press<T>(string tip) where T : Control
-        {
-            var b = W.GetVisualDescendants().OfType<T>().First(c => ToolTip.GetTip(c) as string == tip);
-            var p = b.TranslatePoint(new Point(b.Bounds.Width / 2, b.Bounds.Height / 2), W)!.Value;
-            W.MouseDown(p, MouseButton.Left); W.MouseUp(p, MouseButton.Left);
-            Dispatcher.UIThread.RunJobs();
-            return b;
-        }
+        public T Press<T>(string tip) where T : Control => W.Press<T>(tip);
 
-        public void Tab(string name)
-        {
-            var rb = W.GetVisualDescendants().OfType<RadioButton>().First(r => r.Tag as string == name);
-            var p = rb.TranslatePoint(new Point(rb.Bounds.Width / 2, rb.Bounds.Height / 2), W)!.Value;
-            W.MouseDown(p, MouseButton.Left); W.MouseUp(p, MouseButton.Left);
-            Dispatcher.UIThread.RunJobs();
-        }
+        public void Tab(string name) => W.Tab(name);
 
         /// <summary>Opens a ribbon menu button and clicks one of its items.</summary>
-        public void Menu(string tip, string item)
-        {
-            var b = Press<Button>(tip);
-            var mi = ((MenuFlyout)b.Flyout!).Items.OfType<MenuItem>().First(m => m.Header as string == item);
-            var p = mi.TranslatePoint(new Point(mi.Bounds.Width / 2, mi.Bounds.Height / 2), W)!.Value;
-            W.MouseDown(p, MouseButton.Left); W.MouseUp(p, MouseButton.Left);
-            Dispatcher.UIThread.RunJobs();
-        }
+        public void Menu(string tip, string item) => W.Menu(tip, item);
     }
 
     [AvaloniaFact]

@@ -4,10 +4,12 @@ using SlideBeam.App;
 using SlideBeam.App.Services;
 using SlideBeam.Windows;
 using Xunit;
+using Xunit.v3;
 
 [assembly: AvaloniaTestApplication(typeof(SlideBeam.Tests.TestApp))]
 // Platform.Current, the settings and the company files beside the tests are shared by the whole process.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: SlideBeam.Tests.NoBackupFromEarlierTests]
 
 namespace SlideBeam.Tests;
 
@@ -24,5 +26,21 @@ public static class TestApp
         File.WriteAllText(Path.Combine(data, "einstellungen.json"), "{\"CheckUpdatesOnStartup\": false}");
         return SlideBeamApp.Configure(AppBuilder.Configure<SlideBeamApp>())
             .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
+}
+
+/// <summary>
+/// Windows that earlier tests left open with changes back up every minute; each test starts without
+/// such a backup, so no recovery prompt covers its window.
+/// </summary>
+[AttributeUsage(AttributeTargets.Assembly)]
+public sealed class NoBackupFromEarlierTestsAttribute : BeforeAfterTestAttribute
+{
+    public override void Before(System.Reflection.MethodInfo methodUnderTest, IXunitTest test)
+    {
+        // Before the headless app starts, and under the update tests' own platform, there is no window.
+        if (Platform.Current is not WindowsPlatform) return;
+        foreach (var f in new[] { "wiederherstellen.pptx", "wiederherstellen.txt" })
+            File.Delete(Path.Combine(Platform.Current.DataDirectory, f));
     }
 }

@@ -23,10 +23,16 @@ public static class SlideRenderer
         if (data.Length == 0) return null;
         // Entries are keyed by array identity, so only the same byte[] instance hits the cache,
         // and an entry lives only as long as that array. A failed decode stores null and is not
-        // retried. Decoding caps the width at 2400 px.
+        // retried. Wider pictures are scaled down to 2400 px; smaller ones keep their size.
         return Images.GetValue(data, d =>
         {
-            try { using var ms = new MemoryStream(d); return Avalonia.Media.Imaging.Bitmap.DecodeToWidth(ms, 2400); }
+            try
+            {
+                using var ms = new MemoryStream(d);
+                var b = new Avalonia.Media.Imaging.Bitmap(ms);
+                if (b.PixelSize.Width <= 2400) return b;
+                using (b) return b.CreateScaledBitmap(new PixelSize(2400, Math.Max(1, (int)Math.Round(b.PixelSize.Height * 2400.0 / b.PixelSize.Width))));
+            }
             catch { return null; }
         });
     }
