@@ -31,8 +31,8 @@ public sealed partial class MainView : UserControl
     internal void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
         // While a dialog or the slide show is up, no shortcut is taken here, so those layers
-        // receive the keys themselves.
-        if (Dialogs.HasOpenDialog || _showLayer.IsVisible)
+        // receive the keys themselves; before activation none is taken at all.
+        if (!_started || Dialogs.HasOpenDialog || _showLayer.IsVisible)
         {
             return;
         }

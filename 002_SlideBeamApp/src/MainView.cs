@@ -359,6 +359,8 @@ public sealed partial class MainView : UserControl
         // These controls are reused across layouts and can have only one parent, so they are
         // detached before the new layout adopts them.
         foreach (var c in new Control[] { Canvas, _thumbs, _notes, _ribbonHost, _tabStrip, _titleText, _dirtyDot, _status, _zoomText, _props, _thumbPane, _propsPane, _notesPane }) Detach(c);
+        // The activation panel stays on top of a rebuilt layout until activation succeeds.
+        var activation = _root.Children.OfType<ActivationPanel>().FirstOrDefault();
         _root.Children.Clear();
         // Cached tab contents belong to the old layout and are built again on selection.
         _tabs.Clear();
@@ -373,6 +375,7 @@ public sealed partial class MainView : UserControl
         _root.Children.Add(_backstage);
         _root.Children.Add(_showLayer);
         _root.Children.Add(Dialogs);
+        if (activation != null) _root.Children.Add(activation);
 
         RefreshThumbs();
         // Passing true keeps the current selection across a layout switch.

@@ -28,7 +28,7 @@ public sealed class SlideBeamApp : Application
     public static string? StartupFile { get; set; }
     public static AppSettings Settings { get; private set; } = new();
     /// <summary>The UI theme in use: "Neon", "Dark" or "Firma" (only when there is a company palette).</summary>
-    public static string EffectiveTheme { get; private set; } = "Neon";
+    public static string EffectiveTheme => Palette.Current.Name;
 
     /// <summary>
     /// What every start needs: Inter (the UI font and "fonts:Inter#Inter") and the embedded
@@ -71,8 +71,7 @@ public sealed class SlideBeamApp : Application
     public static void ApplyTheme()
     {
         var company = Settings.Theme == "Firma" ? CompanyBranding.CompanyPalette() : null;
-        (EffectiveTheme, Palette.Current) = company is not null ? ("Firma", company)
-            : Settings.Theme == "Dark" ? ("Dark", Palette.Dark) : ("Neon", Palette.Neon);
+        Palette.Current = company ?? (Settings.Theme == "Dark" ? Palette.Dark : Palette.Neon);
         if (Current is not { } app) return;
         foreach (var (key, color) in Palette.Current.Colors())
             app.Resources[key] = new SolidColorBrush(color);

@@ -657,12 +657,8 @@ public sealed partial class SlideCanvas : Control
                 case Key.D when !IsEditingText: Duplicate(); return true;
                 default: return false;
             }
-        if (IsEditingText)
-        {
-            if (key != Key.Escape) return false;
-            EndEdit();
-            return true;
-        }
+        // While editing, TextKeyDown has already taken the keys that apply to the text.
+        if (IsEditingText) return false;
         var step = shift ? 10 : 1;
         var els = Slide!.Elements;
         switch (key)

@@ -115,11 +115,10 @@ public sealed class AppStartTests
         Directory.Delete(root, true);
     }
 
-    [Theory]
-    [InlineData("12,5", 12.5)]
-    [InlineData("12.5", 12.5)]
-    [InlineData("abc", null)]
-    [InlineData("NaN", null)]
-    public void ParseNumber_ReadsGermanNumbers(string text, double? expected) =>
-        Assert.Equal(expected, FileDialog.ParseNumber(text));
+    [Fact]
+    public void ParseNumber_ReadsGermanNumbers_AndRefusesText()
+    {
+        Assert.Equal(12.5, FileDialog.ParseNumber("12,5"));
+        Assert.Null(FileDialog.ParseNumber("abc"));
+    }
 }

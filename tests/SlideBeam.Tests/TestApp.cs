@@ -21,6 +21,8 @@ public static class TestApp
         Platform.Current = new WindowsPlatform();
         // A fresh data folder (no backup to recover) and no update check against the real server.
         var data = Platform.Current.DataDirectory;
+        // Only the portable folder beside the tests is emptied, never a profile folder.
+        if (!data.StartsWith(AppContext.BaseDirectory)) throw new InvalidOperationException("Der Testordner ist nicht beschreibbar: " + data);
         Directory.Delete(data, true);
         Directory.CreateDirectory(data);
         File.WriteAllText(Path.Combine(data, "einstellungen.json"), "{\"CheckUpdatesOnStartup\": false}");

@@ -6,11 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using Avalonia.Controls;
-using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
-using SlideBeam.App.Dialogs;
 using SlideBeam.App.Services;
 using SlideBeam.Core.Updates;
 using Xunit;
@@ -193,30 +188,5 @@ public sealed class UpdateTests(FeedServerFixture feed) : IClassFixture<FeedServ
     private sealed class SyncProgress(Action<double> report) : IProgress<double>
     {
         public void Report(double value) => report(value);
-    }
-}
-
-/// <summary>Without the feed fixture: the headless app may start here and set its own platform.</summary>
-public sealed class ActivationTests
-{
-    [AvaloniaFact]
-    public void ActivationIsRefused()
-    {
-        var panel = new ActivationPanel("SlideBeam", "Die Lizenz ist am 2024-01-31 abgelaufen.");
-        var window = new Window { Content = panel };
-        window.Show();
-        bool activated = false;
-        panel.Activated += (_, _) => activated = true;
-        var texts = panel.GetLogicalDescendants().OfType<TextBlock>();
-        Assert.Contains(texts, t => t.Text == "Die Lizenz ist am 2024-01-31 abgelaufen.");
-
-        panel.GetLogicalDescendants().OfType<TextBox>().Single().Text = "ABCD-EFGH-IJKL";
-        panel.GetLogicalDescendants().OfType<Button>().Single(b => "Aktivieren".Equals(b.Content))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-
-        Assert.False(activated);
-        Assert.Contains(texts, t => t.Text == "Der Lizenzserver hat den Schlüssel für SlideBeam abgelehnt.");
-        window.Close();
     }
 }

@@ -36,11 +36,9 @@ public sealed class ActivationPanel : UserControl
         body.Children.Add(activate);
         var card = new Border
         {
-            Child = body, Padding = new Thickness(24), CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(1),
+            Child = body, Padding = new Thickness(24), Classes = { "card" },
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
         };
-        card.Bind(Border.BackgroundProperty, card.GetResourceObservable("Bg1"));
-        card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("Line"));
         // The panel covers the whole editor so nothing behind it can be used before activation.
         var cover = new Panel { Children = { card } };
         cover.Bind(Panel.BackgroundProperty, cover.GetResourceObservable("Bg0"));

@@ -29,9 +29,7 @@ public static class SlideRenderer
             try
             {
                 using var ms = new MemoryStream(d);
-                var b = new Avalonia.Media.Imaging.Bitmap(ms);
-                if (b.PixelSize.Width <= 2400) return b;
-                using (b) return b.CreateScaledBitmap(new PixelSize(2400, Math.Max(1, (int)Math.Round(b.PixelSize.Height * 2400.0 / b.PixelSize.Width))));
+                return ImageInfo.Size(d) is { W: > 2400 } ? Avalonia.Media.Imaging.Bitmap.DecodeToWidth(ms, 2400) : new Avalonia.Media.Imaging.Bitmap(ms);
             }
             catch { return null; }
         });

@@ -15,7 +15,7 @@ public abstract class DesktopPlatform : Platform
     // Without a store, updates are installed by InstallUpdateAsync, so there is nothing to open.
     public override void OpenStore() { }
 
-    // Desktop systems keep the screen on while a full-screen window is shown.
+    // Only the phone edition holds the screen on; the desktop program leaves it to the system.
     public override void KeepScreenOn(bool on) { }
 
     public override async Task WriteStorageFileAsync(IStorageFile target, string file)

@@ -28,12 +28,12 @@ public static class License
             var key = Str("key") ?? "";
             var expires = Str("expires");
             string error = "";
-            if (!ManifestSignature.Verify(data, sig))
+            if (key.Length == 0 || !ManifestSignature.Verify(data, sig))
                 error = "Die gespeicherte Lizenz ist nicht gültig signiert. Bitte den Lizenzschlüssel erneut aktivieren.";
             // The licence is valid through its expiry day; an unreadable date counts as expired.
             else if (expires != null && (!DateTime.TryParse(expires, CultureInfo.InvariantCulture, DateTimeStyles.None, out var until)
                                          || until.Date < DateTime.Today))
-                error = "Die Lizenz ist am " + expires + " abgelaufen.";
+                error = "Die Lizenz ist am " + (until == default ? expires : until.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture)) + " abgelaufen.";
             return new LicenseInfo
             {
                 Valid = error.Length == 0, Key = key, Company = Str("company") ?? "", Label = Str("label"),
