@@ -62,15 +62,17 @@ public sealed class AppStartTests
     }
 
     [AvaloniaFact]
-    public void Theme_Dunkel_RepublishesTheColours()
+    public void Settings_ThemeDunkel_RepublishesTheColours()
     {
         var window = Open();
         var view = (MainView)window.Content!;
         try
         {
             Assert.Equal(Palette.Neon.Bg0, ((ISolidColorBrush)view.Background!).Color);
-            SlideBeamApp.Settings.Theme = "Dark";
-            SlideBeamApp.ApplyTheme();
+            window.Tab("Datei");
+            window.Button("Einstellungen");
+            window.Choose(window.GetVisualDescendants().OfType<ComboBox>().Last(), "Dunkel (schlicht)");
+            window.Button("Übernehmen");
             Assert.Equal("Dark", SlideBeamApp.EffectiveTheme);
             Assert.Equal(Palette.Dark.Bg0, ((ISolidColorBrush)view.Background!).Color);
         }
