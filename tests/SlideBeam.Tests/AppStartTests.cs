@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -11,6 +10,7 @@ using Peldevio.Ui;
 using SlideBeam.App;
 using SlideBeam.App.Services;
 using SlideBeam.App.Views;
+using SlideBeam.Windows;
 using Xunit;
 
 namespace SlideBeam.Tests;
@@ -21,27 +21,10 @@ namespace SlideBeam.Tests;
 /// </summary>
 public sealed class AppStartTests
 {
-    private static MainWindow Open()
-    {
-        // No update check against the real server from a test.
-        SlideBeamApp.Settings.CheckUpdatesOnStartup = false;
-        var window = new MainWindow();
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
-    private static void Click(Window window, string text)
-    {
-        var button = window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == text);
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
     [AvaloniaFact]
     public void Start_ShowsTheEditorOnATitleSlide_ShortcutsWork_AndClosingAsksAboutChanges()
     {
-        var window = Open();
+        var window = Ui.Open();
         Assert.IsType<MainView>(window.Content);
         Assert.Equal("Präsentation – SlideBeam", window.Title);
         Assert.Equal("titel", Assert.Single(window.GetVisualDescendants().OfType<SlideThumb>()).Slide?.Layout);
@@ -53,18 +36,18 @@ public sealed class AppStartTests
 
         window.Close();
         Dispatcher.UIThread.RunJobs();
-        Click(window, "Abbrechen");
+        window.Button("Abbrechen");
         Assert.True(window.IsVisible);
         window.Close();
         Dispatcher.UIThread.RunJobs();
-        Click(window, "Nicht speichern");
+        window.Button("Nicht speichern");
         Assert.False(window.IsVisible);
     }
 
     [AvaloniaFact]
     public void Settings_ThemeDunkel_RepublishesTheColours()
     {
-        var window = Open();
+        var window = Ui.Open();
         var view = (MainView)window.Content!;
         try
         {
@@ -91,7 +74,10 @@ public sealed class AppStartTests
         // A width that cannot be used (NaN in a hand-edited file) falls back to the default.
         SlideBeamApp.Settings.WindowWidth = double.NaN;
         SlideBeamApp.Settings.WindowHeight = 700;
-        var window = Open();
+        // Not Ui.Open: that sets the size this test reads from the settings.
+        var window = new MainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal(new Size(1400, 700), window.ClientSize);
         window.Width = 1000;
         window.Close();
@@ -115,6 +101,16 @@ public sealed class AppStartTests
         Assert.Equal(current, LegacyData.Adopt(old, current));
         Assert.True(Directory.Exists(old));
         Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void Links_OpenOnlyWebPagesMailAndExistingFolders()
+    {
+        Assert.True(WindowsPlatform.IsSafeToOpen("https://example.org/x"));
+        Assert.True(WindowsPlatform.IsSafeToOpen("mailto:info@example.org"));
+        Assert.True(WindowsPlatform.IsSafeToOpen(new Uri(Path.GetTempPath()).AbsoluteUri));
+        Assert.False(WindowsPlatform.IsSafeToOpen(new Uri(typeof(AppStartTests).Assembly.Location).AbsoluteUri));
+        Assert.False(WindowsPlatform.IsSafeToOpen("javascript:alert(1)"));
     }
 
     [Fact]

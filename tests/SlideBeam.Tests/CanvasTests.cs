@@ -1,11 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SlideBeam.App;
@@ -20,40 +17,20 @@ public class CanvasTests
     /// <summary>Das Editorfenster mit einem Rechteck, eingefügt über das Menüband (Einfügen › Form › Rechteck).</summary>
     sealed class Editor
     {
-        public readonly Window W = new MainWindow();
+        public readonly Window W = Ui.Open();
         public readonly SlideCanvas Canvas;
         public readonly ShapeElement Rect;
-        readonly Point _mid;   // Folienmitte in Folieneinheiten: die Mitte des eingefügten Rechtecks
 
         public Editor()
         {
-            W.Show();
-            Dispatcher.UIThread.RunJobs();
             Canvas = W.GetVisualDescendants().OfType<SlideCanvas>().Single();
-            Click(W.GetLogicalDescendants().OfType<RadioButton>().First(r => (r.Tag as string) == "Einfügen"));
-            var form = W.GetLogicalDescendants().OfType<Button>().First(b => (ToolTip.GetTip(b) as string) == "Form einfügen");
-            // Die Formengalerie öffnet als Flyout; sein Popup wird beim Öffnen abgefangen.
-            Popup? gallery = null;
-            using (Popup.IsOpenProperty.Changed.AddClassHandler<Popup>((p, _) => gallery ??= p.IsOpen ? p : null))
-                Click(form);
-            Click(gallery!.Child!.GetLogicalDescendants().OfType<Button>().First(b => (ToolTip.GetTip(b) as string) == "Rechteck"));
-            Dispatcher.UIThread.RunJobs();
+            W.Tab("Einfügen");
+            W.Press<Button>("Form einfügen");
+            // Die Formengalerie öffnet als Flyout über dem Fenster.
+            W.Press<Button>("Rechteck");
             Rect = (ShapeElement)Canvas.Selected.Single();
-            _mid = new Point(Rect.X + Rect.W / 2, Rect.Y + Rect.H / 2);
             Canvas.Focus();
         }
-
-        static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-        /// <summary>Folienpunkt → Fensterpunkt; bei Zoom 1 liegt die Folienmitte in der Mitte des Canvas.</summary>
-        public Point At(double x, double y)
-        {
-            var s = Canvas.EffectiveScale;
-            var p = new Point(Canvas.Bounds.Width / 2 + (x - _mid.X) * s, Canvas.Bounds.Height / 2 + (y - _mid.Y) * s);
-            return Canvas.TranslatePoint(p, W)!.Value;
-        }
-
-        public Point Centre(Element e) => At(e.X + e.W / 2, e.Y + e.H / 2);
 
         public void Drag(Point from, Vector by, RawInputModifiers mods = RawInputModifiers.None)
         {
@@ -61,12 +38,6 @@ public class CanvasTests
             W.MouseMove(from + by / 2, mods | RawInputModifiers.LeftMouseButton);
             W.MouseMove(from + by, mods | RawInputModifiers.LeftMouseButton);
             W.MouseUp(from + by, MouseButton.Left, mods);
-            Dispatcher.UIThread.RunJobs();
-        }
-
-        public void Key(Key key, RawInputModifiers mods = RawInputModifiers.None)
-        {
-            W.KeyPress(key, mods, PhysicalKey.None, null);
             Dispatcher.UIThread.RunJobs();
         }
 
@@ -80,11 +51,11 @@ public class CanvasTests
         ed.Canvas.SnapEnabled = false;
         var r = ed.Rect;
         var (x, y, s) = (r.X, r.Y, ed.Canvas.EffectiveScale);
-        ed.Drag(ed.Centre(r), new Vector(120, 45));
+        ed.Drag(ed.Canvas.Centre(r), new Vector(120, 45));
         Assert.Equal(x + 120 / s, r.X, 6);
         Assert.Equal(y + 45 / s, r.Y, 6);
 
-        ed.Key(Key.Z, RawInputModifiers.Control);
+        ed.W.Key(Key.Z, RawInputModifiers.Control);
         var back = ed.Elements.Single(e => e.Id == r.Id);
         Assert.Equal((x, y), (back.X, back.Y));
     }
@@ -96,15 +67,15 @@ public class CanvasTests
         var r = ed.Rect;
         var (w, h, s) = (r.W, r.H, ed.Canvas.EffectiveScale);
         // Der Griff unten rechts, nach rechts weiter als nach unten: die Breite bestimmt den Maßstab.
-        ed.Drag(ed.At(r.X + r.W, r.Y + r.H), new Vector(60, 10), RawInputModifiers.Shift);
+        ed.Drag(ed.Canvas.At(r.X + r.W, r.Y + r.H), new Vector(60, 10), RawInputModifiers.Shift);
         Assert.Equal(w + 60 / s, r.W, 6);
         Assert.Equal(w / h, r.W / r.H, 6);
 
         r.Locked = true;
         var (x, y, rw) = (r.X, r.Y, r.W);
-        ed.Drag(ed.Centre(r), new Vector(80, 80));
-        ed.Drag(ed.At(r.X + r.W, r.Y + r.H), new Vector(40, 40));
-        ed.Key(Key.Delete);
+        ed.Drag(ed.Canvas.Centre(r), new Vector(80, 80));
+        ed.Drag(ed.Canvas.At(r.X + r.W, r.Y + r.H), new Vector(40, 40));
+        ed.W.Key(Key.Delete);
         Assert.Equal((x, y, rw), (r.X, r.Y, r.W));
         Assert.Contains(r, ed.Elements);
     }
@@ -114,21 +85,21 @@ public class CanvasTests
     {
         var ed = new Editor();
         var r = ed.Rect;
-        ed.Key(Key.C, RawInputModifiers.Control);
-        ed.Key(Key.M, RawInputModifiers.Control);
+        ed.W.Key(Key.C, RawInputModifiers.Control);
+        ed.W.Key(Key.M, RawInputModifiers.Control);
         Assert.DoesNotContain(r, ed.Elements);
 
-        ed.Key(Key.V, RawInputModifiers.Control);
+        ed.W.Key(Key.V, RawInputModifiers.Control);
         var pasted = Assert.Single(ed.Canvas.Selected);
         Assert.Contains(pasted, ed.Elements);
         Assert.NotEqual(r.Id, pasted.Id);
         Assert.Equal((r.X, r.Y, r.W, r.H), (pasted.X, pasted.Y, pasted.W, pasted.H));
         // Ein zweites Einfügen läge genau auf dem ersten und wird versetzt.
-        ed.Key(Key.V, RawInputModifiers.Control);
+        ed.W.Key(Key.V, RawInputModifiers.Control);
         var second = Assert.Single(ed.Canvas.Selected);
         Assert.True(second.X > pasted.X && second.Y > pasted.Y);
 
-        ed.Key(Key.Delete);
+        ed.W.Key(Key.Delete);
         Assert.Empty(ed.Canvas.Selected);
         Assert.DoesNotContain(second, ed.Elements);
         Assert.Contains(pasted, ed.Elements);
@@ -137,10 +108,10 @@ public class CanvasTests
         var els = ed.Elements.ToList();
         foreach (var expected in els.Append(els[0]))
         {
-            ed.Key(Key.Tab);
+            ed.W.Key(Key.Tab);
             Assert.Same(expected, Assert.Single(ed.Canvas.Selected));
         }
-        ed.Key(Key.Tab, RawInputModifiers.Shift);
+        ed.W.Key(Key.Tab, RawInputModifiers.Shift);
         Assert.Same(els[^1], Assert.Single(ed.Canvas.Selected));
     }
 
@@ -150,16 +121,16 @@ public class CanvasTests
         var ed = new Editor();
         var r = ed.Rect;
         // Nur das Rechteck bleibt, damit allein Folienrand und -mitte Fangziele sind.
-        while (ed.Elements.Count > 1) { ed.Key(Key.Escape); ed.Key(Key.Tab); ed.Key(Key.Delete); }
+        while (ed.Elements.Count > 1) { ed.W.Key(Key.Escape); ed.W.Key(Key.Tab); ed.W.Key(Key.Delete); }
         var (mx, my, s) = (r.X + r.W / 2, r.Y + r.H / 2, ed.Canvas.EffectiveScale);
 
         foreach (var snap in new[] { true, false })
         {
             ed.Canvas.SnapEnabled = false;
-            ed.Drag(ed.Centre(r), new Vector(150, 100));
+            ed.Drag(ed.Canvas.Centre(r), new Vector(150, 100));
             ed.Canvas.SnapEnabled = snap;
             // Ein anderer Griffpunkt als beim letzten Drücken, sonst zählte es als Doppelklick.
-            ed.Drag(ed.Centre(r) + new Vector(20, 20), new Vector(-147, -97));
+            ed.Drag(ed.Canvas.Centre(r) + new Vector(20, 20), new Vector(-147, -97));
             var off = snap ? 0 : 3 / s;
             Assert.Equal(mx + off, r.X + r.W / 2, 6);
             Assert.Equal(my + off, r.Y + r.H / 2, 6);

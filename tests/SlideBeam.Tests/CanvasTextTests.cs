@@ -4,7 +4,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SlideBeam.App;
 using SlideBeam.Core.Model;
@@ -21,44 +20,19 @@ public sealed class CanvasTextTests
     /// <summary>The editor window on its new presentation (16:9, 1280 × 720 slide units).</summary>
     sealed class Editor
     {
-        public readonly MainWindow W = new() { Width = 1400, Height = 880, WindowState = WindowState.Normal };
+        public readonly MainWindow W = Ui.Open();
         public readonly SlideCanvas C;
 
-        public Editor()
-        {
-            W.Show();
-            Dispatcher.UIThread.RunJobs();
-            C = W.GetVisualDescendants().OfType<SlideCanvas>().Single();
-        }
+        public Editor() => C = W.GetVisualDescendants().OfType<SlideCanvas>().Single();
 
         public ShapeElement Placeholder(string name) => C.Slide!.Elements.OfType<ShapeElement>().First(e => e.Placeholder == name);
-
-        /// <summary>A slide point in window coordinates (the slide sits centred at zoom 1).</summary>
-        public Point At(double x, double y)
-        {
-            double s = C.EffectiveScale;
-            var p = new Point((C.Bounds.Width - 1280 * s) / 2 + x * s, (C.Bounds.Height - 720 * s) / 2 + y * s);
-            return C.TranslatePoint(p, W)!.Value;
-        }
-
-        public Point Centre(Element e) => At(e.X + e.W / 2, e.Y + e.H / 2);
 
         public void DoubleClick(Point p)
         {
             for (int i = 0; i < 2; i++) { W.MouseDown(p, MouseButton.Left); W.MouseUp(p, MouseButton.Left); }
         }
 
-        public void Key(Key k, RawInputModifiers m = RawInputModifiers.None) => W.KeyPress(k, m, PhysicalKey.None, null);
-
-        public void Keys(Key k, int times, RawInputModifiers m = RawInputModifiers.None) { for (int i = 0; i < times; i++) Key(k, m); }
-
-        /// <summary>Clicks the ribbon control with this tooltip.</summary>
-        public T Press<T>(string tip) where T : Control => W.Press<T>(tip);
-
-        public void Tab(string name) => W.Tab(name);
-
-        /// <summary>Opens a ribbon menu button and clicks one of its items.</summary>
-        public void Menu(string tip, string item) => W.Menu(tip, item);
+        public void Keys(Key k, int times, RawInputModifiers m = RawInputModifiers.None) { for (int i = 0; i < times; i++) W.Key(k, m); }
     }
 
     [AvaloniaFact]
@@ -66,16 +40,16 @@ public sealed class CanvasTextTests
     {
         var ed = new Editor();
         var title = ed.Placeholder("title");
-        ed.DoubleClick(ed.Centre(title));
+        ed.DoubleClick(ed.C.Centre(title));
         Assert.Same(title, ed.C.Editing);
         ed.W.KeyTextInput("Quar");
         ed.W.KeyTextInput("tal");
-        ed.Key(Key.Escape);
+        ed.W.Key(Key.Escape);
 
         Assert.False(ed.C.IsEditingText);
         var run = Assert.Single(title.Text.Paragraphs.Single().Runs);
         Assert.Equal(("Quartal", 54.0, true), (run.Text, run.Size, run.Bold));
-        ed.Key(Key.Z, RawInputModifiers.Control);
+        ed.W.Key(Key.Z, RawInputModifiers.Control);
         Assert.True(ed.Placeholder("title").Text.IsEmpty);
     }
 
@@ -83,17 +57,17 @@ public sealed class CanvasTextTests
     public void BoldFromRibbonFormatsOnlyTheSelectionAndFollowsTheCaret()
     {
         var ed = new Editor();
-        ed.DoubleClick(ed.Centre(ed.Placeholder("subtitle")));
+        ed.DoubleClick(ed.C.Centre(ed.Placeholder("subtitle")));
         ed.W.KeyTextInput("eins zwei drei vier");
-        ed.Key(Key.Home);
+        ed.W.Key(Key.Home);
         ed.Keys(Key.Right, 5);
         ed.Keys(Key.Right, 9, RawInputModifiers.Shift);
-        var bold = ed.Press<ToggleButton>("Fett (Strg+B)");
+        var bold = ed.W.Press<ToggleButton>("Fett (Strg+B)");
 
         var runs = ed.Placeholder("subtitle").Text.Paragraphs[0].Runs;
         Assert.Equal(["eins ", "zwei drei", " vier"], runs.Select(r => r.Text));
         Assert.Equal([false, true, false], runs.Select(r => r.Bold));
-        ed.Key(Key.End);
+        ed.W.Key(Key.End);
         Assert.False(ed.C.CurrentRun().Bold);
         Assert.False(bold.IsChecked);
         ed.Keys(Key.Left, 8);
@@ -106,21 +80,21 @@ public sealed class CanvasTextTests
     {
         var ed = new Editor();
         var sub = ed.Placeholder("subtitle");
-        ed.DoubleClick(ed.Centre(sub));
+        ed.DoubleClick(ed.C.Centre(sub));
         ed.W.KeyTextInput("abcd");
         ed.Keys(Key.Left, 2);
-        ed.Key(Key.Enter);
+        ed.W.Key(Key.Enter);
         Assert.Equal(["ab", "cd"], sub.Text.Paragraphs.Select(p => p.Text));
-        ed.Key(Key.Back);
+        ed.W.Key(Key.Back);
         Assert.Equal("abcd", sub.Text.PlainText);
 
-        ed.Key(Key.Enter);
+        ed.W.Key(Key.Enter);
         ed.Keys(Key.Left, 2, RawInputModifiers.Shift);
-        ed.Key(Key.Delete);
+        ed.W.Key(Key.Delete);
         Assert.Equal("acd", sub.Text.PlainText);
         // Entf at the very end deletes nothing, and never the shape.
-        ed.Key(Key.End);
-        ed.Key(Key.Delete);
+        ed.W.Key(Key.End);
+        ed.W.Key(Key.Delete);
         Assert.Equal("acd", sub.Text.PlainText);
         Assert.Contains(sub, ed.C.Slide!.Elements);
     }
@@ -129,15 +103,15 @@ public sealed class CanvasTextTests
     public void NewTableTypesIntoFirstCellAndTabMovesOn()
     {
         var ed = new Editor();
-        ed.Tab("Einfügen");
-        ed.Menu("Tabelle", "2 × 2");
+        ed.W.Tab("Einfügen");
+        ed.W.Menu("Tabelle", "2 × 2");
         var t = Assert.IsType<TableElement>(ed.C.Editing);
         ed.W.KeyTextInput("A");
-        ed.Key(Key.Tab);
+        ed.W.Key(Key.Tab);
         ed.W.KeyTextInput("B");
-        ed.Key(Key.Down);
+        ed.W.Key(Key.Down);
         ed.W.KeyTextInput("D");
-        ed.Key(Key.Tab, RawInputModifiers.Shift);
+        ed.W.Key(Key.Tab, RawInputModifiers.Shift);
         ed.W.KeyTextInput("C");
         Assert.Equal(["A", "B", "C", "D"], t.Cells.SelectMany(r => r).Select(c => c.PlainText));
     }
@@ -147,13 +121,13 @@ public sealed class CanvasTextTests
     {
         var ed = new Editor();
         var sub = ed.Placeholder("subtitle");
-        ed.DoubleClick(ed.Centre(sub));
+        ed.DoubleClick(ed.C.Centre(sub));
         ed.W.KeyTextInput("Punkt");
-        ed.Press<Button>("Aufzählung");
+        ed.W.Press<Button>("Aufzählung");
         Assert.Equal(BulletKind.Bullet, sub.Text.Paragraphs[0].Bullet);
-        ed.Key(Key.Tab);
+        ed.W.Key(Key.Tab);
         Assert.Equal(1, sub.Text.Paragraphs[0].Level);
-        ed.Press<Button>("Aufzählung");
+        ed.W.Press<Button>("Aufzählung");
         Assert.Equal(BulletKind.None, sub.Text.Paragraphs[0].Bullet);
     }
 }

@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SlideBeam.App;
+using SlideBeam.Core.Model;
 using Xunit;
 
 namespace SlideBeam.Tests;
@@ -27,9 +28,10 @@ static class Ui
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>A left click in the middle of the control.</summary>
+    /// <summary>A left click in the middle of the control, after the pending layout (a dialog just shown has its place).</summary>
     public static void Click(this Window w, Control c)
     {
+        Dispatcher.UIThread.RunJobs();
         var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
         w.MouseDown(p, MouseButton.Left);
         w.MouseUp(p, MouseButton.Left);
@@ -65,6 +67,16 @@ static class Ui
     public static void Button(this Window w, string text) =>
         w.Click(w.GetVisualDescendants().OfType<Button>().Last(b => b.IsEffectivelyVisible &&
             (b.Content as string == text || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text))));
+
+    /// <summary>A point on the new presentation's slide (1280 × 720 units, centred in the canvas at zoom 1) in window coordinates.</summary>
+    public static Point At(this SlideCanvas c, double x, double y)
+    {
+        double s = c.EffectiveScale;
+        var p = new Point((c.Bounds.Width - 1280 * s) / 2 + x * s, (c.Bounds.Height - 720 * s) / 2 + y * s);
+        return c.TranslatePoint(p, TopLevel.GetTopLevel(c)!)!.Value;
+    }
+
+    public static Point Centre(this SlideCanvas c, Element e) => c.At(e.X + e.W / 2, e.Y + e.H / 2);
 
     /// <summary>Runs the dispatcher until the work started by a key or click (file I/O, rendering) is done.</summary>
     public static void Until(Func<bool> done, double seconds = 10)

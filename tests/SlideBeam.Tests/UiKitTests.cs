@@ -1,4 +1,3 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -22,15 +21,6 @@ public class UiKitTests
         return (window, host);
     }
 
-    private static void Click(Window window, Control c)
-    {
-        Dispatcher.UIThread.RunJobs();
-        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(p, MouseButton.Left);
-        window.MouseUp(p, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static Button Find(DialogHost host, string text) =>
         host.GetLogicalDescendants().OfType<Button>().Last(b => b.Content as string == text || b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
 
@@ -41,19 +31,12 @@ public class UiKitTests
         return task.Result;
     }
 
-    private static void Press(Window window, Key key)
-    {
-        Dispatcher.UIThread.RunJobs();
-        window.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     [AvaloniaFact]
     public void Message_returns_the_clicked_button()
     {
         var (window, host) = Open();
         var answer = host.MessageAsync("Änderungen speichern?", "Speichern?", DialogKind.Question, "Speichern", "Nicht speichern", "Abbrechen");
-        Click(window, Find(host, "Nicht speichern"));
+        window.Click(Find(host, "Nicht speichern"));
         Assert.Equal(1, Done(answer));
         Assert.False(host.HasOpenDialog);
     }
@@ -64,7 +47,7 @@ public class UiKitTests
         var (window, host) = Open();
         var below = host.ShowAsync("Hintergrund", new TextBlock(), ["Diese Folie", "Alle Folien", "Abbrechen"], 0, 2);
         var top = host.MessageAsync("Update", "Fehler");
-        Press(window, Key.Escape);
+        window.Key(Key.Escape);
         Assert.Equal(-1, Done(top));
         Assert.False(below.IsCompleted);
         Assert.True(host.CancelTop());
@@ -79,15 +62,15 @@ public class UiKitTests
         var input = host.InputAsync("QR-Code einfügen", "Text:", "", v => v.Length < 3 ? "Zu kurz." : null, ok: "Einfügen");
         Dispatcher.UIThread.RunJobs();
         window.KeyTextInput("ab");
-        Click(window, Find(host, "Einfügen"));
+        window.Click(Find(host, "Einfügen"));
         Assert.False(input.IsCompleted);
         Assert.Contains(host.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Zu kurz." && t.IsVisible);
         window.KeyTextInput("cd");
-        Click(window, Find(host, "Einfügen"));
+        window.Click(Find(host, "Einfügen"));
         Assert.Equal("abcd", Done(input));
 
         var cancelled = host.InputAsync("Notizen", "Text:", "alt", multiline: true);
-        Press(window, Key.Escape);
+        window.Key(Key.Escape);
         Assert.Null(Done(cancelled));
     }
 
@@ -98,11 +81,11 @@ public class UiKitTests
         List<(MaterialIconKind Icon, string Title, string? Subtitle)> items =
             [(MaterialIconKind.ViewAgenda, "3 Folien je Seite", "mit Linien"), (MaterialIconKind.ViewGrid, "6 Folien je Seite", null)];
         var pick = host.ChooseAsync("Handzettel", items);
-        Click(window, Find(host, "6 Folien je Seite"));
+        window.Click(Find(host, "6 Folien je Seite"));
         Assert.Equal(1, Done(pick));
 
         var cancelled = host.ChooseAsync("Handzettel", items);
-        Click(window, Find(host, "Abbrechen"));
+        window.Click(Find(host, "Abbrechen"));
         Assert.Equal(-1, Done(cancelled));
     }
 }
