@@ -94,7 +94,7 @@ public sealed partial class MainView : UserControl
         // The snapshot is taken before the canvas mutates the slide, so undo restores the pre-edit
         // state.
         Canvas.BeforeChange += () => _doc.Snapshot(_slideIndex);
-        Canvas.AfterChange += () => { _doc.MarkChanged(); ScheduleThumbs(); };
+        Canvas.AfterChange += () => { _doc.MarkChanged(); ScheduleThumbs(); RefreshProperties(); };
         Canvas.SelectionChanged += () => { RefreshRibbonState(); RefreshProperties(); UpdateStatus(); };
         Canvas.TextStateChanged += RefreshRibbonState;
         Canvas.ContextRequested += ShowCanvasMenu;
@@ -221,6 +221,7 @@ public sealed partial class MainView : UserControl
     private void SetDocument(Document d)
     {
         _doc = d; _doc.Changed += OnDocChanged;
+        HideBackstage();
         _slideIndex = 0;
         Canvas.Show(P, P.Slides[0]);
         RefreshThumbs();

@@ -240,6 +240,7 @@ public sealed partial class SlideCanvas
         var local = slidePt.Transform(SlideRenderer.Transform(el).Invert());
         return el switch
         {
+            ShapeElement { Placeholder: "picture" } => false,
             ShapeElement { IsLine: false } s when s.IsTextBox || s.Placeholder.Length > 0 || !s.Text.IsEmpty =>
                 SlideRenderer.LayoutText(s, _p!.Theme, false).Area.Contains(local),
             TableElement t => new Rect(0, 0, t.W, t.H).Deflate(6).Contains(local),

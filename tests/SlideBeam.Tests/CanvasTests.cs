@@ -42,6 +42,10 @@ public class CanvasTests
         }
 
         public List<Element> Elements => Canvas.Slide!.Elements;
+
+        /// <summary>Der Text des Felds unter dieser Beschriftung im Eigenschaftenbereich.</summary>
+        public string? Field(string label) =>
+            ((Panel)W.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == label).Parent!).Children.OfType<TextBox>().Single().Text;
     }
 
     [AvaloniaFact]
@@ -54,6 +58,8 @@ public class CanvasTests
         ed.Drag(ed.Canvas.Centre(r), new Vector(120, 45));
         Assert.Equal(x + 120 / s, r.X, 6);
         Assert.Equal(y + 45 / s, r.Y, 6);
+        // Der Eigenschaftenbereich zeigt die neue Lage, ohne neu zu wählen.
+        Assert.Equal(r.X.ToString("0.#", System.Globalization.CultureInfo.GetCultureInfo("de-DE")), ed.Field("X"));
 
         ed.W.Key(Key.Z, RawInputModifiers.Control);
         var back = ed.Elements.Single(e => e.Id == r.Id);

@@ -85,6 +85,9 @@ public sealed class CanvasTextTests
         ed.Keys(Key.Left, 2);
         ed.W.Key(Key.Enter);
         Assert.Equal(["ab", "cd"], sub.Text.Paragraphs.Select(p => p.Text));
+        // Up crosses the space after "ab" into the line above and Down comes back, both keeping x.
+        ed.W.Key(Key.Up);
+        ed.W.Key(Key.Down);
         ed.W.Key(Key.Back);
         Assert.Equal("abcd", sub.Text.PlainText);
 
@@ -97,6 +100,19 @@ public sealed class CanvasTextTests
         ed.W.Key(Key.Delete);
         Assert.Equal("acd", sub.Text.PlainText);
         Assert.Contains(sub, ed.C.Slide!.Elements);
+    }
+
+    [AvaloniaFact]
+    public void DoubleClickOnAPicturePlaceholderAsksForAPictureInsteadOfEditing()
+    {
+        var ed = new Editor();
+        ed.W.Menu("Neue Folie (Strg+M)", "Bild mit Text");
+        Element? activated = null;
+        ed.C.ElementActivated += e => activated = e;
+        var picture = ed.Placeholder("picture");
+        ed.DoubleClick(ed.C.Centre(picture));
+        Assert.Null(ed.C.Editing);
+        Assert.Same(picture, activated);
     }
 
     [AvaloniaFact]

@@ -118,6 +118,7 @@ public sealed class JobTests
             again.Tab("Datei");
             again.Button(Path.GetFileName(path));
             Ui.Until(() => again.Title == Path.GetFileName(path) + " – SlideBeam");
+            Assert.DoesNotContain(again.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "ZULETZT VERWENDET");
             var slides = Pres(again).Slides;
             Assert.Equal(3, slides.Count);
             Assert.Equal("Zahlen nennen", slides[1].Notes);

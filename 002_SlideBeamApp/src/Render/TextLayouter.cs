@@ -111,6 +111,10 @@ public sealed class LaidText
         var caret = Caret(pos);
         // Probes 2 DIPs beyond the caret's top or bottom edge, into the neighbouring line.
         var target = new Point(caret.X, dir < 0 ? caret.Y - 2 : caret.Bottom + 2);
+        // Above a paragraph's first line lies the space between paragraphs, which HitTest gives
+        // to the paragraph below: Up probes the last line of the paragraph above instead.
+        if (dir < 0 && pos.Para > 0 && target.Y < Paragraphs[pos.Para].Y)
+            target = target.WithY(Paragraphs[pos.Para - 1].Y + Paragraphs[pos.Para - 1].Height - 1);
         var hit = HitTest(target);
         // On the first/last line, jump to the start/end of the text.
         if (dir < 0 && caret.Y <= Paragraphs[0].Y + 1) return new TextPos(0, 0);
