@@ -79,7 +79,7 @@ public sealed partial class MainView : UserControl
         {
             UpdateOffer? offer;
             try { offer = await UpdateService.CheckAsync(manual); }
-            catch (Exception e) { await ShowError("Die Update-Prüfung ist fehlgeschlagen. Besteht eine Internetverbindung?\n\nDetails: " + e.Message); return; }
+            catch (Exception e) { if (manual) await ShowError("Die Update-Prüfung ist fehlgeschlagen. Besteht eine Internetverbindung?\n\nDetails: " + e.Message); return; }
             if (offer == null)
             {
                 if (manual) await Dialogs.MessageAsync("Updates", "SlideBeam ist auf dem neuesten Stand (Version " + UpdateService.DisplayVersion + ").");

@@ -87,6 +87,22 @@ public class CanvasTests
     }
 
     [AvaloniaFact]
+    public void To_front_and_to_back_keep_the_order_of_the_selected_elements()
+    {
+        var ed = new Editor();
+        var (bottom, middle, r) = (ed.Elements[0], ed.Elements[1], ed.Rect);
+        // Umschalt+Klick nimmt den untersten Platzhalter zum Rechteck dazu.
+        var p = ed.Canvas.At(bottom.X + 10, bottom.Y + 10);
+        ed.W.MouseDown(p, MouseButton.Left, RawInputModifiers.Shift);
+        ed.W.MouseUp(p, MouseButton.Left, RawInputModifiers.Shift);
+        Assert.Equal(2, ed.Canvas.Selected.Count);
+        ed.W.Press<Button>("In den Vordergrund");
+        Assert.Equal([middle, bottom, r], ed.Elements);
+        ed.W.Press<Button>("In den Hintergrund");
+        Assert.Equal([bottom, r, middle], ed.Elements);
+    }
+
+    [AvaloniaFact]
     public void Copy_paste_on_another_slide_delete_and_tab_order()
     {
         var ed = new Editor();

@@ -146,4 +146,17 @@ public sealed class CanvasTextTests
         ed.W.Press<Button>("Aufzählung");
         Assert.Equal(BulletKind.None, sub.Text.Paragraphs[0].Bullet);
     }
+
+    [AvaloniaFact]
+    public void NumberingCountsFromOneOnADeeperLevel()
+    {
+        var ed = new Editor();
+        var sub = ed.Placeholder("subtitle");
+        ed.DoubleClick(ed.C.Centre(sub));
+        ed.W.KeyTextInput("Eins");
+        ed.W.Press<Button>("Nummerierung");
+        foreach (var text in new[] { "Zwei", "Unterpunkt" }) { ed.W.Key(Key.Enter); ed.W.KeyTextInput(text); }
+        ed.W.Key(Key.Tab);
+        Assert.Equal(["1.", "2.", "1."], SlideBeam.App.Render.SlideRenderer.LayoutText(sub, DesignTheme.Klar(), false).Paragraphs.Select(p => p.Bullet));
+    }
 }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO.Compression;
+using System.Xml.Linq;
 using SlideBeam.Core.Formats;
 using SlideBeam.Core.Model;
 using Xunit;
@@ -167,6 +168,32 @@ public class FormatRoundTripTests
             Assert.Contains("rect(0%, 0%, 0%, 12.5%)", content);
         }
         finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
+    public void Pptx_layout_shape_with_the_id_of_an_animated_slide_shape_keeps_its_own_kind_and_no_animation()
+    {
+        var p = new Presentation { Theme = DesignTheme.Klar() };
+        p.Slides.Add(new Slide { Elements = [new ShapeElement { W = 100, H = 50, Animation = AnimationKind.Zoom }] });
+        var ms = new MemoryStream();
+        PresentationFile.Save(ms, p, FileFormat.Pptx, _ => Png);
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Update, true))
+        {
+            // Another program's layout: a flowchart process box with the drawing id 2, as the slide's first shape.
+            var entry = zip.Entries.Single(e => e.FullName.StartsWith("ppt/slideLayouts/") && e.FullName.EndsWith(".xml"));
+            XNamespace pn = "http://schemas.openxmlformats.org/presentationml/2006/main", an = "http://schemas.openxmlformats.org/drawingml/2006/main";
+            XDocument layout;
+            using (var s = entry.Open()) layout = XDocument.Load(s);
+            layout.Descendants(pn + "spTree").Single().Add(new XElement(pn + "sp",
+                new XElement(pn + "nvSpPr", new XElement(pn + "cNvPr", new XAttribute("id", 2), new XAttribute("name", "Prozess")), new XElement(pn + "cNvSpPr"), new XElement(pn + "nvPr")),
+                new XElement(pn + "spPr", new XElement(an + "xfrm", new XElement(an + "off", new XAttribute("x", 0), new XAttribute("y", 0)), new XElement(an + "ext", new XAttribute("cx", 914400), new XAttribute("cy", 914400))),
+                    new XElement(an + "prstGeom", new XAttribute("prst", "flowChartProcess")))));
+            using var w = entry.Open();
+            w.SetLength(0);
+            layout.Save(w);
+        }
+        var back = PresentationFile.Open(new MemoryStream(ms.ToArray()), "x.pptx").Slides[0].Elements.Cast<ShapeElement>();
+        Assert.Equal([(ShapeKind.Rect, AnimationKind.None), (ShapeKind.Rect, AnimationKind.Zoom)], back.Select(e => (e.Shape, e.Animation)));
     }
 
     [Fact]

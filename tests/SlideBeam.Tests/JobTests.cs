@@ -231,6 +231,11 @@ public sealed class JobTests
             w.Press<Button>($"Design „{pick}“");
             Assert.Equal(pick, p.Theme.Name);
             Assert.All(p.Slides.Zip(before), x => Assert.NotEqual(x.Second, Export.Png(p, x.First, 64)));
+            // A colour chosen in the background dialog replaces the design's background on this slide.
+            w.Press<Button>("Hintergrund formatieren");
+            w.Choose(w.GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemsSource is List<string> l && l.Contains("Farbe")), "Farbe");
+            w.Button("Diese Folie");
+            Assert.Equal(FillKind.Solid, Canvas(w).Slide!.Background?.Kind);
 
             // Strg+N asks about the changes first, then offers the designs and the slide size.
             w.Key(Key.N, Ctrl);

@@ -82,7 +82,8 @@ internal static class Pptx
     // Rect/Star5 on round-trip even though Lib has a direct equivalent.
     public static SlideBeam.Core.Model.ShapeKind Kind(string prst) => prst switch {
                 "homePlate"                                                                 => SlideBeam.Core.Model.ShapeKind.Pentagon,
-                "snip1Rect" or "flowChartProcess" or "snipRoundRect" or "round2SameRect" or "round1Rect" => SlideBeam.Core.Model.ShapeKind.RoundRect,
+                "snip1Rect" or "snipRoundRect" or "round2SameRect" or "round1Rect"         => SlideBeam.Core.Model.ShapeKind.RoundRect,
+                "flowChartProcess"                                                          => SlideBeam.Core.Model.ShapeKind.Rect,
                 "flowChartDecision"                                                         => SlideBeam.Core.Model.ShapeKind.Diamond,
                 "flowChartTerminator"                                                       => SlideBeam.Core.Model.ShapeKind.RoundRect,
                 "wedgeRectCallout" or "wedgeEllipseCallout" or "cloudCallout"               => SlideBeam.Core.Model.ShapeKind.Callout,

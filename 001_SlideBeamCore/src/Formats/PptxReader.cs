@@ -265,10 +265,11 @@ public static class PptxReader
     private static void Add(Slide slide, Ctx ctx, XElement e, Element el)
     {
         var id = (uint)L(e.Descendants(Pptx.P + "cNvPr").FirstOrDefault(), "id");
-        // TryAdd keeps the first element registered for an id. Master and layout decorations are
-        // added before the slide's own shapes, so they claim an id first. Elements with id 0 or no
-        // id are never registered.
-        if (id > 0) ctx.ById.TryAdd(id, el);
+        // The last element registered for an id wins. Master and layout decorations are added
+        // before the slide's own shapes, so a slide shape takes over an id that a decoration has
+        // too: timing targets name the slide's shapes. Elements with id 0 or no id are never
+        // registered.
+        if (id > 0) ctx.ById[id] = el;
         slide.Elements.Add(el);
     }
 
@@ -533,7 +534,7 @@ public static class PptxReader
         if (d.Length > 12 && d[8] == 'W' && d[9] == 'E') return "webp";
         if (d.Length > 4 && (d[0] == '<' || (d[0] == 0xEF && d[3] == '<'))) return "svg";
         if (d.Length > 3 && d[0] == 0xD7 && d[1] == 0xCD) return "wmf";
-        if (d.Length > 40 && d[40] == 0x20 && d[41] == 'E') return "emf";
+        if (d.Length > 41 && d[40] == 0x20 && d[41] == 'E') return "emf";
         return "png";
     }
 

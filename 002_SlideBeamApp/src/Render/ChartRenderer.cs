@@ -233,6 +233,14 @@ public static class ChartRenderer
                     ctx.BeginFigure(P(angle, r), true);
                     ctx.ArcTo(P(angle + 180, r), new Size(r, r), 0, false, SweepDirection.Clockwise);
                     ctx.ArcTo(P(angle + 359.9, r), new Size(r, r), 0, false, SweepDirection.Clockwise);
+                    // A doughnut cuts its inner circle out, drawn the other way round.
+                    if (inner > 0)
+                    {
+                        ctx.EndFigure(true);
+                        ctx.BeginFigure(P(angle + 359.9, inner), true);
+                        ctx.ArcTo(P(angle + 180, inner), new Size(inner, inner), 0, false, SweepDirection.CounterClockwise);
+                        ctx.ArcTo(P(angle, inner), new Size(inner, inner), 0, false, SweepDirection.CounterClockwise);
+                    }
                 }
                 else
                 {

@@ -200,7 +200,7 @@ public static class SlideRenderer
         // separator.
         sb.Append(s.W.ToString(CultureInfo.InvariantCulture)).Append('x').Append(s.H.ToString(CultureInfo.InvariantCulture))
           .Append(s.Shape).Append(prompt).Append(theme.Name).Append(theme.HeadingFont).Append(theme.BodyFont)
-          .Append(theme.Color("text")).Append(theme.Color("accent1")).Append(s.Fill.Kind).Append(s.Fill.Color)
+          .Append(theme.Color("text")).Append(theme.Color("accent1")).Append(s.Fill.Kind).Append(s.Fill.Color).Append(s.Fill.Color2)
           .Append(s.Text.Anchor).Append(s.Text.ShrinkToFit).Append(s.Text.Heading)
           .Append(s.Text.InsetLeft).Append(s.Text.InsetTop).Append(s.Text.InsetRight).Append(s.Text.InsetBottom);
         foreach (var para in s.Text.Paragraphs)

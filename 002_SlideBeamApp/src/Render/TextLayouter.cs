@@ -264,8 +264,8 @@ public static class TextLayouter
                     start += r.Text.Length;
                 }
             }
-            // Numbered list counters reset at non-numbered paragraphs.
-            if (p.Level != olPrevLevel || p.Bullet != BulletKind.Number) { if (p.Bullet != BulletKind.Number) olCounter = 0; }
+            // Numbered list counters reset at non-numbered paragraphs and when the level changes.
+            if (p.Level != olPrevLevel || p.Bullet != BulletKind.Number) olCounter = 0;
             olPrevLevel = p.Level;
 
             // Empty paragraphs draw no bullet. The pre-increment numbers the first item 1.

@@ -120,7 +120,7 @@ public static class Export
                 const double margin = 60, gap = 26;
                 // From six per page on, two columns: six gives a 2×3 grid.
                 var cols = per >= 6 ? 2 : 1;
-                var rows = per / cols;
+                var rows = (per + cols - 1) / cols;
                 var cellW = (793.7 - 2 * margin - (cols - 1) * gap) / cols;
                 // The notes layout uses a fixed 449-unit slide cell and leaves the rest for text.
                 var cellH = perPage == 0 ? 449 : (1122.5 - 2 * margin - (rows - 1) * gap) / rows;

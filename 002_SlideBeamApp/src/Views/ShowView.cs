@@ -43,9 +43,9 @@ public sealed class ShowView : Control
         InvalidateVisual();
         // Coalesces requests so at most one animation-frame callback is pending, however often
         // Changed fires between frames.
-        if (_frameRequested) return;
+        if (_frameRequested || TopLevel.GetTopLevel(this) is not { } top) return;
         _frameRequested = true;
-        TopLevel.GetTopLevel(this)?.RequestAnimationFrame(_ =>
+        top.RequestAnimationFrame(_ =>
         {
             _frameRequested = false;
             // Frames chain only while Tick returns true; otherwise one last redraw is made and the
@@ -266,8 +266,9 @@ public sealed class ShowView : Control
     protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
     {
         base.OnPointerWheelChanged(e);
-        // Wheel down (negative Y) advances.
-        if (e.Delta.Y < 0) _c.Next(); else _c.Previous();
+        if (!Interactive) return;
+        // Wheel down (negative Y) advances, wheel up goes back.
+        if (e.Delta.Y < 0) _c.Next(); else if (e.Delta.Y > 0) _c.Previous();
         e.Handled = true;
     }
 
