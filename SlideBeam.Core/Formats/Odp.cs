@@ -162,11 +162,11 @@ public static class Odp
                     // restores X, Y and the 90°. svg:x and svg:y are only written when there is no
                     // rotation.
                     double cx0 = e.X + e.W / 2, cy0 = e.Y + e.H / 2;
-                    double nxw = cx0 - (e.W / 2 * Math.Cos(rad) + e.H / 2 * Math.Sin(rad));
-                    double nyw = cy0 - (-e.W / 2 * Math.Sin(rad) + e.H / 2 * Math.Cos(rad));
+                    double translateX = cx0 - (e.W / 2 * Math.Cos(rad) + e.H / 2 * Math.Sin(rad));
+                    double translateY = cy0 - (-e.W / 2 * Math.Sin(rad) + e.H / 2 * Math.Cos(rad));
                     geom.Add(new XAttribute(Draw + "transform",
                         "rotate (" + rad.ToString("0.######", CultureInfo.InvariantCulture) + ") translate ("
-                        + Cm(nxw) + " " + Cm(nyw) + ")"));
+                        + Cm(translateX) + " " + Cm(translateY) + ")"));
                 }
                 else
                 {
@@ -288,7 +288,7 @@ public static class Odp
                         pictures.Add((chartRel, chartPng, "image/png"));
                         page.Add(new XElement(Draw + "frame",
                             geom,
-                            new XAttribute(Svg + "title", "slidebeam-chart:" + PptxWriter.ChartJson(ch)),
+                            new XAttribute(Svg + "title", PptxWriter.ChartMarker + PptxWriter.ChartJson(ch)),
                             new XElement(Draw + "image",
                                 new XAttribute(Xlink + "href", chartRel), new XAttribute(Xlink + "type", "simple"),
                                 new XAttribute(Xlink + "show", "embed"), new XAttribute(Xlink + "actuate", "onLoad"))));
@@ -303,7 +303,7 @@ public static class Odp
                                         new XAttribute(Style + "column-width",
                                             Cm(t.W * (t.ColumnWidths.Count > c ? t.ColumnWidths[c] : 1d / t.Columns))))]))));
                         }
-                        uint band = t.Accent.Resolve(ctx.theme);
+                        uint accent = t.Accent.Resolve(ctx.theme);
                         for (int r = 0; r < t.Rows; r++)
                         {
                             XElement row = new(Table + "table-row");
@@ -311,9 +311,9 @@ public static class Odp
                             {
                                 // The header row takes the accent colour. With banding, even rows
                                 // get a 30% blend of surface and bg, and odd rows stay unfilled.
-                                uint? cellFill = r == 0 && t.HeaderRow ? band
+                                uint? cellFill = r == 0 && t.HeaderRow ? accent
                                     : t.Banded && r % 2 == 0 ? PptxWriter.Mix(ctx.theme.Color("surface"), ctx.theme.Color("bg"), 0.3)
-                                    : (uint?)null;
+                                    : null;
                                 XElement cellProps = new(Style + "graphic-properties",
                                     cellFill is { } cf
                                         ? new object[] { new XAttribute(Draw + "fill", "solid"), new XAttribute(Draw + "fill-color", Hex(cf)) }
@@ -331,7 +331,7 @@ public static class Odp
                                     if (r == 0 && t.HeaderRow)
                                     {
                                         run.Bold = true;
-                                        run.Color ??= ColorRef.Argb(PptxWriter.ReadableOn(band));
+                                        run.Color ??= ColorRef.Argb(PptxWriter.ReadableOn(accent));
                                     }
                                 }
                                 row.Add(new XElement(Table + "table-cell",
@@ -409,7 +409,7 @@ public static class Odp
             new XElement(Manifest + "file-entry", new XAttribute(Manifest + "full-path", "styles.xml"), new XAttribute(Manifest + "media-type", "text/xml")),
             new XElement(Manifest + "file-entry", new XAttribute(Manifest + "full-path", "meta.xml"), new XAttribute(Manifest + "media-type", "text/xml")),
             pictures.DistinctBy(x => x.Path)
-                .Select(x => (XElement)new XElement(Manifest + "file-entry",
+                .Select(x => new XElement(Manifest + "file-entry",
                     new XAttribute(Manifest + "full-path", x.Path), new XAttribute(Manifest + "media-type", x.Mime))));
 
         // leaveOpen keeps the caller's stream usable after the archive is disposed in finally.
@@ -511,7 +511,7 @@ public static class Odp
                     _ => "start",
                 }),
                 new XAttribute(Fo + "margin-bottom", Cm(p.SpaceAfter * 96 / 72)),
-                new XAttribute(Fo + "line-height", $"{p.LineSpacing * 100:0}%"))!;
+                new XAttribute(Fo + "line-height", $"{p.LineSpacing * 100:0}%"));
             if (p.Level > 0 || p.Bullet != BulletKind.None)
             {
                 // Indentation is 28 dip per level plus one more step for a bullet: level 1 with a
@@ -654,7 +654,7 @@ public static class Odp
                     all.TryAdd(nm, st);
                 }
             }
-            Dictionary<string, string> pageBg = [];
+            Dictionary<string, string> classStyles = [];
             // Only the first master page is scanned. For each presentation:class (title, subtitle,
             // outline…) the first frame's style name is kept, and placeholders inherit from it.
             foreach (XElement fr in styles?
@@ -663,10 +663,10 @@ public static class Odp
                 if ((string?)fr.Attribute(Pres + "class") is { } cls
                     && (string?)fr.Attribute(Pres + "style-name") is { } stName)
                 {
-                    pageBg.TryAdd(cls, stName);
+                    classStyles.TryAdd(cls, stName);
                 }
             }
-            _ctx = new(all, pageBg);
+            _ctx = new(all, classStyles);
 
             Presentation p = new() { Theme = DesignTheme.Klar() };
             // The title is read from meta.xml, where Write puts it as dc:title.
@@ -848,9 +848,9 @@ public static class Odp
         result.AddRange(Chain(styles, (string?)el.Attribute(Draw + "style-name")));
         result.AddRange(Chain(styles, (string?)el.Attribute(Pres + "style-name")));
         if ((string?)el.Attribute(Pres + "class") is { } pc
-            && _ctx is not null && _ctx.ClassStyles.TryGetValue(pc, out string? dl))
+            && _ctx is not null && _ctx.ClassStyles.TryGetValue(pc, out string? classStyle))
         {
-            result.AddRange(Chain(styles, dl));
+            result.AddRange(Chain(styles, classStyle));
         }
         return result;
     }
@@ -859,7 +859,7 @@ public static class Odp
         => sources.Select(st => (string?)st.Element(Style + "graphic-properties")?.Attribute(attr))
             .FirstOrDefault(v => v is not null);
 
-    static Element? ReadElement(XElement el, Dictionary<string, XElement> styles, Func<string, byte[]?> bytes)
+    static Element? ReadElement(XElement el, Dictionary<string, XElement> styles, Func<string, byte[]?> readBytes)
     {
         if (el.Name == Pres + "notes")
         {
@@ -916,12 +916,12 @@ public static class Odp
             if (mTr.Success)
             {
                 double ang = double.Parse(mTr.Groups[1].Value, CultureInfo.InvariantCulture);
-                double ncx = Len(mTr.Groups[2].Value), ncy = Len(mTr.Groups[3].Value);
+                double translateX = Len(mTr.Groups[2].Value), translateY = Len(mTr.Groups[3].Value);
                 // The inverse of the write-side transform, for example 100×50 at 90°. The angle is
                 // −π/2 and the translate is (cx0+25, cy0−50). This gives mx = cx0+25−25 = cx0 and
                 // my = cy0−50+50 = cy0, so fx = cx0−50 and rot = 90.
-                double mx = ncx + (fw / 2 * Math.Cos(ang) + fh / 2 * Math.Sin(ang));
-                double my = ncy + (-fw / 2 * Math.Sin(ang) + fh / 2 * Math.Cos(ang));
+                double mx = translateX + (fw / 2 * Math.Cos(ang) + fh / 2 * Math.Sin(ang));
+                double my = translateY + (-fw / 2 * Math.Sin(ang) + fh / 2 * Math.Cos(ang));
                 fx = mx - fw / 2;
                 fy = my - fh / 2;
                 rot = -ang * 180 / Math.PI;
@@ -934,12 +934,12 @@ public static class Odp
             // The writer stores chart data as JSON after this prefix in svg:title. The element
             // form is accepted as well. Invalid JSON falls through and the frame is read as a
             // plain image.
-            if (title.StartsWith("slidebeam-chart:", StringComparison.Ordinal))
+            if (title.StartsWith(PptxWriter.ChartMarker, StringComparison.Ordinal))
             {
                 ChartElement ch = new() { X = fx, Y = fy, W = fw, H = fh, Rotation = rot };
                 try
                 {
-                    PptxWriter.ReadChartJson(ch, title["slidebeam-chart:".Length..]);
+                    PptxWriter.ReadChartJson(ch, title[PptxWriter.ChartMarker.Length..]);
                     return ch;
                 }
                 catch (System.Text.Json.JsonException)
@@ -947,7 +947,7 @@ public static class Odp
                 }
             }
             // An image whose href does not resolve to a package entry yields no element at all.
-            byte[]? data = bytes((string?)im.Attribute(Xlink + "href"));
+            byte[]? data = readBytes((string?)im.Attribute(Xlink + "href"));
             // fo:clip is read in the writer's form, four percentages top, right, bottom, left.
             // A clip in lengths is ignored.
             double[] crop = [.. Regex.Matches((string?)props.Attribute(Fo + "clip") ?? "", @"([\d.]+)%")
@@ -1160,8 +1160,9 @@ public static class Odp
         s = s.Trim().TrimStart('#');
         // Only six hex digits are accepted, and the result is always opaque: "#1a2b3c" becomes
         // 0xFF1A2B3C. Three-digit or eight-digit forms fail and leave argb at 0.
-        return s.Length == 6 && uint.TryParse(s, NumberStyles.HexNumber, null, out uint rgb)
-            ? (argb = 0xFF000000 | rgb, true).Item2 : false;
+        if (s.Length != 6 || !uint.TryParse(s, NumberStyles.HexNumber, null, out uint rgb)) return false;
+        argb = 0xFF000000 | rgb;
+        return true;
     }
 
     // ===================== Lesezustand und Längen =====================
@@ -1249,7 +1250,7 @@ public static class Odp
     {
         ParagraphState current = new() { para = new Paragraph { Runs = [], Level = level, Bullet = bullet } };
         double indent = 0;
-        if ((string?)pe.Attribute(Text + "style-name") is { } pneNo && state.styles.TryGetValue(pneNo, out XElement? pst))
+        if ((string?)pe.Attribute(Text + "style-name") is { } styleName && state.styles.TryGetValue(styleName, out XElement? pst))
         {
             // Alignment, spacing and indent come from the paragraph's own style only, not from its
             // parents. "right" is accepted alongside "end".
