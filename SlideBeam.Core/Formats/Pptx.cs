@@ -79,7 +79,7 @@ internal static class Pptx
     // PowerPoint's "flowChartProcess"/"flowChartDecision"/"flowChartTerminator"/
     // "wedgeRectCallout"/"wedgeEllipseCallout" and the narrow 4/6/7/10/12-point
     // stars are common in the wild; without these aliases imports drift to
-    // Rect/Star5 on round-trip even though Lib has a direct equivalent.
+    // Rect/Star5 on round-trip even though the model has a direct equivalent.
     public static SlideBeam.Core.Model.ShapeKind Kind(string prst) => prst switch {
                 "homePlate"                                                                 => SlideBeam.Core.Model.ShapeKind.Pentagon,
                 "snip1Rect" or "snipRoundRect" or "round2SameRect" or "round1Rect"         => SlideBeam.Core.Model.ShapeKind.RoundRect,
@@ -98,7 +98,7 @@ internal static class Pptx
     public static string Hex(uint argb) => (argb & 0xFFFFFF).ToString("X6");
 
     // Model color key → theme color slot ("tx1/bg1/accent1..6").
-    public static readonly (string Lib, string Slot)[] ThemeKeys =
+    public static readonly (string Key, string Slot)[] ThemeKeys =
     [
         ("text","tx1"), ("bg","bg1"), ("text2","tx2"), ("bg2","bg2"),
         ("accent1","accent1"), ("accent2","accent2"), ("accent3","accent3"),

@@ -287,14 +287,14 @@ public static class PptxReader
             if (root == null) return null;
             // The list holds all sp elements before all pic elements, so a type match prefers an
             // sp over an earlier pic.
-            var spans = root.Descendants(Pptx.P + "sp").Concat(root.Descendants(Pptx.P + "pic")).ToList();
+            var shapes = root.Descendants(Pptx.P + "sp").Concat(root.Descendants(Pptx.P + "pic")).ToList();
             if (idx != null)
             {
-                var byIdx = spans.FirstOrDefault(s =>
+                var byIdx = shapes.FirstOrDefault(s =>
                     (string?)s.Descendants(Pptx.P + "ph").FirstOrDefault()?.Attribute("idx") == idx);
                 if (byIdx != null) return byIdx;
             }
-            return spans.FirstOrDefault(s =>
+            return shapes.FirstOrDefault(s =>
             {
                 var sph = s.Descendants(Pptx.P + "ph").FirstOrDefault();
                 return sph != null && Norm((string?)sph.Attribute("type") ?? "body") == Norm(type);
@@ -318,11 +318,10 @@ public static class PptxReader
     private static XElement? XfrmOf(XElement e, (XElement? layout, XElement? master) inh)
     {
         // spPr/xfrm → sp/xfrm → Layout → Master
-        var x = e.Element(Pptx.P + "spPr")?.Element(Pptx.A + "xfrm")
+        return e.Element(Pptx.P + "spPr")?.Element(Pptx.A + "xfrm")
                 ?? e.Element(Pptx.P + "xfrm")
                 ?? inh.layout?.Element(Pptx.P + "spPr")?.Element(Pptx.A + "xfrm")
                 ?? inh.master?.Element(Pptx.P + "spPr")?.Element(Pptx.A + "xfrm");
-        return x;
     }
 
     /// <summary>Position/Größe eines Objekts (Alternate-Content/Gruppe natürlich schon eingerechnet).</summary>
@@ -477,11 +476,11 @@ public static class PptxReader
         var cNv = e.Descendants(Pptx.P + "cNvPr").FirstOrDefault();
         var descr = (string?)cNv?.Attribute("descr") ?? "";
         // unsere eigene Diagramm-Kodierung
-        if (descr.StartsWith("slidebeam-chart:", StringComparison.Ordinal))
+        if (descr.StartsWith(PptxWriter.ChartMarker, StringComparison.Ordinal))
         {
             var ch = new ChartElement { Link = cNv?.Element(Pptx.A + "hlinkClick") is { } cl ? Rel(part, (string?)cl.Attribute(Pptx.R + "id")) : null };
             SetBounds(ch, XfrmOf(e, inh), xf);
-            try { PptxWriter.ReadChartJson(ch, descr["slidebeam-chart:".Length..]); return ch; }
+            try { PptxWriter.ReadChartJson(ch, descr[PptxWriter.ChartMarker.Length..]); return ch; }
             catch (System.Text.Json.JsonException) { /* Grafik bleibt stehen */ }
         }
         var relId = (string?)e.Element(Pptx.P + "blipFill")?.Element(Pptx.A + "blip")?.Attribute(Pptx.R + "embed");
@@ -606,8 +605,8 @@ public static class PptxReader
             return table;
         }
         // Diagramm
-        var uri = (string?)gd.Elements().FirstOrDefault(x => x.Name.LocalName == "chart")?.Attribute(Pptx.R + "id");
-        if (uri != null && part.TryGetPartById(uri, out var rp) && rp is ChartPart cp)
+        var relId = (string?)gd.Elements().FirstOrDefault(x => x.Name.LocalName == "chart")?.Attribute(Pptx.R + "id");
+        if (relId != null && part.TryGetPartById(relId, out var rp) && rp is ChartPart cp)
         {
             var ch = ReadChart(Load(cp));
             if (ch != null) { SetBounds(ch, xfrm, xf); return ch; }

@@ -188,16 +188,16 @@ public static class PptxWriter
         // target spid points at this shape.
         var id = ctx.NextId++;
         if (e.Animation != AnimationKind.None) ctx.Animations.Add((id, e.Animation));
-        var nvPr = new XElement(P + "cNvPr", new XAttribute("id", id), new XAttribute("name", name));
-        if (descr != null) nvPr.Add(new XAttribute("descr", descr));
+        var cNvPr = new XElement(P + "cNvPr", new XAttribute("id", id), new XAttribute("name", name));
+        if (descr != null) cNvPr.Add(new XAttribute("descr", descr));
         if (!string.IsNullOrEmpty(e.Link))
         {
             var rel = ctx.Part.AddHyperlinkRelationship(new Uri(e.Link!, UriKind.RelativeOrAbsolute), true);
-            nvPr.Add(new XElement(A + "hlinkClick", new XAttribute(R + "id", rel.Id)));
+            cNvPr.Add(new XElement(A + "hlinkClick", new XAttribute(R + "id", rel.Id)));
         }
         // The "nv" element has no namespace and never reaches the XML: it only carries the parts.
         // Callers copy its children into the real nvSpPr, nvPicPr or nvGraphicFramePr.
-        return new XElement("nv", nvPr, cnv, new XElement(P + "nvPr"));
+        return new XElement("nv", cNvPr, cnv, new XElement(P + "nvPr"));
     }
 
     /// <summary>
@@ -411,11 +411,11 @@ public static class PptxWriter
                 par.Level > 0 ? new XAttribute("lvl", par.Level) : null);
             // 28 per level, converted with Pptx.Emu like all other model lengths. A bulleted
             // level-1 paragraph gets marL 56 and indent −28, so the bullet hangs in the first 28.
-            var indentEmu = 28.0; // pro Ebene
+            var indentPerLevel = 28.0;
             if (par.Bullet != BulletKind.None)
-                pPr.Add(new XAttribute("marL", Pptx.Emu(indentEmu * (par.Level + 1))),
-                    new XAttribute("indent", -Pptx.Emu(indentEmu)));
-            else if (par.Level > 0) pPr.Add(new XAttribute("marL", Pptx.Emu(indentEmu * par.Level)), new XAttribute("indent", 0));
+                pPr.Add(new XAttribute("marL", Pptx.Emu(indentPerLevel * (par.Level + 1))),
+                    new XAttribute("indent", -Pptx.Emu(indentPerLevel)));
+            else if (par.Level > 0) pPr.Add(new XAttribute("marL", Pptx.Emu(indentPerLevel * par.Level)), new XAttribute("indent", 0));
             // Line spacing is a factor in 100000ths, e.g. 1.2 → 120000. Paragraph spacing is in
             // hundredths of a point, e.g. 6 → 600. spcAft is always written, spcBef only when
             // positive.
@@ -484,7 +484,7 @@ public static class PptxWriter
     {
         // Theme keys found in Pptx.ThemeKeys become scheme colours and follow the theme. Unknown
         // keys fall back to the resolved RGB.
-        if (c.IsTheme && Pptx.ThemeKeys.FirstOrDefault(k => k.Item1 == c.ThemeKey).Item2 is { } sc)
+        if (c.IsTheme && Pptx.ThemeKeys.FirstOrDefault(k => k.Key == c.ThemeKey).Slot is { } sc)
             return new XElement(A + "schemeClr", new XAttribute("val", sc));
         var argb = c.Resolve(ctx.Theme);
         var a = new XElement(A + "srgbClr", new XAttribute("val", Pptx.Hex(argb)));
@@ -509,8 +509,7 @@ public static class PptxWriter
             // Empty or missing image data fails this case and ends up as noFill.
             case FillKind.Image when f.Image is { Length: > 0 } data:
             {
-                var pt = Sniff(data);
-                var img = ctx.Part.AddImagePart(pt);
+                var img = ctx.Part.AddImagePart(Sniff(data));
                 using (var ms = new MemoryStream(data)) img.FeedData(ms);
                 var blip = new XElement(A + "blip", new XAttribute(R + "embed", ctx.Part.GetIdOfPart(img)));
                 // Dimming is negative brightness, e.g. 0.3 → bright −30000.
@@ -521,11 +520,11 @@ public static class PptxWriter
                     // Both scales come from the pixel width, so aspect is kept. E.g. Tile 200 on a
                     // 400-px-wide image → 50000. If the size is unknown, the image is stretched
                     // instead.
-                    if (size is { Item1: > 0 } s) return new XElement(A + "blipFill",
+                    if (size is { W: > 0 } s) return new XElement(A + "blipFill",
                         new XAttribute("dpi", 0), new XAttribute("rotWithShape", "1"), blip,
                         new XElement(A + "srcRect"),
                         new XElement(A + "tile", new XAttribute("tx", 0), new XAttribute("ty", 0),
-                            new XAttribute("sx", Pptx.I(f.Tile / s.Item1 * 100000)), new XAttribute("sy", Pptx.I(f.Tile / s.Item1 * 100000)),
+                            new XAttribute("sx", Pptx.I(f.Tile / s.W * 100000)), new XAttribute("sy", Pptx.I(f.Tile / s.W * 100000)),
                             new XAttribute("flip", "none"), new XAttribute("algn", "tl")));
                 }
 
@@ -578,7 +577,7 @@ public static class PptxWriter
         {
             // The preset numbers only label the effect. What is played is the visibility set plus
             // the animEffect filter below: "wipe(left)" for Wipe, "fade" for every other kind.
-            var (pres, sub, cls) = kind switch
+            var (preset, sub, cls) = kind switch
             {
                 AnimationKind.FlyUp => (2, 4, "entr"), AnimationKind.FlyLeft => (2, 8, "entr"),
                 AnimationKind.Zoom => (53, 16, "entr"), AnimationKind.Wipe => (22, 8, "entr"),
@@ -606,7 +605,7 @@ public static class PptxWriter
                 new XElement(P + "childTnLst", new XElement(P + "par", new XElement(P + "cTn", new XAttribute("id", newId++),
                     new XAttribute("fill", "hold"), new XElement(P + "stCondLst", new XElement(P + "cond",
                         new XAttribute("delay", "0"))), new XElement(P + "childTnLst", new XElement(P + "par",
-                    new XElement(P + "cTn", new XAttribute("id", newId++), new XAttribute("presetID", pres),
+                    new XElement(P + "cTn", new XAttribute("id", newId++), new XAttribute("presetID", preset),
                         new XAttribute("presetClass", cls), new XAttribute("presetSubtype", sub), new XAttribute("fill", "hold"), new XAttribute("nodeType", "clickEffect"),
                         new XElement(P + "stCondLst", new XElement(P + "cond", new XAttribute("delay", "0"))), inner)))))))));
         }
@@ -625,7 +624,7 @@ public static class PptxWriter
     public static string ChartJson(ChartElement c) => JsonSerializer.Serialize(new
     {
         kind = c.Chart.ToString(), title = c.ChartTitle, values = c.ShowValues, legend = c.ShowLegend,
-        categories = c.Categories, series = c.Series.Select(s => new { name = s.Item1, values = s.Item2 }),
+        categories = c.Categories, series = c.Series.Select(s => new { name = s.Name, values = s.Values }),
     });
 
     /// <summary>

@@ -54,13 +54,13 @@ public static class UpdateCheck
         // as version 0.
         if (version.Length == 0
             || !p.TryGetProperty("files", out var files)
-            || !files.TryGetProperty(fileKey, out var exe)) return null;
+            || !files.TryGetProperty(fileKey, out var fileEntry)) return null;
         // The digest is lowercased before the length check, so the offer always carries it in
         // lowercase.
-        string sha = Str(exe, "sha256").ToLowerInvariant();
-        string url = Str(exe, "archive_url");
+        string sha = Str(fileEntry, "sha256").ToLowerInvariant();
+        string url = Str(fileEntry, "archive_url");
         // "archive_url" wins when present; "url" is only the fallback.
-        if (url.Length == 0) url = Str(exe, "url");
+        if (url.Length == 0) url = Str(fileEntry, "url");
         // Relative URLs and every scheme other than https (for example http) yield null, not an
         // offer.
         if (sha.Length != 64 || !Uri.TryCreate(url, UriKind.Absolute, out var uri)
@@ -78,7 +78,7 @@ public static class UpdateCheck
         // An older version, or the same version with a matching commit, gives null.
         if (cmp <= 0 && !iconUpdate) return null;
         // A missing or non-integer size becomes 0.
-        long size = exe.TryGetProperty("size", out var sp) && sp.TryGetInt64(out long s) ? s : 0;
+        long size = fileEntry.TryGetProperty("size", out var sp) && sp.TryGetInt64(out long s) ? s : 0;
         // A missing "built_at" reads as "", which fails to parse and yields null.
         var builtAt = DateTimeOffset.TryParse(Str(p, "built_at"), out var b) ? b : (DateTimeOffset?)null;
         string label = Str(p, "version_label");
