@@ -151,16 +151,16 @@ public sealed partial class MainView : UserControl
         _props.Children.Add(Head("POSITION UND GRÖSSE"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,*"), RowDefinitions = new RowDefinitions("Auto,6,Auto,6,Auto") };
-        grid.Children.Add(Place(Row2("X", Num(e.X, v => e.X = v, "0.#")), 0, 0));
-        grid.Children.Add(Place(Row2("Y", Num(e.Y, v => e.Y = v, "0.#")), 0, 2));
-        grid.Children.Add(Place(Row2("Breite", Num(e.W, v => e.W = v, "0.#")), 2, 0));
-        grid.Children.Add(Place(Row2("Höhe", Num(e.H, v => e.H = v, "0.#")), 2, 2));
+        grid.Children.Add(Place(LabeledField("X", Num(e.X, v => e.X = v, "0.#")), 0, 0));
+        grid.Children.Add(Place(LabeledField("Y", Num(e.Y, v => e.Y = v, "0.#")), 0, 2));
+        grid.Children.Add(Place(LabeledField("Breite", Num(e.W, v => e.W = v, "0.#")), 2, 0));
+        grid.Children.Add(Place(LabeledField("Höhe", Num(e.H, v => e.H = v, "0.#")), 2, 2));
         // Lines get no rotation or opacity fields.
         if (e is not ShapeElement { IsLine: true })
         {
-            grid.Children.Add(Place(Row2("Drehung °", Num(e.Rotation, v => e.Rotation = v, "0.#")), 4, 0));
+            grid.Children.Add(Place(LabeledField("Drehung °", Num(e.Rotation, v => e.Rotation = v, "0.#")), 4, 0));
             // Opacity is stored as a fraction and shown as percent, so 0.5 appears as 50.
-            grid.Children.Add(Place(Row2("Deckkraft %", Num(e.Opacity * 100, v => e.Opacity = v / 100.0, "0")), 4, 2));
+            grid.Children.Add(Place(LabeledField("Deckkraft %", Num(e.Opacity * 100, v => e.Opacity = v / 100.0, "0")), 4, 2));
         }
         _props.Children.Add(grid);
 
@@ -183,7 +183,7 @@ public sealed partial class MainView : UserControl
                 {
                     // The field shows percent while the element stores a fraction; entering 30
                     // stores 0.3, and each side is capped at 0.95.
-                    crop.Children.Add(Place(Row2(label, Num(value * 100, v => set(Math.Clamp(v / 100, 0, 0.95)))), row, col));
+                    crop.Children.Add(Place(LabeledField(label, Num(value * 100, v => set(Math.Clamp(v / 100, 0, 0.95)))), row, col));
                 }
                 CropField("Links", i.CropLeft, v => i.CropLeft = v, 0, 0);
                 CropField("Rechts", i.CropRight, v => i.CropRight = v, 0, 2);

@@ -259,7 +259,7 @@ public sealed partial class MainView : UserControl
         tb.KeyDown += (_, e) => { if (e.Key == Key.Return) Focus(); };
         tb.LostFocus += (_, _) =>
         {
-            var parsed = FileDialog.ParseNumber(tb.Text);
+            var parsed = InputParser.ParseNumber(tb.Text);
             // Input that cannot be parsed restores the original text and changes nothing.
             if (parsed is not { } v) { tb.Text = value.ToString(format, System.Globalization.CultureInfo.GetCultureInfo("de-DE")); return; }
             // Leaving the box without a real change takes no undo snapshot.

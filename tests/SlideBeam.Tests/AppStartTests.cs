@@ -116,7 +116,7 @@ public sealed class AppStartTests
     [Fact]
     public void ParseNumber_ReadsGermanNumbers_AndRefusesText()
     {
-        Assert.Equal(12.5, FileDialog.ParseNumber("12,5"));
-        Assert.Null(FileDialog.ParseNumber("abc"));
+        Assert.Equal(12.5, InputParser.ParseNumber("12,5"));
+        Assert.Null(InputParser.ParseNumber("abc"));
     }
 }

@@ -98,7 +98,7 @@ public static class UiKit
     }
 
     /// <summary>Beschriftung über einem Feld.</summary>
-    public static Control Row2(string label, Control control)
+    public static Control LabeledField(string label, Control control)
     {
         var panel = new StackPanel { Spacing = 3 };
         panel.Children.Add(new TextBlock { Text = label, FontSize = 12, Classes = { "dim" } });

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace SlideBeam.App;
 
 /// <summary>Reading what the user typed into the editor's fields.</summary>
-public static class FileDialog
+public static class InputParser
 {
     private static readonly CultureInfo German = CultureInfo.GetCultureInfo("de-DE");
 
