@@ -11,7 +11,7 @@ using TextRun = SlideBeam.Core.Model.TextRun;
 namespace SlideBeam.App;
 
 /// <summary>
-/// Teil 2 des Canvas: Text direkt auf der Folie bearbeiten — in Formen und in Tabellenzellen.
+/// Textbearbeitung des Canvas: Text direkt auf der Folie bearbeiten — in Formen und in Tabellenzellen.
 /// Caret und Auswahl sind TextPos im TextBody; die Geometrie kommt aus LaidText.
 /// </summary>
 public sealed partial class SlideCanvas
@@ -262,7 +262,7 @@ public sealed partial class SlideCanvas
         if (hit != null && hit != Editing) { EndEdit(); return false; }
         int row = _row, col = _col;
         if (TextAt(slidePt, true) is not { } pos) { EndEdit(); return false; }
-        // Right click: the context menu of part 1, caret stays.
+        // Right click: the canvas context menu (SlideCanvas.cs), caret stays.
         if (!left) { (_row, _col) = (row, col); return false; }
         if (e.ClickCount >= 2)
         {

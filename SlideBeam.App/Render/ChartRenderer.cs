@@ -212,7 +212,7 @@ public static class ChartRenderer
         if (total <= 0) return;
         double r = Math.Min(area.Width, area.Height) / 2 - 4;
         var center = new Point(area.X + area.Width / 2, area.Y + area.Height / 2);
-        Point P(double deg, double rad) => new(center.X + rad * Math.Cos(deg * Math.PI / 180), center.Y + rad * Math.Sin(deg * Math.PI / 180));
+        Point P(double deg, double radius) => new(center.X + radius * Math.Cos(deg * Math.PI / 180), center.Y + radius * Math.Sin(deg * Math.PI / 180));
 
         // Starts at 12 o'clock. With y pointing down, increasing angles run clockwise.
         double angle = -90;
@@ -264,7 +264,7 @@ public static class ChartRenderer
             {
                 // The label sits mid-ring for a doughnut, or at 62% of the radius for a pie.
                 double mid = (angle + sweep / 2) * Math.PI / 180, lr = inner > 0 ? (r + inner) / 2 : r * 0.62;
-                var pct = Label($"{series[i] / total * 100:0} %", fs * 0.9, TextLayouter.DefaultTextColor(t, (uint?)SeriesColor(t, i)), true);
+                var pct = Label($"{series[i] / total * 100:0} %", fs * 0.9, TextLayouter.DefaultTextColor(t, SeriesColor(t, i)), true);
                 pct.Draw(dc, new Point(center.X + lr * Math.Cos(mid) - pct.Width / 2, center.Y + lr * Math.Sin(mid) - pct.Height / 2));
             }
             angle += sweep;

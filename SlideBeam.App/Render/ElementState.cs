@@ -1,7 +1,7 @@
 namespace SlideBeam.App.Render
 {
     /// <summary>
-    /// Состояние элемента в момент t (анимация + прогрессивное раскрытие).
+    /// Zustand eines Elements zum Zeitpunkt t (Animation und schrittweises Aufdecken).
     /// </summary>
     public readonly record struct ElementState(
         double Opacity, double OffsetX, double OffsetY, double Scale, double Reveal);

@@ -39,7 +39,7 @@ public static class Fonts
         {
             resolved = new FontFamily($"{Collection}#{name}");
         }
-        else if (System.Contains(name))
+        else if (InstalledFonts.Contains(name))
         {
             resolved = new FontFamily(name);  // system font, used as-is
         }
@@ -100,14 +100,14 @@ public static class Fonts
         "Cambria", "Garamond", "Courier New", "Consolas", "Roboto", "Open Sans", "Montserrat",
     };
 
-    private static HashSet<string>? _system;
-    private static HashSet<string> System
+    private static HashSet<string>? _installedFonts;
+    private static HashSet<string> InstalledFonts
     {
         get
         {
             // Built once. If enumeration fails, the empty set stays cached, so every non-embedded
             // name goes through substitution.
-            if (_system is not null) return _system;
+            if (_installedFonts is not null) return _installedFonts;
             var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
@@ -119,7 +119,7 @@ public static class Fonts
                 // Enumeration can fail on headless or fontless systems; fall back to
                 // substitution rather than crashing layout.
             }
-            return _system = set;
+            return _installedFonts = set;
         }
     }
 }

@@ -228,7 +228,7 @@ namespace SlideBeam.App.Render
             return g;
         }
 
-        /// <summary>Область текста внутри фигуры.</summary>
+        /// <summary>Textbereich innerhalb der Form.</summary>
         public static Rect TextArea(ShapeKind kind, double w, double h) => kind switch
         {
             ShapeKind.Ellipse => new Rect(w * 0.146, h * 0.146, w * 0.708, h * 0.708),

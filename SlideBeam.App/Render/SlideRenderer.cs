@@ -233,17 +233,17 @@ public static class SlideRenderer
         }
         var geom = ShapeGeometry.Build(s.Shape, s.W, s.H, s.Corner);
         var brush = Fill(s.Fill, theme);
-        var pen2 = s.LineColor is { } lc
+        var outline = s.LineColor is { } lc
             ? new Pen(TextLayouter.Brush(lc.Resolve(theme)), s.LineWidth, Dash(s.Dash), PenLineCap.Flat, PenLineJoin.Round)
             : null;
         // A shadow is drawn only when the shape has a fill or an outline to cast it.
-        if (s.Shadow && (brush != null || pen2 != null)) DrawShadow(dc, geom);
-        if (brush != null || pen2 != null) dc.DrawGeometry(brush, pen2, geom);
+        if (s.Shadow && (brush != null || outline != null)) DrawShadow(dc, geom);
+        if (brush != null || outline != null) dc.DrawGeometry(brush, outline, geom);
         var ph = opts.ShowPlaceholders && s.Placeholder.Length > 0 && s.Text.IsEmpty;
-        if (ph && brush == null && pen2 == null)
+        if (ph && brush == null && outline == null)
         {
             // Platzhalterumriss — nur bei eingeblendeten Platzhaltern
-            dc.DrawRectangle(null, new Pen(TextLayouter.Brush((uint)theme.Color("text2") & 0xFFFFFFu | 0x90000000u), 1.5, new DashStyle(new double[] { 4, 4 }, 0)), new Rect(0, 0, s.W, s.H), 6, 6);
+            dc.DrawRectangle(null, new Pen(TextLayouter.Brush(theme.Color("text2") & 0xFFFFFFu | 0x90000000u), 1.5, new DashStyle(new double[] { 4, 4 }, 0)), new Rect(0, 0, s.W, s.H), 6, 6);
         }
         // The accent bar appears only on filled-less title placeholders with text. It sits 6 px
         // below the last paragraph but no lower than H − 2, and is 120 px wide, hence −60 when
@@ -255,7 +255,7 @@ public static class SlideRenderer
             if (last != null)
             {
                 var ly = Math.Min(s.H - 2, last.Y + last.Height + 6);
-                var cx = s.Text.Paragraphs[0].Align == HAlign.Center ? s.W / 2 - 60 : laid.Area.X;
+                var barX = s.Text.Paragraphs[0].Align == HAlign.Center ? s.W / 2 - 60 : laid.Area.X;
                 var grad = new LinearGradientBrush
                 {
                     StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
@@ -264,7 +264,7 @@ public static class SlideRenderer
                 grad.GradientStops.Add(new(Avalonia.Media.Color.FromUInt32(theme.Color("accent1")), 0));
                 grad.GradientStops.Add(new(Avalonia.Media.Color.FromUInt32(theme.Color("accent2")), .55));
                 grad.GradientStops.Add(new(Avalonia.Media.Color.FromUInt32(theme.Color("accent3")), 1));
-                dc.FillRectangle(grad, new Rect(cx, ly, 120, 4), 2);
+                dc.FillRectangle(grad, new Rect(barX, ly, 120, 4), 2);
             }
         }
         // The element whose Id equals SkipText gets its shape but no text.
@@ -368,7 +368,7 @@ public static class SlideRenderer
             cols[c] = t.W * (t.ColumnWidths.Count == C ? t.ColumnWidths[c] : 1) / Math.Max(1e-4, sum);
         var cells = new LaidText[R, C];
         var rows = new double[R];
-        double fallback = t.H / Math.Max(1, R);
+        double minRowHeight = t.H / Math.Max(1, R);
         uint accent = t.Accent.Resolve(theme);
         for (int r = 0; r < R; r++)
         {
@@ -393,7 +393,7 @@ public static class SlideRenderer
             }
             // A row is never shorter than an equal share of H, so the table grows past H only when
             // cell content needs more room.
-            rows[r] = Math.Max(fallback, h);
+            rows[r] = Math.Max(minRowHeight, h);
         }
         return (rows, cols, cells);
     }
@@ -422,7 +422,7 @@ public static class SlideRenderer
                 // This subtracts the same 12 px that was added to the row height, so text sits
                 // centred in rows taller than their content.
                 double ty = y + (rows[r] - laid.ContentHeight - 12) / 2; // vertikal zentriert
-                using var clip = dc.PushTransform(Matrix.CreateTranslation(x, ty));
+                using var cellTransform = dc.PushTransform(Matrix.CreateTranslation(x, ty));
                 laid.Draw(dc);
                 x += cols[c];
             }

@@ -50,8 +50,8 @@ public sealed class LaidText
                 // Baseline-align with the paragraph's first line.
                 var firstLine = p.Layout.TextLines.FirstOrDefault();
                 // A layout without lines falls back to the bullet size as its baseline.
-                double blBaseline = firstLine?.Baseline ?? p.BulletSize;
-                b.Draw(dc, new Point(p.BulletX, p.Y + blBaseline - b.TextLines[0].Baseline));
+                double firstBaseline = firstLine?.Baseline ?? p.BulletSize;
+                b.Draw(dc, new Point(p.BulletX, p.Y + firstBaseline - b.TextLines[0].Baseline));
             }
             p.Layout.Draw(dc, new Point(p.X, p.Y));
         }
@@ -237,11 +237,11 @@ public static class TextLayouter
             if (prompting && p == body.Paragraphs[0])
             {
                 text = prompt;
-                var fam = Fonts.Typeface(runs[0].Font ?? defFont, runs[0].Bold, runs[0].Italic);
+                var promptFace = Fonts.Typeface(runs[0].Font ?? defFont, runs[0].Bold, runs[0].Italic);
                 // Keeps the default RGB at half alpha (0x80).
                 var c = Brush((defColor & 0x00FFFFFFu) | 0x80000000u);
                 spans.Add(new ValueSpan<TextRunProperties>(0, text.Length,
-                    new GenericTextRunProperties(fam, (runs[0].Size > 0 ? runs[0].Size : 18) * PtToDip * scale,
+                    new GenericTextRunProperties(promptFace, (runs[0].Size > 0 ? runs[0].Size : 18) * PtToDip * scale,
                         null, c)));
             }
             else

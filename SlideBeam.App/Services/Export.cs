@@ -167,7 +167,7 @@ public static class Export
                         {
                             var notes = new TextBlock
                             {
-                                Text = slide.Notes.Length > 0 ? slide.Notes : "",
+                                Text = slide.Notes,
                                 Width = nWidth,
                                 TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                 FontSize = 14,

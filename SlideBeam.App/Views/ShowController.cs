@@ -28,8 +28,8 @@ public sealed class ShowController
     public event Action? Finished;
 
     public readonly Stopwatch Clock = Stopwatch.StartNew();   // Wiedergabezeit: Medien, laufende Animationen
-    private readonly Stopwatch _tr = new();
-    private double _trDuration = 0.5;
+    private readonly Stopwatch _transitionClock = new();
+    private double _transitionDuration = 0.5;
     private readonly Stopwatch _anim = new();
     /// <summary>Freihandlinien je Folie.</summary>
     public readonly Dictionary<int, List<List<Point>>> Ink = new();
@@ -119,9 +119,9 @@ public sealed class ShowController
         else
         {
             // The lower bound also keeps Tick from dividing by zero.
-            _trDuration = Math.Clamp(Current.TransitionSeconds, 0.15, 3.0);
+            _transitionDuration = Math.Clamp(Current.TransitionSeconds, 0.15, 3.0);
             TransitionT = 0;
-            _tr.Restart();
+            _transitionClock.Restart();
         }
         ScheduleAdvance();
         Changed?.Invoke();
@@ -141,7 +141,7 @@ public sealed class ShowController
         {
             // The wait starts after the transition, so AdvanceAfter 5 with a 0.8 s transition
             // gives 5.8 s.
-            _advance.Interval = TimeSpan.FromSeconds(s.AdvanceAfter + (TransitionT < 1 ? _trDuration : 0));
+            _advance.Interval = TimeSpan.FromSeconds(s.AdvanceAfter + (TransitionT < 1 ? _transitionDuration : 0));
             _advance.Start();
         }
     }
@@ -152,7 +152,7 @@ public sealed class ShowController
         bool active = false;
         if (TransitionT < 1)
         {
-            TransitionT = Math.Min(1, _tr.Elapsed.TotalSeconds / _trDuration);
+            TransitionT = Math.Min(1, _transitionClock.Elapsed.TotalSeconds / _transitionDuration);
             if (TransitionT >= 1) FromPosition = null;
             active = true;
         }

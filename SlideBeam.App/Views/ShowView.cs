@@ -248,8 +248,7 @@ public sealed class ShowView : Control
         // Elements are walked from last to first so that the topmost drawn element is hit first.
         foreach (var el in Enumerable.Reverse(_c.Current.Elements))
         {
-            var inv = SlideRenderer.Transform(el).Invert();
-            var local = inv.Transform(p);
+            var local = SlideRenderer.Transform(el).Invert().Transform(p);
             // The bounds test uses the element's own coordinates after the inverse transform,
             // which handles rotation and scale.
             if (local.X < 0 || local.Y < 0 || local.X > el.W || local.Y > el.H) continue;
