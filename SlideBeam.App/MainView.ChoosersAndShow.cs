@@ -27,7 +27,7 @@ public sealed partial class MainView : UserControl
     private async Task ChooseDesignAsync()
     {
         var designs = Designs();
-        var grid = new WrapPanel();
+        var gallery = new WrapPanel();
         DesignTheme? chosen = null;
         foreach (var design in designs)
         {
@@ -43,9 +43,9 @@ public sealed partial class MainView : UserControl
                 chosen = design;
                 Dialogs.CancelTop();
             };
-            grid.Children.Add(btn);
+            gallery.Children.Add(btn);
         }
-        await Dialogs.ShowAsync("Design", grid, new[] { "Schließen" }, -1, 0, null, null, 680, true);
+        await Dialogs.ShowAsync("Design", gallery, new[] { "Schließen" }, -1, 0, null, null, 680, true);
         // Applied after the dialog has closed.
         if (chosen is not null)
             ApplyDesign(chosen);
@@ -119,7 +119,7 @@ public sealed partial class MainView : UserControl
         if (text is null || text == s.Notes)
             return;
         // The snapshot is taken before the notes change, so it captures the previous text.
-        _doc!.Snapshot(_slideIndex);
+        _doc.Snapshot(_slideIndex);
         s.Notes = text;
         _doc.MarkChanged();
         LoadNotes();
@@ -217,13 +217,13 @@ public sealed partial class MainView : UserControl
         _show.Finished += EndShow;
         _showLayer.Children.Clear();
 
-        Window? stage = TopLevel.GetTopLevel(this) as Window;
-        if (!previewOnly && !_mobile && _settings.PresenterView && stage?.Screens.ScreenCount > 1 && stage is not null)
+        Window? window = TopLevel.GetTopLevel(this) as Window;
+        if (!previewOnly && !_mobile && _settings.PresenterView && window?.Screens.ScreenCount > 1 && window is not null)
         {
-            Screen current = stage.Screens.ScreenFromWindow(stage)!;
+            Screen current = window.Screens.ScreenFromWindow(window)!;
             // Uses any screen other than the editor's. It falls back to the primary screen only if
             // none is found.
-            Screen target = stage.Screens.All.FirstOrDefault(s => !s.Equals(current)) ?? stage.Screens.Primary!;
+            Screen target = window.Screens.All.FirstOrDefault(s => !s.Equals(current)) ?? window.Screens.Primary!;
             ShowView audience = new(_show);
             _audience = new Window
             {
@@ -254,11 +254,11 @@ public sealed partial class MainView : UserControl
         {
             _showView = new ShowView(_show);
             _showLayer.Children.Add(_showView);
-            if (stage is not null && !previewOnly)
+            if (window is not null && !previewOnly)
             {
                 // Saved so EndShow can restore the window state.
-                _windowStateBefore = stage.WindowState;
-                stage.WindowState = WindowState.FullScreen;
+                _windowStateBefore = window.WindowState;
+                window.WindowState = WindowState.FullScreen;
             }
         }
         _showLayer.IsVisible = true;
@@ -302,8 +302,8 @@ public sealed partial class MainView : UserControl
             _audience.Close();
             _audience = null;
         }
-        else if (TopLevel.GetTopLevel(this) is Window stage && stage.WindowState == WindowState.FullScreen)
-            stage.WindowState = _windowStateBefore == WindowState.FullScreen ? WindowState.Normal : _windowStateBefore;
+        else if (TopLevel.GetTopLevel(this) is Window window && window.WindowState == WindowState.FullScreen)
+            window.WindowState = _windowStateBefore == WindowState.FullScreen ? WindowState.Normal : _windowStateBefore;
         _applyInsets?.Invoke();
         Platform.Current.KeepScreenOn(false);
 
@@ -331,8 +331,5 @@ public sealed partial class MainView : UserControl
     /// In compact mode these return null so that only icons are shown.
     /// </summary>
     private string? FullLabel(string s) => _compact ? null : s;
-    private string? FullText(string s) => _compact ? null : s;
-    private string? FullCaption(string s) => _compact ? null : s;
-    private string? FullHeader(string s) => _compact ? null : s;
 
 }

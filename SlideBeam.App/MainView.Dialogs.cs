@@ -283,10 +283,9 @@ public sealed partial class MainView
         var line = new CheckBox { Content = "Leuchtlinie unter Titeln", IsChecked = work.TitleAccentLine };
         foreach (var (role, label) in entries)
         {
-            string r = role;
             // The alpha channel is masked off for display; only RGB is editable.
-            var box = new TextBox { Text = "#" + (work.Color(r) & 0xFFFFFFu).ToString("X6"), Width = 110 };
-            var sw = new Border { Width = 26, Height = 26, CornerRadius = new(5), Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromUInt32(work.Color(r))), Margin = new(0, 0, 8, 0) };
+            var box = new TextBox { Text = "#" + (work.Color(role) & 0xFFFFFFu).ToString("X6"), Width = 110 };
+            var sw = new Border { Width = 26, Height = 26, CornerRadius = new(5), Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromUInt32(work.Color(role))), Margin = new(0, 0, 8, 0) };
             box.TextChanged += (_, _) =>
             {
                 string hex = (box.Text ?? "").Trim().TrimStart('#');
@@ -295,8 +294,8 @@ public sealed partial class MainView
                 if (hex.Length == 6 && uint.TryParse(hex, NumberStyles.HexNumber, null, out uint v))
                 {
                     // Parsed colours are always stored fully opaque.
-                    work.Colors[r] = 0xFF000000 | v;
-                    sw.Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromUInt32(work.Colors[r]));
+                    work.Colors[role] = 0xFF000000 | v;
+                    sw.Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromUInt32(work.Colors[role]));
                 }
             };
             var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };

@@ -99,7 +99,7 @@ public sealed partial class MainView
             var suggested = Path.GetFileNameWithoutExtension(_doc.Name);
             // A document still carrying the default name suggests the first slide title instead,
             // e.g. "Quartalszahlen.pptx".
-            if (suggested == "Präsentation" && FirstTitle() is { Length: > 0 } t) suggested = Safe(t);
+            if (suggested == "Präsentation" && FirstTitle() is { Length: > 0 } t) suggested = SafeFileName(t);
             var target = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Präsentation speichern",
@@ -154,7 +154,7 @@ public sealed partial class MainView
     }
     string? FirstTitle() => P.Slides.SelectMany(s => s.Elements).OfType<ShapeElement>()
         .FirstOrDefault(e => e.Placeholder == "title" && !e.Text.IsEmpty)?.Text.PlainText.Split('\n')[0];
-    static string Safe(string name)
+    static string SafeFileName(string name)
     {
         // '/', ':' and '\\' are listed explicitly because GetInvalidFileNameChars differs by
         // platform. Each bad character becomes '-'.
@@ -182,7 +182,7 @@ public sealed partial class MainView
     /// The backup is always PPTX, whatever the document format.
     /// </summary>
     static string RecoveryPath => Path.Combine(Platform.Current.DataDirectory, "wiederherstellen.pptx");
-    static string RecoveryName => Path.Combine(Platform.Current.DataDirectory, "wiederherstellen.txt");
+    static string RecoveryInfoPath => Path.Combine(Platform.Current.DataDirectory, "wiederherstellen.txt");
     void AutoSave()
     {
         // Clean documents are not backed up, and an existing backup is left untouched.
@@ -196,19 +196,19 @@ public sealed partial class MainView
             File.Move(RecoveryPath + ".tmp", RecoveryPath, overwrite: true);
             // Two lines: the name, then the path, which is empty for unsaved or non-local
             // documents.
-            File.WriteAllText(RecoveryName, _doc.Name + "\n" + _doc.Path);
+            File.WriteAllText(RecoveryInfoPath, _doc.Name + "\n" + _doc.Path);
         }
         catch { }
     }
     static void ClearRecovery()
     {
-        try { File.Delete(RecoveryPath); File.Delete(RecoveryName); } catch { }
+        try { File.Delete(RecoveryPath); File.Delete(RecoveryInfoPath); } catch { }
     }
     async Task OfferRecoveryAsync()
     {
         if (!File.Exists(RecoveryPath)) return;
         // Without the name file the backup is offered as "Präsentation".
-        var info = File.Exists(RecoveryName) ? File.ReadAllLines(RecoveryName) : [];
+        var info = File.Exists(RecoveryInfoPath) ? File.ReadAllLines(RecoveryInfoPath) : [];
         var name = info.Length > 0 ? info[0] : "Präsentation";
         // Any answer other than "Wiederherstellen" deletes the backup.
         if (await Dialogs.MessageAsync("Wiederherstellen?",
@@ -235,7 +235,7 @@ public sealed partial class MainView
         // perPage 0 exports notes pages, 1 exports one slide per page, and anything else exports
         // handouts.
         var suffix = perPage == 0 ? " – Notizen" : perPage == 1 ? "" : " – Handzettel";
-        await ExportFileAsync("PDF", "pdf", "application/pdf", Safe(Path.GetFileNameWithoutExtension(_doc.Name)) + suffix,
+        await ExportFileAsync("PDF", "pdf", "application/pdf", SafeFileName(Path.GetFileNameWithoutExtension(_doc.Name)) + suffix,
             async () => await Services.Export.PdfAsync(P, perPage));
     }
 
@@ -255,7 +255,7 @@ public sealed partial class MainView
     {
         if (CurrentSlide is not { } s) return;
         // The slide number is 1-based.
-        await ExportFileAsync("Bild", "png", "image/png", $"{Safe(Path.GetFileNameWithoutExtension(_doc.Name))} – Folie {_slideIndex + 1}",
+        await ExportFileAsync("Bild", "png", "image/png", $"{SafeFileName(Path.GetFileNameWithoutExtension(_doc.Name))} – Folie {_slideIndex + 1}",
             () => Task.FromResult(Services.Export.Png(P, s, (int)P.Width * 2)));
     }
 
@@ -297,7 +297,7 @@ public sealed partial class MainView
         {
             var dir = Path.Combine(Platform.Current.CacheDirectory, "teilen");
             Directory.CreateDirectory(dir);
-            var name = Safe(Path.GetFileNameWithoutExtension(_doc.Name));
+            var name = SafeFileName(Path.GetFileNameWithoutExtension(_doc.Name));
             string file, mime;
             // The PDF is shared with one slide per page.
             if (fmt == 0) { file = Path.Combine(dir, name + ".pdf"); await File.WriteAllBytesAsync(file, await Services.Export.PdfAsync(P, 1)); mime = "application/pdf"; }
@@ -315,7 +315,7 @@ public sealed partial class MainView
         var themes = UiThemes();
         var theme = new Avalonia.Controls.ComboBox
         {
-            ItemsSource = themes.Select(t => t.L).ToList(),
+            ItemsSource = themes.Select(t => t.Label).ToList(),
             SelectedIndex = Math.Max(0, themes.FindIndex(t => t.Key == SlideBeamApp.EffectiveTheme)),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
         };

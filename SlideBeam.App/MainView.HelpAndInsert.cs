@@ -315,8 +315,8 @@ public sealed partial class MainView : UserControl
         var t = TableElement.Create(rows, cols, (P.Width - width) / 2, Math.Max(P.Height * 0.25, (P.Height - height) / 2), width, height);
         t.FontSize = 18;
         // Every existing run is set to 18 to match the table's FontSize.
-        foreach (var c in t.Cells.SelectMany(x => x).SelectMany(b => b.Paragraphs).SelectMany(p => p.Runs))
-            c.Size = 18;
+        foreach (var run in t.Cells.SelectMany(row => row).SelectMany(body => body.Paragraphs).SelectMany(p => p.Runs))
+            run.Size = 18;
         InsertElement(t);
         Canvas.BeginEdit(t);
     }

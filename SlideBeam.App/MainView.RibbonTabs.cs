@@ -45,7 +45,7 @@ public sealed partial class MainView : UserControl
         // Desktop fits about six 42-pixel buttons per row (264 / 42 ≈ 6.3). Phone fits about six
         // 48-pixel buttons (300 / 48 = 6.25). Any margins from the "tool" style are not counted
         // here.
-        var grid = new WrapPanel { Width = _mobile ? 300 : 264 };
+        var gallery = new WrapPanel { Width = _mobile ? 300 : 264 };
         foreach (var (kind, name) in ShapeGallery)
         {
             var preview = new ShapePreview { Kind = kind, Width = 30, Height = 24 };
@@ -57,13 +57,12 @@ public sealed partial class MainView : UserControl
             };
             btn.Classes.Add("tool");
             ToolTip.SetTip(btn, name);
-            var k = kind;
             // The flyout is hidden before inserting, so the gallery does not stay open over the
             // new shape.
-            btn.Click += (_, _) => { flyout.Hide(); InsertShape(k); };
-            grid.Children.Add(btn);
+            btn.Click += (_, _) => { flyout.Hide(); InsertShape(kind); };
+            gallery.Children.Add(btn);
         }
-        flyout.Content = grid;
+        flyout.Content = gallery;
         flyout.ShowAt(target);
     }
 
@@ -219,17 +218,17 @@ public sealed partial class MainView : UserControl
             Strip(speed, advance, all, preview));
     }
 
-    private void SetDuration(double s)
+    private void SetDuration(double seconds)
     {
         if (CurrentSlide is not { } slide) return;
-        Change(() => slide.TransitionSeconds = s);
+        Change(() => slide.TransitionSeconds = seconds);
     }
 
-    private void SetAdvance(double s)
+    private void SetAdvance(double seconds)
     {
         if (CurrentSlide is not { } slide) return;
         // 0 comes from the "Bei Klick" entry, which means no automatic advance.
-        Change(() => slide.AdvanceAfter = s);
+        Change(() => slide.AdvanceAfter = seconds);
     }
 
     private Control AnimationTab()
@@ -314,11 +313,11 @@ public sealed partial class MainView : UserControl
         }, FullLabel("Eigenschaften"));
         props.IsChecked = _settings.ShowProperties;
         var uiTheme = MenuButton(MaterialIconKind.ThemeLightDark, "Oberfläche", FullLabel("Oberfläche"),
-            [.. UiThemes().Select(t => (t.L, (Action)(() => SetUiTheme(t.Key))))]);
+            [.. UiThemes().Select(t => (t.Label, (Action)(() => SetUiTheme(t.Key))))]);
         return Ribbon(zoom, Strip(grid, snap), Strip(notes, props), uiTheme);
     }
 
-    private List<(string Key, string L)> UiThemes()
+    private List<(string Key, string Label)> UiThemes()
     {
         var list = new List<(string, string)>();
         // The company entry appears only when a company palette exists. The name suffix is added

@@ -218,7 +218,7 @@ public sealed partial class MainView : UserControl
     private void OnElementActivated(Element e)
     {
         if (e is ChartElement c) EditChartAsync(c);
-        else if (e is ImageElement) ReplaceImageAsync((ImageElement)e);
+        else if (e is ImageElement img) ReplaceImageAsync(img);
         else if (e is ShapeElement { Placeholder: "picture" } pic) FillPicturePlaceholderAsync(pic);
     }
 

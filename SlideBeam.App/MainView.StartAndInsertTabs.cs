@@ -87,18 +87,18 @@ public sealed partial class MainView : UserControl
             UiKit.Tool(MaterialIconKind.FormatIndentDecrease, "Ebene höher (Umschalt+Tab)", () => Canvas.ChangeLevel(-1)),
             UiKit.Tool(MaterialIconKind.FormatIndentIncrease, "Ebene tiefer (Tab)", () => Canvas.ChangeLevel(+1)),
             MenuButton(MaterialIconKind.FormatLineSpacing, "Zeilenabstand", null,
-                ("1,0", (Action)(() => Canvas.ApplyParagraphs(p => p.LineSpacing = 1.0))),
-                ("1,15", (Action)(() => Canvas.ApplyParagraphs(p => p.LineSpacing = 1.15))),
-                ("1,5", (Action)(() => Canvas.ApplyParagraphs(p => p.LineSpacing = 1.5))),
-                ("2,0", (Action)(() => Canvas.ApplyParagraphs(p => p.LineSpacing = 2.0))),
+                ("1,0", () => Canvas.ApplyParagraphs(p => p.LineSpacing = 1.0)),
+                ("1,15", () => Canvas.ApplyParagraphs(p => p.LineSpacing = 1.15)),
+                ("1,5", () => Canvas.ApplyParagraphs(p => p.LineSpacing = 1.5)),
+                ("2,0", () => Canvas.ApplyParagraphs(p => p.LineSpacing = 2.0)),
                 ("-", null),
-                ("Abstand nach Absätzen: 0 pt", (Action)(() => Canvas.ApplyParagraphs(p => p.SpaceAfter = 0))),
-                ("Abstand nach Absätzen: 6 pt", (Action)(() => Canvas.ApplyParagraphs(p => p.SpaceAfter = 6))),
-                ("Abstand nach Absätzen: 12 pt", (Action)(() => Canvas.ApplyParagraphs(p => p.SpaceAfter = 12)))),
+                ("Abstand nach Absätzen: 0 pt", () => Canvas.ApplyParagraphs(p => p.SpaceAfter = 0)),
+                ("Abstand nach Absätzen: 6 pt", () => Canvas.ApplyParagraphs(p => p.SpaceAfter = 6)),
+                ("Abstand nach Absätzen: 12 pt", () => Canvas.ApplyParagraphs(p => p.SpaceAfter = 12))),
             MenuButton(MaterialIconKind.FormatTextdirectionLToR, "Text im Rahmen ausrichten", null,
-                ("Oben", (Action)(() => Canvas.ApplyBody(b => b.Anchor = VAnchor.Top))),
-                ("Mitte", (Action)(() => Canvas.ApplyBody(b => b.Anchor = VAnchor.Middle))),
-                ("Unten", (Action)(() => Canvas.ApplyBody(b => b.Anchor = VAnchor.Bottom))))       );
+                ("Oben", () => Canvas.ApplyBody(b => b.Anchor = VAnchor.Top)),
+                ("Mitte", () => Canvas.ApplyBody(b => b.Anchor = VAnchor.Middle)),
+                ("Unten", () => Canvas.ApplyBody(b => b.Anchor = VAnchor.Bottom)))       );
         // Zeichnen
         var draw = Strip(
             ColorTool(MaterialIconKind.FormatColorFill, "Füllfarbe der Form", "Keine Füllung",
@@ -154,7 +154,7 @@ public sealed partial class MainView : UserControl
 
     void ApplyToShapes(Action<ShapeElement> apply)
     {
-        var targets = Canvas.Selected.OfType<ShapeElement>().Where(s => !s.IsLine || true).ToList();
+        var targets = Canvas.Selected.OfType<ShapeElement>().ToList();
         // The shape being edited is included even if it is not selected, and it is never added
         // twice.
         if (Canvas.Editing is ShapeElement ed && !targets.Contains(ed)) targets.Add(ed);
@@ -163,9 +163,9 @@ public sealed partial class MainView : UserControl
         if (targets.Count == 0) { Dialogs.Toast("Bitte zuerst eine Form auswählen.", 3.2); return; }
         // The snapshot is taken before any change so that undo restores the state before the whole
         // batch.
-        _doc!.Snapshot(_slideIndex);
+        _doc.Snapshot(_slideIndex);
         foreach (var t in targets) { apply(t); SlideRenderer.InvalidateText(t); }
-        _doc!.MarkChanged();
+        _doc.MarkChanged();
         Canvas.InvalidateVisual();
         ScheduleThumbs();
         RefreshProperties();
@@ -224,13 +224,13 @@ public sealed partial class MainView : UserControl
             ShapeMenuButton(FullLabel("Form")),
             UiKit.Tool(MaterialIconKind.ImageOutline, "Bild aus Datei", () => InsertImageAsync(), FullLabel("Bild")),
             MenuButton(MaterialIconKind.TableLarge, "Tabelle", FullLabel("Tabelle"),
-                ("2 × 2", (Action)(() => InsertTable(2, 2))), ("3 × 3", (Action)(() => InsertTable(3, 3))),
-                ("4 × 3", (Action)(() => InsertTable(4, 3))), ("5 × 4", (Action)(() => InsertTable(5, 4))),
-                ("Andere Größe …", (Action)(() => InsertTableDialogAsync()))),
+                ("2 × 2", () => InsertTable(2, 2)), ("3 × 3", () => InsertTable(3, 3)),
+                ("4 × 3", () => InsertTable(4, 3)), ("5 × 4", () => InsertTable(5, 4)),
+                ("Andere Größe …", () => InsertTableDialogAsync())),
             MenuButton(MaterialIconKind.ChartBar, "Diagramm", FullLabel("Diagramm"),
-                ("Säulen", (Action)(() => InsertChart(ChartKind.Column))), ("Balken", (Action)(() => InsertChart(ChartKind.Bar))),
-                ("Linie", (Action)(() => InsertChart(ChartKind.Line))), ("Kreis", (Action)(() => InsertChart(ChartKind.Pie))),
-                ("Ring", (Action)(() => InsertChart(ChartKind.Donut)))));
+                ("Säulen", () => InsertChart(ChartKind.Column)), ("Balken", () => InsertChart(ChartKind.Bar)),
+                ("Linie", () => InsertChart(ChartKind.Line)), ("Kreis", () => InsertChart(ChartKind.Pie)),
+                ("Ring", () => InsertChart(ChartKind.Donut))));
         var lines = Strip(
             UiKit.Tool(MaterialIconKind.VectorLine, "Linie", () => InsertShape(ShapeKind.Line)),
             UiKit.Tool(MaterialIconKind.ArrowRight, "Pfeil", () => InsertShape(ShapeKind.Arrow)));

@@ -31,7 +31,7 @@ public static class CompanyBranding
     /// <summary>Prüf-URL des eigenen Firmenfeeds (für die Update-Ebene).</summary>
     public static string? UpdateUrl => IsCompanyBuild ? Feed + "download/latest.json" : null;
 
-    /// <summary>Metadaten aus der eigenständigen windowsdesktop-Projektion lesen.</summary>
+    /// <summary>Metadaten aus dem Desktop-Programm (SlideBeam.Windows) lesen.</summary>
     public static void Initialize()
     {
         try
@@ -44,17 +44,17 @@ public static class CompanyBranding
             CompanyId = Meta("PeldevioCompanyId");
             Feed = Meta("PeldevioCompanyFeed");
 
-            byte[]? cache = null;
+            byte[]? packBytes = null;
             // The embedded pack is read only when the id came from assembly metadata; otherwise
             // id, feed and pack come from the company folder beside the app.
             if (CompanyId.Length > 0)
             {
                 using var s = entry?.GetManifestResourceStream("PeldevioCompanyTheme.zip");
-                if (s is not null) { using var m = new MemoryStream(); s.CopyTo(m); cache = m.ToArray(); }
+                if (s is not null) { using var m = new MemoryStream(); s.CopyTo(m); packBytes = m.ToArray(); }
             }
             else
             {
-                // Build-Property (WindowsCompanyId): company/-Ordner neben der App.
+                // Ohne Build-Property (PeldevioCompanyId): company/-Ordner neben der App.
                 var dir = Path.Combine(AppContext.BaseDirectory, "company");
                 var json = Path.Combine(dir, "company.json");
                 if (File.Exists(json))
@@ -63,13 +63,13 @@ public static class CompanyBranding
                     CompanyId = doc.RootElement.TryGetProperty("id", out var i) ? i.GetString() ?? "" : "";
                     Feed = doc.RootElement.TryGetProperty("feed", out var f) ? f.GetString() ?? "" : "";
                     var zip = Path.Combine(dir, CacheFile);
-                    if (File.Exists(zip)) cache = File.ReadAllBytes(zip);
+                    if (File.Exists(zip)) packBytes = File.ReadAllBytes(zip);
                 }
             }
             // Without a valid company build, no pack is read.
             if (!IsCompanyBuild) return;
 
-            var bundled = cache is not null ? ReadPack(cache) : null;
+            var bundled = packBytes is not null ? ReadPack(packBytes) : null;
             // Downloaded cache and bundled pack compete; packs for another company are ignored,
             // the higher version wins, and Theme is null when none qualifies.
             Theme = new[] { ReadCache(), bundled }
